@@ -28,7 +28,7 @@ namespace Seldanix.GISquirrel
 
         #region Map/Layer functions
 
-        internal static esr.Carto.IMap Map(esr.Framework.IApplication application)
+        internal static esr.Carto.IMap Map(this esr.Framework.IApplication application)
         {
             try { return ((esr.ArcMapUI.IMxDocument)application.Document).FocusMap; }
             catch { throw; }
@@ -37,7 +37,7 @@ namespace Seldanix.GISquirrel
         /// <summary>
         /// Returns null when the map has no layers, so callers must check before calling Next.
         /// </summary>
-        internal static esr.Carto.IEnumLayer GetAllMapLayers(esr.Framework.IApplication application, esr.Carto.IMap map = null)
+        internal static esr.Carto.IEnumLayer GetAllMapLayers(this esr.Framework.IApplication application, esr.Carto.IMap map = null)
         {
             try
             {
@@ -127,7 +127,7 @@ namespace Seldanix.GISquirrel
         /// Recurses through nested group layers, adding every geo feature layer found; a null list
         /// is created here and handed back through ref.
         /// </summary>
-        internal static void GetChildLayers(esr.Carto.IGroupLayer gl, ref List<ESRI.ArcGIS.Carto.IGeoFeatureLayer> layerList)
+        internal static void GetChildLayers(this esr.Carto.IGroupLayer gl, ref List<ESRI.ArcGIS.Carto.IGeoFeatureLayer> layerList)
         {
             // Add layers to the list
             if (layerList == null)
@@ -228,7 +228,7 @@ namespace Seldanix.GISquirrel
 
         #region CountGISquirrelLayers function
 
-        internal static int CountGISquirrelLayers(esr.Framework.IApplication app)
+        internal static int CountGISquirrelLayers(this esr.Framework.IApplication app)
         {
             try
             {

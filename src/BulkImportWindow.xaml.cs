@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Input;
-using Microsoft.Windows.Controls;
+using System.Windows.Controls;
 using CheckBox = System.Windows.Controls.CheckBox;
 
 namespace Seldanix.GISquirrel

@@ -1,7 +1,7 @@
 namespace Seldanix.GISquirrel {
     using System.Windows;
 
-    using Microsoft.Windows.Controls;
+    using System.Windows.Controls;
     using System.Runtime.InteropServices;
 
     /// <summary>

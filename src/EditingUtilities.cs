@@ -1983,6 +1983,11 @@ namespace Seldanix.GISquirrel
             }
         }
 
+        internal static void StartEditingWorkspace(IApplication app, IWorkspaceEdit workspace, bool showMsg)
+        {
+            throw new NotImplementedException();
+        }
+
         #endregion
     }
 }

@@ -98,6 +98,10 @@ namespace Seldanix.GISquirrel {
       db.set_Metadata(dbFC.UnqualifiedName, xmlPropSet.GetXml(""));
       db.CloseConnection();
     }
+
+    public IPropertySet get_Metadata(string localName) {
+      throw new System.NotImplementedException();
+    }
     #endregion
   }
 

@@ -1,0 +1,12 @@
+namespace Seldanix.GISquirrel
+{
+    /// <summary>
+    /// What the feature class window is opened for.
+    /// </summary>
+    public enum WindowType
+    {
+        NewFeatureClass,
+        EditFeatureClass,
+        ImportLayer
+    }
+}
