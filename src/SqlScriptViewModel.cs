@@ -167,8 +167,7 @@ namespace Seldanix.GISquirrel
                         // A definition that composes to nothing falls back to the placeholder, so
                         // the editor never ends up empty.
                         if (string.IsNullOrEmpty(_dbFeatureClass.DataSourceSql)) _dbFeatureClass.DataSourceSql = _initNewSelectStatement;                    
-                        // The name is spelled "DataSourceSQL" here, unlike the property.
-                        OnPropertyChanged("DataSourceSQL");
+                        OnPropertyChanged("DataSourceSql");
                     }
                 _isVerified = false;
             }
@@ -190,7 +189,7 @@ namespace Seldanix.GISquirrel
                     {
                         _dbFeatureClass.DataSourceSql = _db.ComposeViewDefinition(ref _viewStatementElements, null, _dbFeatureClass.DataSource);
                         if (string.IsNullOrEmpty(_dbFeatureClass.DataSourceSql)) _dbFeatureClass.DataSourceSql = _initNewSelectStatement;                    
-                        OnPropertyChanged("DataSourceSQL");
+                        OnPropertyChanged("DataSourceSql");
                     }
                 _isVerified = false;
             }
@@ -430,7 +429,7 @@ namespace Seldanix.GISquirrel
             {
                 string result = null;                
                 result = _dbFeatureClass[columnName];
-                if (columnName == "DataSourceSQL" || columnName == "DataSourceSchema" || columnName == "DataSource")
+                if (columnName == "DataSourceSql" || columnName == "DataSourceSchema" || columnName == "DataSource")
                 {
                     if (this._viewStatementElements == null) return "Please enter SELECT statement.";                 
                     _db.OpenConnection();
