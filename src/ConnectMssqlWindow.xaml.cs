@@ -33,5 +33,13 @@ namespace Seldanix.GISquirrel
             else
                 ((ConnectMssqlViewModel)DataContext).ViewEvents(this, _windowHandle, null, null);
         }
+
+        /// <summary>
+        /// A PasswordBox cannot be bound, so each change is handed to the view model here.
+        /// </summary>
+        private void TextBoxPassword_PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            ((ConnectMssqlViewModel)DataContext).Password = TextBoxPassword.Password;
+        }
     }
 }
