@@ -14,6 +14,7 @@ namespace ESRI.ArcGIS.Geodatabase
 		public string Name { get; set; }
 		public string AliasName { get { return _aliasName ?? Name; } set { _aliasName = value; } }
 		public esriFieldType Type { get; set; }
+		public object DefaultValue { get; set; }
 		public int Length { get; set; }
 		public int Precision { get; set; }
 		public int Scale { get; set; }

@@ -61,6 +61,7 @@ namespace ESRI.ArcGIS.Geodatabase
 	public interface IDomain
 	{
 		string Description { set; }
+		esriDomainType Type { get; }
 		esriFieldType FieldType { get; set; }
 		esriMergePolicyType MergePolicy { get; set; }
 		string Name { get; set; }
@@ -143,6 +144,8 @@ namespace ESRI.ArcGIS.Geodatabase
 	public interface IField
 	{
 		string AliasName { get; }
+		object DefaultValue { get; }
+		IDomain Domain { get; }
 		bool Editable { get; }
 		IGeometryDef GeometryDef { get; }
 		int Length { get; }
@@ -154,13 +157,19 @@ namespace ESRI.ArcGIS.Geodatabase
 	public interface IFieldEdit : IField
 	{
 		new string AliasName { get; set; }
+		new object DefaultValue { get; set; }
+		bool IsNullable { set; }
+		new int Length { get; set; }
 		new string Name { get; set; }
+		int Precision { set; }
+		int Scale { set; }
+		new esriFieldType Type { get; set; }
 	}
 
 	/// <summary>Edits a field's domain.</summary>
 	public interface IFieldEdit2 : IFieldEdit
 	{
-		IDomain Domain { set; }
+		new IDomain Domain { get; set; }
 		bool DomainFixed { set; }
 	}
 
@@ -390,6 +399,7 @@ namespace ESRI.ArcGIS.Geodatabase
 		public object get_Value(int Index) { return _codes[Index].Key; }
 
 		public string Description { get; set; }
+		public esriDomainType Type { get { return esriDomainType.esriDTCodedValue; } }
 		public esriFieldType FieldType { get; set; }
 		public esriMergePolicyType MergePolicy { get; set; }
 		public string Name { get; set; }
@@ -403,6 +413,7 @@ namespace ESRI.ArcGIS.Geodatabase
 		public object MinValue { get; set; }
 
 		public string Description { get; set; }
+		public esriDomainType Type { get { return esriDomainType.esriDTRange; } }
 		public esriFieldType FieldType { get; set; }
 		public esriMergePolicyType MergePolicy { get; set; }
 		public string Name { get; set; }
