@@ -1,0 +1,123 @@
+using Xunit;
+
+namespace Seldanix.GISquirrel.Tests
+{
+    /// <summary>
+    /// The SQL Server back end cannot reach a server here, so only its rules that need none are
+    /// checked: identifier quoting, qualifying and parsing names, and making names for new objects.
+    /// Each case runs on both classes DbFactory makes for a SQL Server connection.
+    /// </summary>
+    public class DbMssqlTests
+    {
+        private static DbBaseClass CreateDb(DatabaseType databaseType)
+        {
+            return DbFactory.CreateDb(new ConnectionFile("sqlhost", "gis", AuthenticationType.DatabaseAuthentication, "editor", "secret", databaseType));
+        }
+
+        [Theory]
+        [InlineData(DatabaseType.MssqlSpatial, "roads", "[roads]")]
+        [InlineData(DatabaseType.MssqlSpatial, "[roads]", "[roads]")]
+        [InlineData(DatabaseType.MssqlSpatial, "my roads", "[my roads]")]
+        [InlineData(DatabaseType.MssqlSpatial, "a]b", "[a]]b]")]
+        [InlineData(DatabaseType.MssqlSpatial, "[a]]b]", "[a]]b]")]
+        [InlineData(DatabaseType.MssqlSpatial, "[a]b]", "[[a]]b]]]")]
+        [InlineData(DatabaseType.MssqlNonSpatial, "roads", "[roads]")]
+        [InlineData(DatabaseType.MssqlNonSpatial, "[a]]b]", "[a]]b]")]
+        public void QuotingBracketsOnceAndDoublesClosingBrackets(DatabaseType databaseType, string identifier, string quoted)
+        {
+            DbBaseClass db = CreateDb(databaseType);
+
+            Assert.Equal(quoted, db.QuoteIdentifier(identifier));
+            Assert.Equal(quoted, db.QuoteIdentifier(db.QuoteIdentifier(identifier)));
+        }
+
+        [Theory]
+        [InlineData(DatabaseType.MssqlSpatial, "[roads]", "roads")]
+        [InlineData(DatabaseType.MssqlSpatial, "roads", "roads")]
+        [InlineData(DatabaseType.MssqlSpatial, "[a]]b]", "a]b")]
+        [InlineData(DatabaseType.MssqlSpatial, "[a]b]", "[a]b]")]
+        [InlineData(DatabaseType.MssqlNonSpatial, "[my roads]", "my roads")]
+        public void UnquotingUndoesQuoting(DatabaseType databaseType, string identifier, string unquoted)
+        {
+            DbBaseClass db = CreateDb(databaseType);
+
+            Assert.Equal(unquoted, db.UnquoteIdentifier(identifier));
+            Assert.Equal(unquoted, db.UnquoteIdentifier(db.QuoteIdentifier(unquoted)));
+        }
+
+        [Theory]
+        [InlineData(DatabaseType.MssqlSpatial, "dbo", "roads", true, "[dbo].[roads]")]
+        [InlineData(DatabaseType.MssqlSpatial, "[dbo]", "[roads]", true, "[dbo].[roads]")]
+        [InlineData(DatabaseType.MssqlSpatial, "[dbo]", "[a]]b]", false, "dbo.a]b")]
+        [InlineData(DatabaseType.MssqlSpatial, "", "roads", true, "[roads]")]
+        [InlineData(DatabaseType.MssqlNonSpatial, "gis data", "roads", true, "[gis data].[roads]")]
+        public void QualifiedTableNamesJoinSchemaAndTable(DatabaseType databaseType, string schema, string table, bool quote, string qualified)
+        {
+            Assert.Equal(qualified, CreateDb(databaseType).QualifyTableName(schema, table, quote));
+        }
+
+        [Theory]
+        [InlineData(DatabaseType.MssqlSpatial, "dbo", "roads", "name", "[dbo].[roads].[name]")]
+        [InlineData(DatabaseType.MssqlSpatial, "dbo", "", "name", "[name]")]
+        [InlineData(DatabaseType.MssqlNonSpatial, "dbo", "roads", "[name]", "[dbo].[roads].[name]")]
+        public void QualifiedColumnNamesJoinTableAndColumn(DatabaseType databaseType, string schema, string table, string column, string qualified)
+        {
+            Assert.Equal(qualified, CreateDb(databaseType).QualifyColumnName(schema, table, column, true));
+        }
+
+        [Theory]
+        [InlineData(DatabaseType.MssqlSpatial, "gis.dbo.roads", "gis", "dbo", "roads")]
+        [InlineData(DatabaseType.MssqlSpatial, "dbo.roads", "", "dbo", "roads")]
+        [InlineData(DatabaseType.MssqlSpatial, "roads", "", "", "roads")]
+        [InlineData(DatabaseType.MssqlSpatial, "[gis].[my.schema].[a]]b]", "gis", "my.schema", "a]b")]
+        [InlineData(DatabaseType.MssqlNonSpatial, "[dbo].roads", "", "dbo", "roads")]
+        public void ParsingSplitsAtSeparatorsOutsideBrackets(DatabaseType databaseType, string fullName, string dbName, string ownerName, string tableName)
+        {
+            string parsedDb, parsedOwner, parsedTable;
+
+            CreateDb(databaseType).ParseTableName(fullName, out parsedDb, out parsedOwner, out parsedTable);
+
+            Assert.Equal(dbName, parsedDb);
+            Assert.Equal(ownerName, parsedOwner);
+            Assert.Equal(tableName, parsedTable);
+        }
+
+        [Theory]
+        [InlineData(DatabaseType.MssqlSpatial, "dbo", "a]b")]
+        [InlineData(DatabaseType.MssqlNonSpatial, "my.schema", "roads")]
+        public void ParsingReadsBackAQualifiedName(DatabaseType databaseType, string schema, string table)
+        {
+            DbBaseClass db = CreateDb(databaseType);
+            string dbName, ownerName, tableName;
+
+            db.ParseTableName(db.QualifyTableName(schema, table, true), out dbName, out ownerName, out tableName);
+
+            Assert.Equal(schema, ownerName);
+            Assert.Equal(table, tableName);
+        }
+
+        /// <summary>
+        /// PreserveIdentifierCase is off by default, so new names are lower case.
+        /// </summary>
+        [Theory]
+        [InlineData(DatabaseType.MssqlSpatial, "My Roads-2", true, "my_roads_2")]
+        [InlineData(DatabaseType.MssqlSpatial, "[Roads.v2]", true, "roads_v2")]
+        [InlineData(DatabaseType.MssqlSpatial, "it's (old)", true, "it_s__old_")]
+        [InlineData(DatabaseType.MssqlSpatial, "My Roads-2", false, "my roads-2")]
+        [InlineData(DatabaseType.MssqlNonSpatial, "Main~Street{1}", true, "main_street_1_")]
+        public void NewTableNamesAreUnquotedAndSanitised(DatabaseType databaseType, string identifier, bool sanitize, string formatted)
+        {
+            Assert.Equal(formatted, CreateDb(databaseType).FormatTableName(identifier, sanitize));
+        }
+
+        [Theory]
+        [InlineData(DatabaseType.MssqlSpatial, "OBJECTID", true, "objectid")]
+        [InlineData(DatabaseType.MssqlSpatial, "Road Name!", true, "road_name_")]
+        [InlineData(DatabaseType.MssqlNonSpatial, "[Area %]", true, "area__")]
+        [InlineData(DatabaseType.MssqlNonSpatial, "Area %", false, "area %")]
+        public void NewColumnNamesAreUnquotedAndSanitised(DatabaseType databaseType, string identifier, bool sanitize, string formatted)
+        {
+            Assert.Equal(formatted, CreateDb(databaseType).FormatColumnName(identifier, sanitize));
+        }
+    }
+}
