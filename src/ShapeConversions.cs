@@ -22,6 +22,21 @@ namespace Seldanix.GISquirrel {
     static internal byte[] WkbGeomTypeBytesMultiPolygon;
 
     /// <summary>
+    /// Sets the WKB bytes once, before any writer runs, for the extension and the plug-in alike:
+    /// the byte order of this machine (1 little-endian, 0 big-endian), which BitConverter also
+    /// writes every count and coordinate in, and the OGC type codes 1 to 6 in that order.
+    /// </summary>
+    static ShapeConversions() {
+      WkbByteOrderByte = (byte)(BitConverter.IsLittleEndian ? 1 : 0);
+      WkbGeomTypeBytesPoint = BitConverter.GetBytes(1);
+      WkbGeomTypeBytesLinestring = BitConverter.GetBytes(2);
+      WkbGeomTypeBytesPolygon = BitConverter.GetBytes(3);
+      WkbGeomTypeBytesMultiPoint = BitConverter.GetBytes(4);
+      WkbGeomTypeBytesMultiLinestring = BitConverter.GetBytes(5);
+      WkbGeomTypeBytesMultiPolygon = BitConverter.GetBytes(6);
+    }
+
+    /// <summary>
     /// This method converts an ESRI.ArcGIS.Geometry.IGeometry to
     /// Microsoft.SqlServer.Types.SqlGeometry
     /// 
