@@ -1181,12 +1181,14 @@ namespace Seldanix.GISquirrel
 		}
 
 		/// <summary>
-		/// The metadata columns fill the typed columns of the same name, which the adapter matches
-		/// regardless of case; the XML metadata is not read.
+		/// Each metadata column is read under the name of its typed column; the XML metadata is
+		/// not read.
 		/// </summary>
 		internal override DbFeatureClassDataSet.DbFeatureClassDataTable GetFeatureClassTable()
 		{
-			using (SqlCommand cmd = CreateCommand(string.Format("SELECT {0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10},{11},{12} FROM {13} ORDER BY {0}",
+			using (SqlCommand cmd = CreateCommand(string.Format(
+				"SELECT {0} AS Name,{1} AS EditingGroup,{2} AS DataSourceSchema,{3} AS DataSource,{4} AS DataSourceType,{5} AS IdColumn,{6} AS GeometryColumn," +
+				"{7} AS GeometryType,{8} AS Srid,{9} AS XMin,{10} AS YMin,{11} AS XMax,{12} AS YMax FROM {13} ORDER BY {0}",
 				QuoteIdentifier(_featureClassNameColumn), QuoteIdentifier(_featureClassEditingGroupColumn), QuoteIdentifier(_featureClassDataSourceSchemaColumn),
 				QuoteIdentifier(_featureClassDataSourceColumn), QuoteIdentifier(_featureClassDataSourceTypeColumn), QuoteIdentifier(_featureClassIdColumnColumn),
 				QuoteIdentifier(_featureClassGeometryColumnColumn), QuoteIdentifier(_featureClassGeometryTypeColumn), QuoteIdentifier(_featureClassSpatialReferenceColumn),
@@ -1204,7 +1206,7 @@ namespace Seldanix.GISquirrel
 		/// </summary>
 		internal override int LockSelectedFeatures(DbFeatureClass dbFClass, string strFeatureList)
 		{
-			using (SqlCommand cmd = CreateCommand(LockStatement(dbFClass) + string.Format(" AND CHARINDEX(',' + CAST({0} AS varchar(11)) + ',', ',' + {1} + ',') > 0",
+			using (SqlCommand cmd = CreateCommand(LockStatement(dbFClass) + string.Format(" AND CHARINDEX(',' + CAST({0} AS varchar(20)) + ',', ',' + {1} + ',') > 0",
 				QuoteIdentifier(dbFClass.IdColumn), ParameterName("featureIds"))))
 			{
 				cmd.Parameters.Add(CreateParameter("userName", UserName, string.Empty));
