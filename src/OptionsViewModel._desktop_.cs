@@ -17,7 +17,7 @@ namespace Seldanix.GISquirrel
             get { return _displayName; }
         }
 
-        private string _displayName = Properties.Resources.OptionsWindowDisplayName;
+        private string _displayName = string.Format(Properties.Resources.OptionsWindowDisplayName, Properties.Resources.ApplicationName);
         /// <summary>
         /// Snapshot taken at construction; RestoreSettings copies these back on Cancel, undoing
         /// edits made in the dialog without reloading the settings.
