@@ -16,7 +16,7 @@ namespace ESRI.ArcGIS.ADF.CATIDs
 {
     public static class MxDockableWindows
     {
-        public static void Register(string regKey) { }
-        public static void Unregister(string regKey) { }
+        public static void Register(string regKey) { throw ESRI.ArcGIS.Host.Needed("Component category registration"); }
+        public static void Unregister(string regKey) { throw ESRI.ArcGIS.Host.Needed("Component category registration"); }
     }
 }
