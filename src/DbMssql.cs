@@ -24,8 +24,8 @@ namespace Seldanix.GISquirrel
 		#region Private constants
 
 		/// <summary>
-		/// SQL Server puts every object of a database in dbo unless told otherwise, so the
-		/// metadata, domains and OGC tables live there.
+		/// Every SQL Server database has the dbo schema, so the metadata, domains and OGC tables
+		/// live there.
 		/// </summary>
 		private const string _dboSchema = "dbo";
 
