@@ -411,7 +411,7 @@ namespace Seldanix.GISquirrel {
                         && f.Type != esriFieldType.esriFieldTypeBlob
                         && f.Name != esriLengthField
                         && f.Name != esriAreaField
-                        && !dbParameters.FieldList.Contains(escapedFld)
+                        && !dbParameters.FieldList.Contains(QuoteIdentifier(escapedFld))
                     ) {
 
                         // Bounding-box fields take their values from the current shape envelope

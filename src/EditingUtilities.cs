@@ -809,8 +809,7 @@ namespace Seldanix.GISquirrel
 
                             if (newFeature == null)
                             {
-                                // This continue leaves the transaction begun above without a
-                                // commit or a rollback.
+                                db.RollbackTransaction();
                                 continue;
                             }
 
