@@ -191,6 +191,8 @@ namespace Seldanix.GISquirrel
             _editLayersLockable.Clear();
             _editLayersHasLastEditedByField.Clear();
             _editLayersHasLastEditedDateField.Clear();
+            _editLayersHasShapeLengthField.Clear();
+            _editLayersHasShapeAreaField.Clear();
             _originalFeatures.Clear();
             _datasetNames.Clear();
         }

@@ -1983,9 +1983,24 @@ namespace Seldanix.GISquirrel
             }
         }
 
+        /// <summary>
+        /// Starts the host's editor on the scratch workspace, captures the editor's saves and
+        /// installs the filter that routes the host's save, stop and close commands to GIS Squirrel
+        /// </summary>
+        /// <param name="app">The host application</param>
+        /// <param name="workspace">The scratch workspace holding the edit copies</param>
+        /// <param name="showMsg">true if the filter may show messages (false on the API path)</param>
         internal static void StartEditingWorkspace(IApplication app, IWorkspaceEdit workspace, bool showMsg)
         {
-            throw new NotImplementedException();
+            UID editorID = new UIDClass();
+            editorID.Value = "esriEditor.Editor";
+            ESRI.ArcGIS.Editor.IEditor editor = (ESRI.ArcGIS.Editor.IEditor)app.FindExtensionByCLSID(editorID);
+            editor.StartEditing((IWorkspace)workspace);
+            GISquirrelExtension.Editor = editor;
+            ((ESRI.ArcGIS.Editor.IEditEvents_Event)editor).OnSaveEdits += OnSaveEdits;
+
+            CustomFilter = new EditorCustomizationFilter(app, showMsg);
+            app.LockCustomization(string.Empty, CustomFilter);
         }
 
         #endregion
