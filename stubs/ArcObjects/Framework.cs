@@ -10,6 +10,8 @@ namespace ESRI.ArcGIS.Framework
 	{
 		object Document { get; }
 		object FindExtensionByCLSID(UID extensionCLSID);
+		void LockCustomization(string password, ICustomizationFilter filter);
+		void UnlockCustomization(string password);
 		IStatusBar StatusBar { get; }
 		int hWnd { get; }
 	}
@@ -94,7 +96,18 @@ namespace ESRI.ArcGIS.Editor
 	{
 		esriEditState EditState { get; }
 		IWorkspace EditWorkspace { get; }
+		void StartEditing(IWorkspace workspace);
+		void StopEditing(bool saveChanges);
 	}
+
+	/// <summary>The editor's events.</summary>
+	public interface IEditEvents_Event
+	{
+		event IEditEvents_OnSaveEditsEventHandler OnSaveEdits;
+	}
+
+	/// <summary>Handler for the editor's save event.</summary>
+	public delegate void IEditEvents_OnSaveEditsEventHandler();
 
 	/// <summary>Editor state.</summary>
 	public enum esriEditState

@@ -42,6 +42,13 @@ namespace ESRI.ArcGIS.Geodatabase
 	/// <summary>Marker: a cursor of rows (cast to IFeatureCursor).</summary>
 	public interface ICursor { }
 
+	/// <summary>The changes of an edit session, by class.</summary>
+	public interface IDataChangesEx
+	{
+		IEnumBSTR ModifiedClasses { get; }
+		IFIDSet get_ChangedIDs(string className, esriDifferenceType differenceType);
+	}
+
 	/// <summary>A dataset.</summary>
 	public interface IDataset
 	{
@@ -369,6 +376,19 @@ namespace ESRI.ArcGIS.Geodatabase
 	/// <summary>Marker: an editable workspace.</summary>
 	public interface IWorkspaceEdit { }
 
+	/// <summary>An editable workspace that reports its edit session's changes.</summary>
+	public interface IWorkspaceEdit2 : IWorkspaceEdit
+	{
+		IDataChangesEx get_EditDataChanges(esriEditDataChangesType editChangeType);
+	}
+
+	/// <summary>A set of ids; Next gives -1 when there are no more.</summary>
+	public interface IFIDSet
+	{
+		void Next(out int id);
+		void Reset();
+	}
+
 	/// <summary>Opens workspaces.</summary>
 	public interface IWorkspaceFactory
 	{
@@ -447,6 +467,20 @@ namespace ESRI.ArcGIS.Geodatabase
 		esriDTFeatureDataset = 2,
 		esriDTFeatureClass = 3,
 		esriDTTable = 4
+	}
+
+	/// <summary>Kinds of change to a row.</summary>
+	public enum esriDifferenceType
+	{
+		esriDifferenceTypeInsert = 1,
+		esriDifferenceTypeUpdateNoChange = 2,
+		esriDifferenceTypeDeleteNoChange = 3
+	}
+
+	/// <summary>Which changes of an edit session are asked for.</summary>
+	public enum esriEditDataChangesType
+	{
+		esriEditDataChangesWithinSession = 1
 	}
 
 	/// <summary>Domain types; stored in the database as "CodedValue" and "Range".</summary>
