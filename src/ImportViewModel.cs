@@ -37,11 +37,10 @@ namespace Seldanix.GISquirrel
         private int _percentageComplete;
         private bool _importing;
 
-        internal List<String> ErrorList;
         internal bool ImportComplete;
 
         // Allow caller application to add errors to their message handling for import
-        internal List<String> ErrorMessages;
+        internal List<String> ErrorList;
 
         // Events
         internal delegate void CloseImportWindowEventEventHandler();
@@ -53,7 +52,7 @@ namespace Seldanix.GISquirrel
             _dbFeatureClass = dbFClass;
             _geoFeatureLayer = geoFeatureLayer;
             _addLayerToMap = addLayerToMap;
-            ErrorMessages = new List<string>();
+            ErrorList = new List<string>();
         }
 
         public override string WindowTitle
@@ -78,7 +77,6 @@ namespace Seldanix.GISquirrel
                     // mode the caller's showProgress value is kept.
                     showProgress = false;
                 }
-                ErrorList = new List<string>();
                 _importing = true;
                 _stopped = false;
                 ProgressText = string.Format("Importing {0}...", geoFeatureLayer.Name);
@@ -99,7 +97,7 @@ namespace Seldanix.GISquirrel
                             // Table creation and metadata registration share one transaction. On
                             // failure it is rolled back, the connection is closed and the
                             // exception is rethrown to the outer catch, which records it in
-                            // ErrorMessages.
+                            // ErrorList.
                             db.CreateNewSpatialTable(dbFClass, geoFeatureLayer, false, batchMode == false);
                             
                             dbFClass.DataSourceType = DbFeatureClass.DataSourceTypeEnum.Table;
@@ -365,10 +363,10 @@ namespace Seldanix.GISquirrel
             catch (Exception ex)
             {
                 // Any failure that escapes the steps above ends here, so ImportLayer does not
-                // throw to its caller. The error goes to ErrorMessages and the progress text.
-                if (ErrorMessages != null)
+                // throw to its caller. The error goes to ErrorList and the progress text.
+                if (ErrorList != null)
                 {
-                    ErrorMessages.Add(String.Format("Import of layer {0} ot feature class {1} completed with the following error:\n{2}", geoFeatureLayer.Name, dbFClass.Name, ex.Message));
+                    ErrorList.Add(String.Format("Import of layer {0} to feature class {1} completed with the following error:\n{2}", geoFeatureLayer.Name, dbFClass.Name, ex.Message));
                 }
                 ProgressText = string.Format("{0}\n\nImport completed with the following error:\n{1}", ProgressText, ex.Message);
             }
