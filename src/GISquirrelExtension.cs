@@ -250,6 +250,7 @@ namespace Seldanix.GISquirrel
 
         public void Shutdown()
         {
+            ((IDocumentEvents_Event)ArcMapApplication.Document).OpenDocument -= _documentEventsOpenDocument;
             // The static application reference is cleared so that code running after shutdown does
             // not hold on to the host.
             ArcMapApplication = null;

@@ -100,7 +100,20 @@ namespace Seldanix.GISquirrel {
     }
 
     public IPropertySet get_Metadata(string localName) {
-      throw new System.NotImplementedException();
+      // The metadata XML is read under the same unqualified name that set_Metadata writes. A
+      // feature class with none stored gives an empty property set.
+      DbFeatureClass dbFC
+          = new DbFeatureClass(_connectionFile, localName);
+      DbBaseClass db = DbFactory.CreateDb(_connectionFile);
+      db.OpenConnection();
+      string xmlString = db.get_Metadata(dbFC.UnqualifiedName);
+      db.CloseConnection();
+      IXmlPropertySet2 xmlPropSet
+          = new XmlPropertySetClass();
+      if (!string.IsNullOrEmpty(xmlString)) {
+        xmlPropSet.SetXml(xmlString);
+      }
+      return (IPropertySet)xmlPropSet;
     }
     #endregion
   }
