@@ -147,14 +147,14 @@ namespace Seldanix.GISquirrel
         }
 
         /// <summary>
-        /// The text after the last separator is the column; what comes before it is parsed as a
-        /// table name.
+        /// The text after the last separator is the column; the back end reads it as it reads one
+        /// part of a table name, and what comes before it as a table name.
         /// </summary>
         public override void ParseColumnName(string FullName,
             out string dbName, out string ownerName, out string TableName, out string columnName)
         {
             int separator = FullName.LastIndexOf(Db.SchemaSeparator, StringComparison.Ordinal);
-            columnName = Db.UnquoteIdentifier(FullName.Substring(separator + 1));
+            Db.ParseTableName(FullName.Substring(separator + 1), out dbName, out ownerName, out columnName);
             dbName = ownerName = TableName = string.Empty;
             if (separator > 0)
                 ParseTableName(FullName.Substring(0, separator), out dbName, out ownerName, out TableName);
@@ -170,7 +170,8 @@ namespace Seldanix.GISquirrel
         {
             string dbName, ownerName, table;
             Db.ParseTableName(TableName, out dbName, out ownerName, out table);
-            return Db.QualifyColumnName(ownerName, table, columnName);
+            string name = Db.QualifyColumnName(ownerName, table, columnName);
+            return string.IsNullOrEmpty(dbName) ? name : Db.QuoteIdentifier(dbName) + Db.SchemaSeparator + name;
         }
 
         /// <summary>
