@@ -486,11 +486,45 @@ namespace ESRI.ArcGIS.Geodatabase
 		esriMPTDefaultValue = 3
 	}
 
-	/// <summary>SQL functions (no member is named in src).</summary>
-	public enum esriSQLFunctionName { }
+	/// <summary>SQL functions whose name a workspace factory gives in its dialect.</summary>
+	public enum esriSQLFunctionName
+	{
+		esriSQL_Upper = 1,
+		esriSQL_Lower = 2,
+		esriSQL_CharLength = 3,
+		esriSQL_Substring = 4,
+		esriSQL_CurrentDate = 5
+	}
 
-	/// <summary>SQL special characters (no member is named in src).</summary>
-	public enum esriSQLSpecialCharacters { }
+	/// <summary>SQL special characters that a workspace factory gives in its dialect.</summary>
+	public enum esriSQLSpecialCharacters
+	{
+		esriSQL_WildcardManyMatch = 1,
+		esriSQL_WildcardSingleMatch = 2,
+		esriSQL_DelimitedIdentifierPrefix = 3,
+		esriSQL_DelimitedIdentifierSuffix = 4
+	}
+
+	/// <summary>SQL clauses a workspace factory supports (flags).</summary>
+	[System.Flags]
+	public enum esriSQLClauses
+	{
+		esriSQL_Distinct = 1,
+		esriSQL_OrderBy = 2,
+		esriSQL_GroupBy = 4
+	}
+
+	/// <summary>SQL predicates a workspace factory supports (flags).</summary>
+	[System.Flags]
+	public enum esriSQLPredicates
+	{
+		esriSQL_Compare = 1,
+		esriSQL_Like = 2,
+		esriSQL_In = 4,
+		esriSQL_Between = 8,
+		esriSQL_IsNull = 16,
+		esriSQL_Exists = 32
+	}
 
 	/// <summary>How a selection combines with the current one.</summary>
 	public enum esriSelectionResultEnum

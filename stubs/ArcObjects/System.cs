@@ -119,6 +119,7 @@ namespace ESRI.ArcGIS.esriSystem
 	/// <summary>A host extension.</summary>
 	public interface IExtension
 	{
+		void Startup(ref object initializationData);
 		void Shutdown();
 		string Name { get; }
 	}
@@ -179,6 +180,7 @@ namespace ESRI.ArcGIS.esriSystem
 	public interface IXmlPropertySet2
 	{
 		string GetXml(string propertyPath);
+		void SetXml(string xml);
 	}
 
 	/// <summary>Coclass interface of UIDClass.</summary>
