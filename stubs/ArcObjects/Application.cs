@@ -28,6 +28,12 @@ namespace ESRI.ArcGIS.Framework
 				string.Equals(id, e.GetType().GUID.ToString("B"), StringComparison.OrdinalIgnoreCase));
 		}
 
+		/// <summary>The filter that vets customization while it is locked; null when unlocked.</summary>
+		public ICustomizationFilter CustomizationFilter { get; private set; }
+
+		public void LockCustomization(string password, ICustomizationFilter filter) { CustomizationFilter = filter; }
+		public void UnlockCustomization(string password) { CustomizationFilter = null; }
+
 		public IStatusBar StatusBar { get { throw Host.Needed("The status bar"); } }
 
 		/// <summary>The stand-in has no window.</summary>
