@@ -254,10 +254,6 @@ namespace Seldanix.GISquirrel
 			// largest length the host allows.
 			if (fieldType == esriFieldType.esriFieldTypeString)
 				field.Length = dr["CHARACTER_MAXIMUM_LENGTH"] is DBNull ? int.MaxValue : Convert.ToInt32(dr["CHARACTER_MAXIMUM_LENGTH"]);
-			if (!(dr["NUMERIC_PRECISION"] is DBNull))
-				field.Precision = Convert.ToInt32(dr["NUMERIC_PRECISION"]);
-			if (!(dr["NUMERIC_SCALE"] is DBNull))
-				field.Scale = Convert.ToInt32(dr["NUMERIC_SCALE"]);
 			field.IsNullable = Convert.ToString(dr["IS_NULLABLE"]) == "YES";
 			string defaultValue = GetColumnDefault(dr["COLUMN_DEFAULT"] is DBNull ? null : Convert.ToString(dr["COLUMN_DEFAULT"]));
 			if (defaultValue != null)
@@ -350,7 +346,7 @@ namespace Seldanix.GISquirrel
 		{
 			using (NpgsqlCommand cmd = CreateCommand(string.Format(
 				"SELECT column_name AS \"COLUMN_NAME\", udt_name AS \"DATA_TYPE\", character_maximum_length AS \"CHARACTER_MAXIMUM_LENGTH\", " +
-				"numeric_precision AS \"NUMERIC_PRECISION\", numeric_scale AS \"NUMERIC_SCALE\", is_nullable AS \"IS_NULLABLE\", column_default AS \"COLUMN_DEFAULT\" " +
+				"is_nullable AS \"IS_NULLABLE\", column_default AS \"COLUMN_DEFAULT\" " +
 				"FROM information_schema.columns WHERE table_schema = {0} AND table_name = {1} ORDER BY ordinal_position",
 				ParameterName("schemaName"), ParameterName("tableName"))))
 			{
@@ -801,7 +797,7 @@ namespace Seldanix.GISquirrel
 					{
 						AddParameter(cmd, "featureClassName", dbFClass.UnqualifiedName);
 						AddParameter(cmd, "columnName", field.Name);
-						AddParameter(cmd, "domainType", EsriEnumValueToName<esriDomainType>(domain.Type));
+						AddParameter(cmd, "domainType", EsriEnumValueToName<esriDomainType>(codedDomain != null ? esriDomainType.esriDTCodedValue : esriDomainType.esriDTRange));
 						cmd.Parameters.AddWithValue(ParameterName("minValue"), NpgsqlDbType.Numeric, minValue);
 						cmd.Parameters.AddWithValue(ParameterName("maxValue"), NpgsqlDbType.Numeric, maxValue);
 						AddParameter(cmd, "lutName", lutName);

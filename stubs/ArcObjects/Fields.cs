@@ -19,6 +19,7 @@ namespace ESRI.ArcGIS.Geodatabase
 		public int Scale { get; set; }
 		public bool Editable { get; set; } = true;
 		public bool IsNullable { get; set; } = true;
+		public object DefaultValue { get; set; }
 		public IDomain Domain { get; set; }
 		public bool DomainFixed { get; set; }
 		public IGeometryDef GeometryDef { get; set; }

@@ -143,6 +143,8 @@ namespace ESRI.ArcGIS.Geodatabase
 	public interface IField
 	{
 		string AliasName { get; }
+		object DefaultValue { get; }
+		IDomain Domain { get; }
 		bool Editable { get; }
 		IGeometryDef GeometryDef { get; }
 		int Length { get; }
@@ -154,13 +156,17 @@ namespace ESRI.ArcGIS.Geodatabase
 	public interface IFieldEdit : IField
 	{
 		new string AliasName { get; set; }
+		new object DefaultValue { get; set; }
+		bool IsNullable { set; }
+		new int Length { get; set; }
 		new string Name { get; set; }
+		new esriFieldType Type { get; set; }
 	}
 
 	/// <summary>Edits a field's domain.</summary>
 	public interface IFieldEdit2 : IFieldEdit
 	{
-		IDomain Domain { set; }
+		new IDomain Domain { get; set; }
 		bool DomainFixed { set; }
 	}
 
