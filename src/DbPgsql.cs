@@ -464,7 +464,7 @@ namespace Seldanix.GISquirrel
 		{
 			SqlSelectStatement sql = new SqlSelectStatement();
 			sql.AppendSelectString(string.Format("SELECT {0} FROM {1}", string.Join(",", dbSelectFields.ToArray()), QualifyTableName(dbFClass.DataSourceSchema, dbFClass.DataSource, true)));
-			NpgsqlCommand cmd = CreateCommand(null);
+			NpgsqlCommand cmd = CreateCommand(string.Empty);
 			if (envelope != null)
 			{
 				sql.AppendWhereClause(string.Format("ST_Intersects({0}, ST_MakeEnvelope({1}, {2}, {3}, {4}, {5}))", QuoteIdentifier(dbFClass.GeometryColumn),
@@ -534,7 +534,8 @@ namespace Seldanix.GISquirrel
 		}
 
 		/// <summary>
-		/// One row per feature class, keyed by its name.
+		/// One row per feature class, keyed by its name; the extent columns are named as ExtentColumn
+		/// says.
 		/// </summary>
 		internal override void CreateMetadataTable()
 		{
@@ -552,10 +553,10 @@ namespace Seldanix.GISquirrel
 				QuoteIdentifier(_featureClassGeometryColumnColumn), _featureClassGeometryColumnColumnMaxLength,
 				QuoteIdentifier(_featureClassGeometryTypeColumn), _featureClassGeometryTypeColumnMaxLength,
 				QuoteIdentifier(_featureClassSpatialReferenceColumn),
-				QuoteIdentifier(_featureClassXMinColumnColumn),
-				QuoteIdentifier(_featureClassYMinColumnColumn),
-				QuoteIdentifier(_featureClassXMaxColumnColumn),
-				QuoteIdentifier(_featureClassYMaxColumnColumn),
+				ExtentColumn(_featureClassXMinColumnColumn),
+				ExtentColumn(_featureClassYMinColumnColumn),
+				ExtentColumn(_featureClassXMaxColumnColumn),
+				ExtentColumn(_featureClassYMaxColumnColumn),
 				QuoteIdentifier(_featureClassMetadataColumn), XMLDataType)))
 			{
 				cmd.ExecuteNonQuery();
@@ -1090,7 +1091,7 @@ namespace Seldanix.GISquirrel
 		/// </summary>
 		internal override void InsertFeature(DbFeatureClass dbFClass, string tableName, IFeature feature, bool insertPk, object pkVal, string esriLengthField, string esriAreaField, bool insertLastEdeditedBy, bool insertLastEditedDate)
 		{
-			using (NpgsqlCommand cmd = CreateCommand(null))
+			using (NpgsqlCommand cmd = CreateCommand(string.Empty))
 			{
 				List<string> columns = new List<string>();
 				List<string> values = new List<string>();
@@ -1104,7 +1105,7 @@ namespace Seldanix.GISquirrel
 
 		internal override void UpdateFeature(DbFeatureClass dbFClass, string tableName, int id, IFeature feature, string esriLengthField, string esriAreaField, bool insertLastEdeditedBy, bool insertLastEditedDate)
 		{
-			using (NpgsqlCommand cmd = CreateCommand(null))
+			using (NpgsqlCommand cmd = CreateCommand(string.Empty))
 			{
 				List<string> columns = new List<string>();
 				List<string> values = new List<string>();
@@ -1136,8 +1137,8 @@ namespace Seldanix.GISquirrel
 		{
 			using (NpgsqlCommand cmd = CreateCommand(string.Format("INSERT INTO {0} ({1}) VALUES ({2})",
 				QualifyTableName(FeatureClassTableSchema, FeatureClassTableName, true),
-				string.Join(",", FeatureClassColumns().Select(c => QuoteIdentifier(c)).ToArray()),
-				string.Join(",", FeatureClassColumns().Select(c => ParameterName(c)).ToArray()))))
+				string.Join(",", FeatureClassColumns()),
+				string.Join(",", FeatureClassColumns().Select((c, i) => ParameterName("p" + i)).ToArray()))))
 			{
 				AddFeatureClassParameters(cmd, dbFClass);
 				cmd.ExecuteNonQuery();
@@ -1177,7 +1178,7 @@ namespace Seldanix.GISquirrel
 		{
 			using (NpgsqlCommand cmd = CreateCommand(string.Format("UPDATE {0} SET {1} WHERE {2} = {3}",
 				QualifyTableName(FeatureClassTableSchema, FeatureClassTableName, true),
-				string.Join(",", FeatureClassColumns().Select(c => QuoteIdentifier(c) + "=" + ParameterName(c)).ToArray()),
+				string.Join(",", FeatureClassColumns().Select((c, i) => c + "=" + ParameterName("p" + i)).ToArray()),
 				QuoteIdentifier(_featureClassNameColumn), ParameterName("originalName"))))
 			{
 				AddFeatureClassParameters(cmd, dbFClass);
@@ -1207,8 +1208,8 @@ namespace Seldanix.GISquirrel
 				QuoteIdentifier(_featureClassNameColumn), QuoteIdentifier(_featureClassEditingGroupColumn), QuoteIdentifier(_featureClassDataSourceSchemaColumn),
 				QuoteIdentifier(_featureClassDataSourceColumn), QuoteIdentifier(_featureClassDataSourceTypeColumn), QuoteIdentifier(_featureClassIdColumnColumn),
 				QuoteIdentifier(_featureClassGeometryColumnColumn), QuoteIdentifier(_featureClassGeometryTypeColumn), QuoteIdentifier(_featureClassSpatialReferenceColumn),
-				QuoteIdentifier(_featureClassXMinColumnColumn), QuoteIdentifier(_featureClassYMinColumnColumn), QuoteIdentifier(_featureClassXMaxColumnColumn),
-				QuoteIdentifier(_featureClassYMaxColumnColumn), QualifyTableName(FeatureClassTableSchema, FeatureClassTableName, true))))
+				ExtentColumn(_featureClassXMinColumnColumn), ExtentColumn(_featureClassYMinColumnColumn), ExtentColumn(_featureClassXMaxColumnColumn),
+				ExtentColumn(_featureClassYMaxColumnColumn), QualifyTableName(FeatureClassTableSchema, FeatureClassTableName, true))))
 			using (NpgsqlDataAdapter adapter = new NpgsqlDataAdapter(cmd))
 			{
 				adapter.Fill(table);
@@ -1605,32 +1606,37 @@ namespace Seldanix.GISquirrel
 		}
 
 		/// <summary>
-		/// These are the metadata columns InsertFeatureClass and UpdateFeatureClass write; each
-		/// parameter is named after its column.
+		/// PostgreSQL reserves xmin and xmax as system column names, quoted or not, so the four
+		/// extent columns of the metadata table are named in upper case.
+		/// </summary>
+		private string ExtentColumn(string name)
+		{
+			return QuotePrefix + name.ToUpperInvariant() + QuoteSuffix;
+		}
+
+		/// <summary>
+		/// These are the metadata columns, quoted, that InsertFeatureClass and UpdateFeatureClass
+		/// write; FeatureClassValues gives their values in the same order.
 		/// </summary>
 		private string[] FeatureClassColumns()
 		{
-			return new string[] { _featureClassNameColumn, _featureClassEditingGroupColumn, _featureClassDataSourceSchemaColumn, _featureClassDataSourceColumn,
-				_featureClassDataSourceTypeColumn, _featureClassIdColumnColumn, _featureClassGeometryColumnColumn, _featureClassGeometryTypeColumn,
-				_featureClassSpatialReferenceColumn, _featureClassXMinColumnColumn, _featureClassYMinColumnColumn, _featureClassXMaxColumnColumn, _featureClassYMaxColumnColumn };
+			return new string[] { QuoteIdentifier(_featureClassNameColumn), QuoteIdentifier(_featureClassEditingGroupColumn), QuoteIdentifier(_featureClassDataSourceSchemaColumn),
+				QuoteIdentifier(_featureClassDataSourceColumn), QuoteIdentifier(_featureClassDataSourceTypeColumn), QuoteIdentifier(_featureClassIdColumnColumn),
+				QuoteIdentifier(_featureClassGeometryColumnColumn), QuoteIdentifier(_featureClassGeometryTypeColumn), QuoteIdentifier(_featureClassSpatialReferenceColumn),
+				ExtentColumn(_featureClassXMinColumnColumn), ExtentColumn(_featureClassYMinColumnColumn), ExtentColumn(_featureClassXMaxColumnColumn), ExtentColumn(_featureClassYMaxColumnColumn) };
 		}
 
+		/// <summary>
+		/// Each value goes in as parameter p0, p1... after its column in FeatureClassColumns.
+		/// </summary>
 		private void AddFeatureClassParameters(NpgsqlCommand cmd, DbFeatureClass dbFClass)
 		{
 			IEnvelope envelope = Envelope(dbFClass);
-			AddParameter(cmd, _featureClassNameColumn, dbFClass.UnqualifiedName);
-			AddParameter(cmd, _featureClassEditingGroupColumn, dbFClass.EditingGroup);
-			AddParameter(cmd, _featureClassDataSourceSchemaColumn, dbFClass.DataSourceSchema);
-			AddParameter(cmd, _featureClassDataSourceColumn, dbFClass.DataSource);
-			AddParameter(cmd, _featureClassDataSourceTypeColumn, ConvertDataSourceEnumToString(dbFClass.DataSourceType));
-			AddParameter(cmd, _featureClassIdColumnColumn, dbFClass.IdColumn);
-			AddParameter(cmd, _featureClassGeometryColumnColumn, dbFClass.GeometryColumn);
-			AddParameter(cmd, _featureClassGeometryTypeColumn, dbFClass.GeometryTypeString);
-			AddParameter(cmd, _featureClassSpatialReferenceColumn, dbFClass.SpatialReference.FactoryCode);
-			AddParameter(cmd, _featureClassXMinColumnColumn, envelope.XMin);
-			AddParameter(cmd, _featureClassYMinColumnColumn, envelope.YMin);
-			AddParameter(cmd, _featureClassXMaxColumnColumn, envelope.XMax);
-			AddParameter(cmd, _featureClassYMaxColumnColumn, envelope.YMax);
+			object[] values = new object[] { dbFClass.UnqualifiedName, dbFClass.EditingGroup, dbFClass.DataSourceSchema, dbFClass.DataSource,
+				ConvertDataSourceEnumToString(dbFClass.DataSourceType), dbFClass.IdColumn, dbFClass.GeometryColumn, dbFClass.GeometryTypeString,
+				dbFClass.SpatialReference.FactoryCode, envelope.XMin, envelope.YMin, envelope.XMax, envelope.YMax };
+			for (int i = 0; i < values.Length; i++)
+				AddParameter(cmd, "p" + i, values[i]);
 		}
 
 		/// <summary>
