@@ -111,6 +111,23 @@ namespace Seldanix.GISquirrel.Tests
             Assert.Equal(2, _db.FeatureCount(FeatureClass("filled", esriGeometryType.esriGeometryPoint)));
             Assert.Equal(0, _db.FeatureCount(FeatureClass("empty", esriGeometryType.esriGeometryPoint)));
             Assert.Equal(-1, _db.FeatureCount(FeatureClass("missing", esriGeometryType.esriGeometryPoint)));
+            Assert.Equal(new[] { "Point 2" }, ReadAll(_db.FeatureCountByGeometryType(FeatureClass("filled", esriGeometryType.esriGeometryPoint)), "STGeometryType"));
+            Assert.Equal(new[] { "4326 2" }, ReadAll(_db.FeatureCountBySrid(FeatureClass("filled", esriGeometryType.esriGeometryPoint)), "STSrid"));
+        }
+
+        [Fact]
+        public void TablesAndSimpleViewsAreEditableAndOthersSayWhyNot()
+        {
+            CreateTable("editable", "Point");
+            Sql("CREATE VIEW {0}.summary AS SELECT count(*) AS n FROM {0}.editable");
+            string reason = null;
+            _db.OpenConnection();
+
+            Assert.True(_db.IsUpdatable(_schema, "editable", ref reason));
+            Assert.False(_db.IsUpdatable(_schema, "summary", ref reason));
+            Assert.Contains("summary", reason);
+            Assert.False(_db.IsUpdatable(_schema, "absent", ref reason));
+            Assert.Contains("absent", reason);
         }
 
         [Fact]
@@ -390,6 +407,20 @@ namespace Seldanix.GISquirrel.Tests
         private string Row(string sql)
         {
             return Rows(sql).Single();
+        }
+
+        /// <summary>
+        /// A report reader's rows as "value count", closed after reading.
+        /// </summary>
+        private static string[] ReadAll(IDataReader reader, string column)
+        {
+            List<string> rows = new List<string>();
+            using (reader)
+            {
+                while (reader.Read())
+                    rows.Add(reader[column] + " " + reader["count"]);
+            }
+            return rows.ToArray();
         }
 
         /// <summary>
