@@ -14,12 +14,12 @@ namespace ESRI.ArcGIS.Geodatabase
 		public string Name { get; set; }
 		public string AliasName { get { return _aliasName ?? Name; } set { _aliasName = value; } }
 		public esriFieldType Type { get; set; }
+		public object DefaultValue { get; set; }
 		public int Length { get; set; }
 		public int Precision { get; set; }
 		public int Scale { get; set; }
 		public bool Editable { get; set; } = true;
 		public bool IsNullable { get; set; } = true;
-		public object DefaultValue { get; set; }
 		public IDomain Domain { get; set; }
 		public bool DomainFixed { get; set; }
 		public IGeometryDef GeometryDef { get; set; }
