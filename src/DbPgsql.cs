@@ -16,7 +16,8 @@ namespace Seldanix.GISquirrel
 	/// <summary>
 	/// This is the PostgreSQL back end. Geometry lives in PostGIS geometry columns typed with the
 	/// feature class SRID, is written from WKB and read back as WKB. The metadata, domains and
-	/// lookup tables have the same names and columns as on SQL Server.
+	/// lookup tables have the same names and columns as on SQL Server, but for the case of the
+	/// metadata extent columns (see ExtentColumn).
 	/// </summary>
 	internal class DbPgsql : DbBaseClass
 	{
