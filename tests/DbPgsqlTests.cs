@@ -260,8 +260,18 @@ namespace Seldanix.GISquirrel.Tests
 
                 _db.set_Metadata("Roads", "<metadata>roads</metadata>");
                 Assert.Equal("<metadata>roads</metadata>", _db.get_Metadata("Roads"));
-                _db.DeleteFeatureClass("Roads");
+                // Replacing a table on import drops it with its metadata and domain rows.
+                CreateTable("roads", "MultiLineString");
+                Sql("INSERT INTO public.arcsquirreldomains (featureclassname, colname, domaintype) VALUES ('Roads', 'name', 'Range')");
+                _db.DeleteTable(_schema, "roads", true);
+                Assert.False(_db.ObjectExistsTransaction(DbBaseClass.ObjectTypes.Both, _schema, "roads"));
                 Assert.Equal(new[] { "Areas" }, _db.DatasetNames());
+                Assert.Equal("0", Row("SELECT COUNT(*) FROM public.arcsquirreldomains"));
+                // Deleting a feature class leaves its data.
+                CreateTable("areas", "MultiPolygon");
+                _db.DeleteFeatureClass("Areas");
+                Assert.Empty(_db.DatasetNames());
+                Assert.True(_db.ObjectExistsTransaction(DbBaseClass.ObjectTypes.Table, _schema, "areas"));
             }
             finally
             {
