@@ -111,6 +111,23 @@ namespace Seldanix.GISquirrel.Tests
             Assert.Equal(2, _db.FeatureCount(FeatureClass("filled", esriGeometryType.esriGeometryPoint)));
             Assert.Equal(0, _db.FeatureCount(FeatureClass("empty", esriGeometryType.esriGeometryPoint)));
             Assert.Equal(-1, _db.FeatureCount(FeatureClass("missing", esriGeometryType.esriGeometryPoint)));
+            Assert.Equal(new[] { "Point 2" }, ReadAll(_db.FeatureCountByGeometryType(FeatureClass("filled", esriGeometryType.esriGeometryPoint)), "STGeometryType"));
+            Assert.Equal(new[] { "4326 2" }, ReadAll(_db.FeatureCountBySrid(FeatureClass("filled", esriGeometryType.esriGeometryPoint)), "STSrid"));
+        }
+
+        [Fact]
+        public void TablesAndSimpleViewsAreEditableAndOthersSayWhyNot()
+        {
+            CreateTable("editable", "Point");
+            Sql("CREATE VIEW {0}.summary AS SELECT count(*) AS n FROM {0}.editable");
+            string reason = null;
+            _db.OpenConnection();
+
+            Assert.True(_db.IsUpdatable(_schema, "editable", ref reason));
+            Assert.False(_db.IsUpdatable(_schema, "summary", ref reason));
+            Assert.Contains("summary", reason);
+            Assert.False(_db.IsUpdatable(_schema, "absent", ref reason));
+            Assert.Contains("absent", reason);
         }
 
         [Fact]
@@ -243,8 +260,18 @@ namespace Seldanix.GISquirrel.Tests
 
                 _db.set_Metadata("Roads", "<metadata>roads</metadata>");
                 Assert.Equal("<metadata>roads</metadata>", _db.get_Metadata("Roads"));
-                _db.DeleteFeatureClass("Roads");
+                // Replacing a table on import drops it with its metadata and domain rows.
+                CreateTable("roads", "MultiLineString");
+                Sql("INSERT INTO public.arcsquirreldomains (featureclassname, colname, domaintype) VALUES ('Roads', 'name', 'Range')");
+                _db.DeleteTable(_schema, "roads", true);
+                Assert.False(_db.ObjectExistsTransaction(DbBaseClass.ObjectTypes.Both, _schema, "roads"));
                 Assert.Equal(new[] { "Areas" }, _db.DatasetNames());
+                Assert.Equal("0", Row("SELECT COUNT(*) FROM public.arcsquirreldomains"));
+                // Deleting a feature class leaves its data.
+                CreateTable("areas", "MultiPolygon");
+                _db.DeleteFeatureClass("Areas");
+                Assert.Empty(_db.DatasetNames());
+                Assert.True(_db.ObjectExistsTransaction(DbBaseClass.ObjectTypes.Table, _schema, "areas"));
             }
             finally
             {
@@ -390,6 +417,20 @@ namespace Seldanix.GISquirrel.Tests
         private string Row(string sql)
         {
             return Rows(sql).Single();
+        }
+
+        /// <summary>
+        /// A report reader's rows as "value count", closed after reading.
+        /// </summary>
+        private static string[] ReadAll(IDataReader reader, string column)
+        {
+            List<string> rows = new List<string>();
+            using (reader)
+            {
+                while (reader.Read())
+                    rows.Add(reader[column] + " " + reader["count"]);
+            }
+            return rows.ToArray();
         }
 
         /// <summary>
