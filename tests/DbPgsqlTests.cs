@@ -5,6 +5,8 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using ESRI.ArcGIS.Carto;
+using ESRI.ArcGIS.esriSystem;
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.Geometry;
 using NetTopologySuite.IO;
@@ -71,6 +73,64 @@ namespace Seldanix.GISquirrel.Tests
             {
                 settings.SaveSetting("EvaluationStartDate", stored ?? string.Empty);
                 Licence.Instance.LoadLicenceKey();
+            }
+        }
+
+        [Fact]
+        public void ImportCreatesTheTableWithDomainsKeepsSourceIdsAndIndexesIt()
+        {
+            DropMetadataTables();
+            try
+            {
+                CodedValueDomainClass kinds = new CodedValueDomainClass { Name = "Kinds", SplitPolicy = esriSplitPolicyType.esriSPTDefaultValue, MergePolicy = esriMergePolicyType.esriMPTDefaultValue };
+                kinds.AddCode("a", "Alpha");
+                kinds.AddCode("b", "Beta");
+                RangeDomainClass counts = new RangeDomainClass { Name = "Counts", MinValue = 0, MaxValue = 10, SplitPolicy = esriSplitPolicyType.esriSPTDuplicate, MergePolicy = esriMergePolicyType.esriMPTSumValues };
+                IFields fields = Fields();
+                ((FieldClass)fields.get_Field(2)).Domain = kinds;
+                ((FieldClass)fields.get_Field(3)).Domain = counts;
+                IGeoFeatureLayer layer = new FeatureLayerClass { Name = "Parcels", FeatureClass = new SourceFeatureClass(fields) };
+                DbFeatureClass fc = FeatureClass("parcels", esriGeometryType.esriGeometryPolygon);
+                fc.Name = "Parcels";
+                DbFeatureClass copy = FeatureClass("parcels", esriGeometryType.esriGeometryPolygon);
+                copy.Name = "Parcels copy";
+                _db.OpenConnection();
+                _db.BeginTransaction(IsolationLevel.ReadCommitted, false);
+                _db.CreateMetadataTable();
+                _db.CreateDomainsTable();
+                _db.CommitTransaction();
+
+                _db.BeginTransaction(IsolationLevel.ReadCommitted, false);
+                _db.CreateNewSpatialTable(fc, layer, false, false);
+                Assert.Equal(0, _db.CountFeatureClass(fc));
+                _db.CommitTransaction();
+                _db.BeginTransaction(IsolationLevel.ReadCommitted, false);
+                Assert.True(_db.CreateDomains(fc, layer, false));
+                Assert.True(_db.CreateDomains(copy, layer, false));
+                _db.CommitTransaction();
+                _db.AutoIncrementPk(fc, true);
+                _db.InsertFeature(fc, null, Feature("POLYGON((0 0, 0 2, 2 2, 2 0, 0 0))", "a", 1, 5), true, null, "SHAPE_Length", "SHAPE_Area", false, false);
+                _db.InsertFeature(fc, null, Feature("POLYGON((2 0, 2 2, 4 2, 4 0, 2 0))", "b", 2, 9), true, null, "SHAPE_Length", "SHAPE_Area", false, false);
+                _db.AutoIncrementPk(fc, false);
+                _db.InsertFeature(fc, null, Feature("POLYGON((4 0, 4 2, 6 2, 6 0, 4 0))", "a", 3), false, null, null, null, false, false);
+                IEnvelope extent = new EnvelopeClass();
+                Assert.True(_db.CreateSpatialIndex(fc, ref extent, false));
+
+                Assert.Equal(new[] { "id|integer", "geom|USER-DEFINED", "name|character varying", "count|integer", "shape_length|double precision", "shape_area|double precision",
+                    "last_edited_by|character varying", "last_edited_date|timestamp without time zone", "locked_by|character varying" },
+                    Rows("SELECT column_name, data_type FROM information_schema.columns WHERE table_schema = '{0}' AND table_name = 'parcels' ORDER BY ordinal_position"));
+                Assert.Equal("MULTIPOLYGON|4326", Row("SELECT type, srid FROM geometry_columns WHERE f_table_schema = '{0}' AND f_table_name = 'parcels'"));
+                Assert.Equal(new[] { "5|a", "9|b", "10|a" }, Rows("SELECT id, name FROM {0}.parcels ORDER BY id"));
+                Assert.Equal("1", Row("SELECT COUNT(*) FROM pg_indexes WHERE schemaname = '{0}' AND tablename = 'parcels' AND indexdef LIKE '%USING gist%'"));
+                Assert.Equal(new[] { "a|Alpha|0", "b|Beta|1" }, Rows("SELECT domainvalue, domainname, sortorder FROM {0}.arcsquirrellut_kinds ORDER BY sortorder"));
+                Assert.Equal(new[] { "Parcels|COUNT|Range|0|10||Duplicate|SumValues", "Parcels|NAME|CodedValue|||arcsquirrellut_kinds|DefaultValue|DefaultValue",
+                    "Parcels copy|COUNT|Range|0|10||Duplicate|SumValues", "Parcels copy|NAME|CodedValue|||arcsquirrellut_kinds|DefaultValue|DefaultValue" },
+                    Rows("SELECT * FROM public.arcsquirreldomains ORDER BY featureclassname, colname"));
+            }
+            finally
+            {
+                _db.CloseConnection();
+                DropMetadataTables();
             }
         }
 
@@ -532,6 +592,35 @@ namespace Seldanix.GISquirrel.Tests
                 }
             }
             return rows;
+        }
+
+        /// <summary>
+        /// A source layer's feature class as the import reads it for the new table: its fields.
+        /// </summary>
+        private class SourceFeatureClass : IFeatureClass
+        {
+            private readonly IFields _fields;
+
+            public SourceFeatureClass(IFields fields)
+            {
+                _fields = fields;
+            }
+
+            public IFields Fields { get { return _fields; } }
+            public bool HasOID { get { return true; } }
+            public string AliasName { get { return "Parcels"; } }
+            public string OIDFieldName { get { return "OBJECTID"; } }
+            public string ShapeFieldName { get { return "Shape"; } }
+            public esriGeometryType ShapeType { get { return esriGeometryType.esriGeometryPolygon; } }
+            public IField AreaField { get { return null; } }
+            public IField LengthField { get { return null; } }
+            public UID CLSID { get { throw new NotSupportedException(); } }
+            public UID EXTCLSID { get { throw new NotSupportedException(); } }
+            public IFeature CreateFeature() { throw new NotSupportedException(); }
+            public IFeatureBuffer CreateFeatureBuffer() { throw new NotSupportedException(); }
+            public int FeatureCount(IQueryFilter QueryFilter) { throw new NotSupportedException(); }
+            public IFeatureCursor Insert(bool useBuffering) { throw new NotSupportedException(); }
+            public IFeatureCursor Search(IQueryFilter filter, bool Recycling) { throw new NotSupportedException(); }
         }
 
         #endregion
