@@ -34,8 +34,8 @@ namespace Seldanix.GISquirrel.Tests
         {
             Directory.CreateDirectory(_folder);
             string path = Path.Combine(_folder, "postgis.gisq");
-            new ConnectionFile(Setting("GISQ_PGHOST", "localhost"), int.Parse(Setting("GISQ_PGPORT", "5432")), SslMode.Disable, Setting("GISQ_PGDATABASE", "gisquirrel"),
-                Setting("GISQ_PGUSER", "gisquirrel"), Setting("GISQ_PGPASSWORD", "gisquirrel")) { File = path }.WriteConnectionFile();
+            new ConnectionFile(Environment.GetEnvironmentVariable("GISQ_PGHOST"), int.Parse(Environment.GetEnvironmentVariable("GISQ_PGPORT")), SslMode.Disable,
+                Environment.GetEnvironmentVariable("GISQ_PGDATABASE"), Environment.GetEnvironmentVariable("GISQ_PGUSER"), Environment.GetEnvironmentVariable("GISQ_PGPASSWORD")) { File = path }.WriteConnectionFile();
             _connectionFile = new ConnectionFile(path);
             _db = DbFactory.CreateDb(_connectionFile);
             Sql("CREATE SCHEMA " + _schema);
@@ -436,11 +436,6 @@ namespace Seldanix.GISquirrel.Tests
         #endregion
 
         #region Helpers
-
-        private static string Setting(string name, string fallback)
-        {
-            return Environment.GetEnvironmentVariable(name) ?? fallback;
-        }
 
         /// <summary>
         /// Runs SQL on a connection of its own; {0} stands for the test schema.
