@@ -121,9 +121,9 @@ namespace Seldanix.GISquirrel
 		/// </summary>
 		internal override string OgcMetadataTableSchema { get { return _publicSchema; } }
 
-		internal override string IdColumnName { get { return FormatColumnName("id", false); } }
+		internal override string IdColumnName { get { return "id"; } }
 
-		internal override string GeometryColumnName { get { return FormatColumnName("geom", false); } }
+		internal override string GeometryColumnName { get { return "geom"; } }
 
 		/// <summary>
 		/// Locks and LAST_EDITED_BY carry the login of the connection file, which is also the
