@@ -145,11 +145,12 @@ namespace Seldanix.GISquirrel
                                         MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.No;
                                 }
 
-                                // On refusal the newly created table is dropped and the method
-                                // returns. The outer finally still clears _importing and hides the
-                                // progress bar.
+                                // On refusal the domains transaction is rolled back, the newly
+                                // created table is dropped and the method returns. The outer
+                                // finally still clears _importing and hides the progress bar.
                                 if (!proceed) // if delete table
                                 {
+                                    db.RollbackTransaction();
                                     db.DeleteTable(dbFClass.DataSourceSchema, dbFClass.DataSource, true);
                                     _stopped = true;
                                     ImportComplete = false;
