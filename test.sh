@@ -7,7 +7,7 @@ cd "$(dirname "$0")"
 missing=()
 command -v mono >/dev/null 2>&1 || missing+=(mono-devel)
 command -v pg_ctlcluster >/dev/null 2>&1 || missing+=(postgresql)
-ls /usr/share/postgresql/*/extension/postgis.control >/dev/null 2>&1 || missing+=(postgis)
+ls /usr/share/postgresql/*/extension/postgis.control >/dev/null 2>&1 || missing+=(postgis postgresql-postgis)
 if [ ${#missing[@]} -gt 0 ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null
