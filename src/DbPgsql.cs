@@ -1468,7 +1468,7 @@ namespace Seldanix.GISquirrel
 		/// <summary>
 		/// This applies the rows of the three tables to the feature class table: inserts get new
 		/// ids, updates overwrite the columns the template feature has by id, and deletes remove
-		/// by id. With unlockFeatures the updated rows are unlocked as well.
+		/// by id. With unlockFeatures this user's locks are released afterwards.
 		/// </summary>
 		internal override void BulkUpdate(DbFeatureClass dbFClass, string insertTmpTable, string updateTmpTable, string deleteTmpTable, IFeature feature, string esriLengthField, string esriAreaField, bool unlockFeatures, bool insertLastEdeditedBy, bool insertLastEditedDate)
 		{
@@ -1476,8 +1476,6 @@ namespace Seldanix.GISquirrel
 			string idColumn = QuoteIdentifier(dbFClass.IdColumn);
 			List<string> columns = BulkUpdateColumns(dbFClass, feature, esriLengthField, esriAreaField, insertLastEdeditedBy, insertLastEditedDate);
 			List<string> assignments = columns.Select(c => c + " = u." + c).ToList();
-			if (unlockFeatures)
-				assignments.Add(QuoteIdentifier(Resources.LockedByColumn) + " = NULL");
 			using (NpgsqlCommand cmd = CreateCommand(string.Format("INSERT INTO {0} ({1}) SELECT {1} FROM {2}", tableName, string.Join(",", columns.ToArray()), insertTmpTable)))
 			{
 				cmd.ExecuteNonQuery();
@@ -1486,6 +1484,8 @@ namespace Seldanix.GISquirrel
 				cmd.CommandText = string.Format("DELETE FROM {0} WHERE {1} IN (SELECT {1} FROM {2})", tableName, idColumn, deleteTmpTable);
 				cmd.ExecuteNonQuery();
 			}
+			if (unlockFeatures)
+				UnlockUsersFeatures(dbFClass);
 		}
 
 		/// <summary>

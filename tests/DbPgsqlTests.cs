@@ -275,6 +275,31 @@ namespace Seldanix.GISquirrel.Tests
         }
 
         [Fact]
+        public void BulkUpdateOfALockableLayerReleasesTheLocks()
+        {
+            CreateTable("lockable", "Point");
+            Sql("INSERT INTO {0}.lockable (geom, name, count, locked_by) VALUES (ST_GeomFromText('POINT(1 1)', 4326), 'one', 1, '" + _connectionFile.Username + "')");
+            DbFeatureClass fc = FeatureClass("lockable", esriGeometryType.esriGeometryPoint);
+            // The edit copy of a lockable layer carries LOCKED_BY like any other column.
+            IFields fields = Fields();
+            ((FieldsClass)fields).AddField(new FieldClass { Name = "LOCKED_BY", AliasName = "locked_by", Type = esriFieldType.esriFieldTypeString, Length = 254 });
+            FeatureStandIn feature = new FeatureStandIn(fields);
+            feature.Shape = Geometry("POINT(9 9)");
+            feature.set_Value(2, "uno");
+            feature.set_Value(4, _connectionFile.Username);
+            _db.OpenConnection();
+
+            _db.BeginTransaction(IsolationLevel.ReadCommitted, false);
+            string insertTable, updateTable, deleteTable;
+            _db.CreateBulkUpdateTables(fc, out insertTable, out updateTable, out deleteTable);
+            _db.InsertFeature(fc, updateTable, feature, false, 1, null, null, false, false);
+            _db.BulkUpdate(fc, insertTable, updateTable, deleteTable, feature, null, null, true, false, false);
+            _db.CommitTransaction();
+
+            Assert.Equal("uno|", Row("SELECT name, locked_by FROM {0}.lockable WHERE id = 1"));
+        }
+
+        [Fact]
         public void LocksAreTakenForThisUserAndSkipOtherUsersRows()
         {
             CreateTable("locks", "Point");
