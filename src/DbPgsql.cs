@@ -1163,7 +1163,7 @@ namespace Seldanix.GISquirrel
 		}
 
 		/// <summary>
-		/// Only the metadata row goes; the table and its data stay.
+		/// Only the details go: the metadata row and its domain rows; the table and its data stay.
 		/// </summary>
 		internal override void DeleteFeatureClass(string dbFeatureClassName)
 		{
@@ -1172,6 +1172,11 @@ namespace Seldanix.GISquirrel
 			{
 				AddParameter(cmd, "originalName", dbFeatureClassName);
 				cmd.ExecuteNonQuery();
+				if (ObjectExistsTransaction(ObjectTypes.Table, DomainsTableSchema, DomainsTableName))
+				{
+					cmd.CommandText = string.Format("DELETE FROM {0} WHERE {1} = {2}", QualifyTableName(DomainsTableSchema, DomainsTableName, true), QuoteIdentifier(_domainFeatureClassNameColumn), ParameterName("originalName"));
+					cmd.ExecuteNonQuery();
+				}
 			}
 		}
 

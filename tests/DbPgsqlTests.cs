@@ -352,10 +352,12 @@ namespace Seldanix.GISquirrel.Tests
                 Assert.False(_db.ObjectExistsTransaction(DbBaseClass.ObjectTypes.Both, _schema, "roads"));
                 Assert.Equal(new[] { "Areas" }, _db.DatasetNames());
                 Assert.Equal("0", Row("SELECT COUNT(*) FROM public.arcsquirreldomains"));
-                // Deleting a feature class leaves its data.
+                // Deleting a feature class leaves its data but takes its domain rows.
                 CreateTable("areas", "MultiPolygon");
+                Sql("INSERT INTO public.arcsquirreldomains (featureclassname, colname, domaintype) VALUES ('Areas', 'name', 'Range')");
                 _db.DeleteFeatureClass("Areas");
                 Assert.Empty(_db.DatasetNames());
+                Assert.Equal("0", Row("SELECT COUNT(*) FROM public.arcsquirreldomains"));
                 Assert.True(_db.ObjectExistsTransaction(DbBaseClass.ObjectTypes.Table, _schema, "areas"));
             }
             finally
