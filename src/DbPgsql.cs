@@ -911,13 +911,13 @@ namespace Seldanix.GISquirrel
 		}
 
 		/// <summary>
-		/// An identifier already in quotes comes back as it is. Any other is quoted, with quotes
-		/// inside doubled; unless PreserveIdentifierCase is set it is lower-cased first, as
-		/// PostgreSQL does with unquoted names.
+		/// An identifier already in quotes, or none at all, comes back as it is. Any other is
+		/// quoted, with quotes inside doubled; unless PreserveIdentifierCase is set it is
+		/// lower-cased first, as PostgreSQL does with unquoted names.
 		/// </summary>
 		internal override string QuoteIdentifier(string identifier)
 		{
-			if (identifier.Length > 1 && identifier.StartsWith(QuotePrefix) && identifier.EndsWith(QuoteSuffix))
+			if (string.IsNullOrEmpty(identifier) || identifier.Length > 1 && identifier.StartsWith(QuotePrefix) && identifier.EndsWith(QuoteSuffix))
 				return identifier;
 			if (!Settings.Default.PreserveIdentifierCase)
 				identifier = identifier.ToLowerInvariant();

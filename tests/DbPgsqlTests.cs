@@ -202,6 +202,8 @@ namespace Seldanix.GISquirrel.Tests
             Assert.Equal(new[] { "id", "count" }, new DataView(columns, "SPECIAL_COLUMN = 'Id'", "INDEX_TYPE", DataViewRowState.CurrentRows).Cast<DataRowView>().Select(r => (string)r["COLUMN_NAME"]));
             Assert.Equal(new[] { "geom" }, columns.AsEnumerable().Where(r => r.Field<string>("SPECIAL_COLUMN") == "geometry").Select(r => r.Field<string>("COLUMN_NAME")));
             Assert.Equal(0, _db.GetColumns(_schema, "not_yet").Rows.Count);
+            // A new feature class window asks before any table is chosen.
+            Assert.Equal(0, _db.GetColumns(_schema, null).Rows.Count);
         }
 
         [Fact]
