@@ -240,9 +240,6 @@ namespace Seldanix.GISquirrel
 				case "bytea":
 					fieldType = esriFieldType.esriFieldTypeBlob;
 					break;
-				case "geometry":
-					fieldType = esriFieldType.esriFieldTypeGeometry;
-					break;
 				default:
 					return null;
 			}

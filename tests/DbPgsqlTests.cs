@@ -142,10 +142,11 @@ namespace Seldanix.GISquirrel.Tests
             DataView columns = _db.TableColumns(FeatureClass("roads", esriGeometryType.esriGeometryPolyline));
             _db.CloseConnection();
 
-            Dictionary<string, IField> fields = columns.Cast<DataRowView>().Select(r => _db.GetField(r.Row)).ToDictionary(f => f.Name);
-            Assert.Equal(new[] { "id", "geom", "name", "count", "shape_length", "last_edited_by", "last_edited_date", "locked_by" }, fields.Keys);
+            // A geometry column is no attribute field: the shape field stands for the one the
+            // feature class names, and any other is skipped.
+            Dictionary<string, IField> fields = columns.Cast<DataRowView>().Select(r => _db.GetField(r.Row)).Where(f => f != null).ToDictionary(f => f.Name);
+            Assert.Equal(new[] { "id", "name", "count", "shape_length", "last_edited_by", "last_edited_date", "locked_by" }, fields.Keys);
             Assert.Equal(esriFieldType.esriFieldTypeInteger, fields["id"].Type);
-            Assert.Equal(esriFieldType.esriFieldTypeGeometry, fields["geom"].Type);
             Assert.Equal(esriFieldType.esriFieldTypeString, fields["name"].Type);
             Assert.Equal(50, fields["name"].Length);
             Assert.Equal(esriFieldType.esriFieldTypeDouble, fields["shape_length"].Type);
