@@ -68,7 +68,6 @@ namespace ESRI.ArcGIS.Geodatabase
 	public interface IDomain
 	{
 		string Description { set; }
-		esriDomainType Type { get; }
 		esriFieldType FieldType { get; set; }
 		esriMergePolicyType MergePolicy { get; set; }
 		string Name { get; set; }
@@ -419,7 +418,6 @@ namespace ESRI.ArcGIS.Geodatabase
 		public object get_Value(int Index) { return _codes[Index].Key; }
 
 		public string Description { get; set; }
-		public esriDomainType Type { get { return esriDomainType.esriDTCodedValue; } }
 		public esriFieldType FieldType { get; set; }
 		public esriMergePolicyType MergePolicy { get; set; }
 		public string Name { get; set; }
@@ -433,7 +431,6 @@ namespace ESRI.ArcGIS.Geodatabase
 		public object MinValue { get; set; }
 
 		public string Description { get; set; }
-		public esriDomainType Type { get { return esriDomainType.esriDTRange; } }
 		public esriFieldType FieldType { get; set; }
 		public esriMergePolicyType MergePolicy { get; set; }
 		public string Name { get; set; }
