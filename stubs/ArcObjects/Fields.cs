@@ -16,8 +16,6 @@ namespace ESRI.ArcGIS.Geodatabase
 		public esriFieldType Type { get; set; }
 		public object DefaultValue { get; set; }
 		public int Length { get; set; }
-		public int Precision { get; set; }
-		public int Scale { get; set; }
 		public bool Editable { get; set; } = true;
 		public bool IsNullable { get; set; } = true;
 		public IDomain Domain { get; set; }

@@ -167,8 +167,6 @@ namespace ESRI.ArcGIS.Geodatabase
 		bool IsNullable { set; }
 		new int Length { get; set; }
 		new string Name { get; set; }
-		int Precision { set; }
-		int Scale { set; }
 		new esriFieldType Type { get; set; }
 	}
 
