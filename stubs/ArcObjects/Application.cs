@@ -28,11 +28,9 @@ namespace ESRI.ArcGIS.Framework
 				string.Equals(id, e.GetType().GUID.ToString("B"), StringComparison.OrdinalIgnoreCase));
 		}
 
-		/// <summary>The filter that vets customization while it is locked; null when unlocked.</summary>
-		public ICustomizationFilter CustomizationFilter { get; private set; }
-
-		public void LockCustomization(string password, ICustomizationFilter filter) { CustomizationFilter = filter; }
-		public void UnlockCustomization(string password) { CustomizationFilter = null; }
+		/// <summary>The stand-in raises no customization events, so it has nothing for a filter to vet.</summary>
+		public void LockCustomization(string password, ICustomizationFilter filter) { }
+		public void UnlockCustomization(string password) { }
 
 		public IStatusBar StatusBar { get { throw Host.Needed("The status bar"); } }
 
