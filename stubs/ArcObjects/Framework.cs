@@ -52,13 +52,10 @@ namespace ESRI.ArcGIS.Framework
 		IStepProgressor ProgressBar { get; }
 	}
 
-	/// <summary>Keeps the cursor that is set; the stand-in has no screen to show it on.</summary>
+	/// <summary>The stand-in has no screen to show a cursor on.</summary>
 	public class MouseCursorClass : IMouseCursor
 	{
-		/// <summary>The cursor last set.</summary>
-		public int Cursor { get; private set; }
-
-		public void SetCursor(int cursor) { Cursor = cursor; }
+		public void SetCursor(int cursor) { }
 	}
 
 	/// <summary>Customization event kinds.</summary>
