@@ -74,7 +74,7 @@ namespace ESRI.ArcGIS.Geodatabase
 	}
 
 	/// <summary>A geometry definition that keeps what is set.</summary>
-	public class GeometryDefClass : IGeometryDefEdit, IClone
+	internal class GeometryDefClass : IGeometryDefEdit, IClone
 	{
 		public esriGeometryType GeometryType { get; set; }
 		public bool HasM { get; set; }

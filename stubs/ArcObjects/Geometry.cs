@@ -239,7 +239,7 @@ namespace ESRI.ArcGIS.Geometry
 		}
 
 		/// <summary>Sets the XY domain.</summary>
-		public void SetDomain(double XMin, double XMax, double YMin, double YMax)
+		private void SetDomain(double XMin, double XMax, double YMin, double YMax)
 		{
 			_xy[0] = XMin; _xy[1] = XMax; _xy[2] = YMin; _xy[3] = YMax;
 		}
@@ -259,8 +259,6 @@ namespace ESRI.ArcGIS.Geometry
 
 		/// <summary>No-op: the stand-in compares coordinates exactly, so there is no tolerance to set.</summary>
 		public void SetDefaultXYTolerance() { }
-
-		public override string ToString() { return Name; }
 	}
 
 	/// <summary>The unknown coordinate system: factory code 0.</summary>

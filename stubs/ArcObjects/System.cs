@@ -33,7 +33,7 @@ namespace ESRI.ArcGIS
 	{
 		private readonly Func<TIndex1, TIndex2, TValue> _get;
 
-		public IndexedProperty(Func<TIndex1, TIndex2, TValue> get) { _get = get; }
+		internal IndexedProperty(Func<TIndex1, TIndex2, TValue> get) { _get = get; }
 
 		public TValue this[TIndex1 index1, TIndex2 index2] { get { return _get(index1, index2); } }
 	}
