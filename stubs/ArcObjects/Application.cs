@@ -10,7 +10,7 @@ using ESRI.ArcGIS.Geometry;
 namespace ESRI.ArcGIS.Framework
 {
 	/// <summary>The application: it holds a document and the extensions that were added to it.</summary>
-	public class ApplicationClass : IApplication
+	public class ApplicationClass : IApplication, IDockableWindowManager
 	{
 		public ApplicationClass(object document) { Document = document; }
 
@@ -33,6 +33,8 @@ namespace ESRI.ArcGIS.Framework
 		public void UnlockCustomization(string password) { }
 
 		public IStatusBar StatusBar { get { throw Host.Needed("The status bar"); } }
+
+		public IDockableWindow GetDockableWindow(UID dockWinID) { throw Host.Needed("A dockable window"); }
 
 		/// <summary>The stand-in has no window.</summary>
 		public int hWnd { get { return 0; } }
