@@ -153,14 +153,14 @@ namespace ESRI.ArcGIS.esriSystem
 		public void Reset() { _current = -1; }
 	}
 
-	/// <summary>A property set that keeps the XML it is given; reading single properties needs the host.</summary>
+	/// <summary>A property set that keeps the XML it is given and gives it back whole (empty path); reading single properties or paths needs the host.</summary>
 	public class XmlPropertySetClass : IPropertySet, IXmlPropertySet2
 	{
 		private string _xml = string.Empty;
 
 		public void GetAllProperties(out object names, out object values) { throw Host.Needed("Reading an XML property set"); }
 		public object GetProperty(string name) { throw Host.Needed("Reading an XML property set"); }
-		public string GetXml(string propertyPath) { return _xml; }
+		public string GetXml(string propertyPath) { return string.IsNullOrEmpty(propertyPath) ? _xml : throw Host.Needed("Reading a path of an XML property set"); }
 		public void SetXml(string xml) { _xml = xml; }
 	}
 }
