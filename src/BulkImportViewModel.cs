@@ -771,7 +771,6 @@ namespace Seldanix.GISquirrel
          _importDatasets.CollectionChanged += new NotifyCollectionChangedEventHandler(_importDatasets_CollectionChanged);
       }
 
-      private IntPtr _windowHandle;
       private IApplication _app;
       private IContentsView _contentsView;
       private bool _lastRowMayBeEmpty;
@@ -1451,11 +1450,11 @@ namespace Seldanix.GISquirrel
 
       private void NewDatabase()
       {
-         DatabaseType dbt = SelectDatabase.GetDatabaseType(_app, _window, _windowHandle);
+         DatabaseType dbt = SelectDatabase.GetDatabaseType(_app, _window, _hWnd);
 
          if (dbt != DatabaseType.Unknown)
          {
-            ConnectionFile connFile = SelectDatabase.GetDatabaseConnection(_app, dbt, _window, _windowHandle);
+            ConnectionFile connFile = SelectDatabase.GetDatabaseConnection(_app, dbt, _window, _hWnd);
 
             SwitchDatabase(connFile);
          }
