@@ -220,13 +220,10 @@ namespace Seldanix.GISquirrel
                     string quotedCatalog = _db.QuoteIdentifier(_catalog);
                     if (dbFClassName.StartsWith(quotedCatalog + _db.SchemaSeparator))
                     {
-                        // The removed length adds the prefix and suffix lengths on top of the
-                        // quoted name's length. For example, with a quoted catalog of 5
-                        // characters, quotes of 1 character each and a separator of 1 character, 8
-                        // characters are removed.
+                        // The quoted name already holds its quotes, so a quoted catalog of 5
+                        // characters and a separator of 1 character remove 6 characters.
                         dbFClassName = dbFClassName.
-                            Remove(0, quotedCatalog.Length + _db.QuotePrefix.Length +
-                                   _db.QuoteSuffix.Length + _db.SchemaSeparator.Length);
+                            Remove(0, quotedCatalog.Length + _db.SchemaSeparator.Length);
                     }
                     else
                     {
@@ -245,8 +242,7 @@ namespace Seldanix.GISquirrel
                     if (dbFClassName.StartsWith(quotedSchema + _db.SchemaSeparator))
                     {
                         dbFClassName = dbFClassName.
-                            Remove(0, quotedSchema.Length + _db.QuotePrefix.Length +
-                                   _db.QuoteSuffix.Length + _db.SchemaSeparator.Length);
+                            Remove(0, quotedSchema.Length + _db.SchemaSeparator.Length);
                     }
                     else
                     {
