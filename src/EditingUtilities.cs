@@ -1812,11 +1812,11 @@ namespace Seldanix.GISquirrel
                 }
 
                 IDomain domain; // Used in the looping construct below.
+                string domainName = lutName;
 
                 if (workspaceDomains != null)
                 {
                     ICodedValueDomain existingDom;
-                    string domainName = lutName;
                     int i = 0;
 
                     do
@@ -1861,9 +1861,9 @@ namespace Seldanix.GISquirrel
                         i++;
                         // The suffix accumulates rather than replaces: starting from "LUT", the
                         // names tried are "LUT", "LUT_1", "LUT_1_2", "LUT_1_2_3" and so on. The
-                        // loop stops at the first name with no domain. The new domain is then
-                        // still added under lutName, not under that free name.
-                        domainName = domainName + "_" + Convert.ToString(i);
+                        // loop stops at the first name with no domain, and the new domain is
+                        // added under that free name.
+                        if (domain != null) domainName = domainName + "_" + Convert.ToString(i);
                     }
                     while (domain != null);
                 }
@@ -1871,7 +1871,7 @@ namespace Seldanix.GISquirrel
                 // Couldn't find an exact match so create it
                 domain = (IDomain)codedValueDomain; //// Don't have to do anything else - the rest is done by add code
                 domain.FieldType = field.Type;
-                domain.Name = lutName;
+                domain.Name = domainName;
                 domain.Description = domain.Name;
                 domain.SplitPolicy = splitPolicy;
                 domain.MergePolicy = mergePolicy;
@@ -1949,9 +1949,9 @@ namespace Seldanix.GISquirrel
 
                         o++;
                         // The suffix accumulates: for field "F" the names tried are "F", "F_1",
-                        // "F_1_2" and so on. The loop ends at the first unused name, but the new
-                        // domain below is named after the field itself.
-                        domainName = domainName + "_" + Convert.ToString(o);
+                        // "F_1_2" and so on. The loop ends at the first unused name, which the new
+                        // domain below takes.
+                        if (dom != null) domainName = domainName + "_" + Convert.ToString(o);
                     }
                     while (dom != null);
                 }
@@ -1964,9 +1964,7 @@ namespace Seldanix.GISquirrel
 
                 // Assign the domain name and field type (type of domain values)
                 dom.FieldType = field.Type;
-                // The domain is named after the field, not after the free name found above. This
-                // matches the key CreateDomains puts in _domainName for range domains.
-                dom.Name = field.Name;
+                dom.Name = domainName;
                 dom.Description = dom.Name;
                 dom.SplitPolicy = splitPolicy;
                 dom.MergePolicy = mergePolicy;
