@@ -1301,8 +1301,8 @@ namespace Seldanix.GISquirrel
 		/// <summary>
 		/// This turns a default as the catalogue stores it into its value: the parentheses around
 		/// it go, and a quoted string loses its quotes and N prefix, so ((0)) gives 0 and
-		/// (N'it''s') gives it's. Anything else, such as (getdate()), comes back as its text. No
-		/// default gives null.
+		/// (N'it''s') gives it's. Anything else, such as (getdate()) or (NULL), is no value and
+		/// gives null, as does no default.
 		/// </summary>
 		internal override string GetColumnDefault(string getSchemaDefault)
 		{
@@ -1315,8 +1315,9 @@ namespace Seldanix.GISquirrel
 			if (value.StartsWith("N'"))
 				value = value.Substring(1);
 			if (value.Length >= 2 && value.StartsWith("'") && value.EndsWith("'"))
-				value = value.Substring(1, value.Length - 2).Replace("''", "'");
-			return value;
+				return value.Substring(1, value.Length - 2).Replace("''", "'");
+			double number;
+			return Double.TryParse(value, NumberStyles.Float, _ciUS, out number) ? value : null;
 		}
 
 		/// <summary>

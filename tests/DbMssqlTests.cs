@@ -1,3 +1,5 @@
+using System.Data;
+using ESRI.ArcGIS.Geodatabase;
 using Xunit;
 
 namespace Seldanix.GISquirrel.Tests
@@ -118,6 +120,27 @@ namespace Seldanix.GISquirrel.Tests
         public void NewColumnNamesAreUnquotedAndSanitised(DatabaseType databaseType, string identifier, bool sanitize, string formatted)
         {
             Assert.Equal(formatted, CreateDb(databaseType).FormatColumnName(identifier, sanitize));
+        }
+
+        /// <summary>
+        /// A text column's default reaches the field only when the catalogue holds a literal; an
+        /// expression or NULL would otherwise become the text of every new feature.
+        /// </summary>
+        [Theory]
+        [InlineData(DatabaseType.MssqlSpatial, "(NULL)", null)]
+        [InlineData(DatabaseType.MssqlSpatial, "(suser_sname())", null)]
+        [InlineData(DatabaseType.MssqlNonSpatial, "(N'it''s')", "it's")]
+        public void TextFieldsTakeOnlyLiteralDefaults(DatabaseType databaseType, string columnDefault, string defaultValue)
+        {
+            DataTable columns = new DataTable();
+            foreach (string name in new[] { "COLUMN_NAME", "DATA_TYPE", "IS_NULLABLE", "COLUMN_DEFAULT" })
+                columns.Columns.Add(name, typeof(string));
+            columns.Columns.Add("CHARACTER_MAXIMUM_LENGTH", typeof(int));
+            DataRow row = columns.Rows.Add("created_by", "nvarchar", "YES", columnDefault, 254);
+
+            IField field = CreateDb(databaseType).GetField(row);
+
+            Assert.Equal(defaultValue, field.DefaultValue);
         }
     }
 }
