@@ -408,14 +408,15 @@ namespace Seldanix.GISquirrel
 		}
 
 		/// <summary>
-		/// The name may come bare or as an ArcGIS dataset name such as "database.name"; only its
-		/// last part is looked up. DataSourceSchema is set first because the Name and DataSource
+		/// The name may come bare or as an ArcGIS dataset name such as "database.name"; the
+		/// DbFeatureClass strips the database the way it adds it, so a name that holds a dot itself
+		/// is looked up whole. DataSourceSchema is set first because the Name and DataSource
 		/// setters strip it. An unknown name gives null.
 		/// </summary>
 		internal override DbFeatureClass DatasetDetails(string dbFeatureClassName)
 		{
-			string dbName, ownerName, tableName;
-			ParseTableName(dbFeatureClassName, out dbName, out ownerName, out tableName);
+			DbFeatureClass dbFClass = new DbFeatureClass(_connectionFile);
+			dbFClass.Name = dbFeatureClassName;
 
 			using (SqlCommand cmd = CreateCommand(string.Format("SELECT {0},{1},{2},{3},{4},{5},{6},{7},{8} FROM {9} WHERE {1} = {10}",
 				QuoteIdentifier(_featureClassDataSourceSchemaColumn), QuoteIdentifier(_featureClassNameColumn), QuoteIdentifier(_featureClassEditingGroupColumn),
@@ -423,13 +424,12 @@ namespace Seldanix.GISquirrel
 				QuoteIdentifier(_featureClassGeometryColumnColumn), QuoteIdentifier(_featureClassSpatialReferenceColumn), QuoteIdentifier(_featureClassGeometryTypeColumn),
 				QualifyTableName(FeatureClassTableSchema, FeatureClassTableName, true), ParameterName("name"))))
 			{
-				cmd.Parameters.Add(CreateParameter("name", tableName, string.Empty));
+				cmd.Parameters.Add(CreateParameter("name", dbFClass.UnqualifiedName, string.Empty));
 				using (SqlDataReader dr = cmd.ExecuteReader())
 				{
 					if (!dr.Read())
 						return null;
 
-					DbFeatureClass dbFClass = new DbFeatureClass(_connectionFile);
 					dbFClass.DataSourceSchema = Convert.ToString(dr[_featureClassDataSourceSchemaColumn]);
 					dbFClass.Name = Convert.ToString(dr[_featureClassNameColumn]);
 					dbFClass.EditingGroup = Convert.ToString(dr[_featureClassEditingGroupColumn]);
