@@ -38,12 +38,13 @@ namespace Seldanix.GISquirrel
 		private const string _deleteTmpTablePrefix = "#GISquirrelDelete_";
 
 		/// <summary>
-		/// This matches a full CREATE or ALTER VIEW statement. Schema and view name may be
-		/// bracket-quoted; an optional column list and WITH options come before AS, and everything
-		/// after AS is the SELECT statement.
+		/// This matches a full CREATE or ALTER VIEW statement. Comments before it, which the server
+		/// keeps in a stored definition, are skipped. Schema and view name may be bracket-quoted;
+		/// an optional column list and WITH options come before AS, and everything after AS is the
+		/// SELECT statement.
 		/// </summary>
 		private static readonly Regex _viewDefinitionRegex = new Regex(
-			@"^\s*(?<Command>CREATE\s+OR\s+ALTER|CREATE|ALTER)\s+VIEW\s+" +
+			@"^\s*(?:(?:--[^\r\n]*|/\*.*?\*/)\s*)*(?<Command>CREATE\s+OR\s+ALTER|CREATE|ALTER)\s+VIEW\s+" +
 			@"(?:(?<ViewSchema>\[(?:[^\]]|\]\])+\]|[^\s.\[\]()]+)\s*\.\s*)?" +
 			@"(?<ViewName>\[(?:[^\]]|\]\])+\]|[^\s.\[\]()]+)" +
 			@"(?<Columns>\s*\([^)]*\))?" +

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Data;
 using ESRI.ArcGIS.Geodatabase;
 using Xunit;
@@ -141,6 +142,25 @@ namespace Seldanix.GISquirrel.Tests
             IField field = CreateDb(databaseType).GetField(row);
 
             Assert.Equal(defaultValue, field.DefaultValue);
+        }
+
+        /// <summary>
+        /// The server keeps comments written before CREATE VIEW, such as a scripting header, in
+        /// the stored definition; the header must still be read, or the view cannot be altered.
+        /// </summary>
+        [Theory]
+        [InlineData(DatabaseType.MssqlSpatial, "/****** Object:  View [dbo].[v] ******/\r\nCREATE VIEW [dbo].[v]\r\nAS\r\nSELECT id FROM t")]
+        [InlineData(DatabaseType.MssqlNonSpatial, "-- roads\r\nCREATE VIEW dbo.v AS\r\nSELECT id FROM t")]
+        public void StoredViewDefinitionsAreReadPastLeadingComments(DatabaseType databaseType, string definition)
+        {
+            DbBaseClass db = CreateDb(databaseType);
+
+            List<DbBaseClass.SqlViewStatementElement> elements = db.AnalyzeViewDefinition(definition);
+
+            Assert.Equal("CREATE", db.GetViewDefinitionElement("Command", elements));
+            Assert.Equal("dbo", db.GetViewDefinitionElement("ViewSchema", elements));
+            Assert.Equal("v", db.GetViewDefinitionElement("ViewName", elements));
+            Assert.Equal("SELECT id FROM t", db.GetViewDefinitionElement("SelectStatement", elements));
         }
     }
 }
