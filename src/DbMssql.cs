@@ -38,12 +38,13 @@ namespace Seldanix.GISquirrel
 		private const string _deleteTmpTablePrefix = "#GISquirrelDelete_";
 
 		/// <summary>
-		/// This matches a full CREATE or ALTER VIEW statement. Schema and view name may be
-		/// bracket-quoted; an optional column list and WITH options come before AS, and everything
-		/// after AS is the SELECT statement.
+		/// This matches a full CREATE or ALTER VIEW statement. Comments before it, which the server
+		/// keeps in a stored definition, are skipped. Schema and view name may be bracket-quoted;
+		/// an optional column list and WITH options come before AS, and everything after AS is the
+		/// SELECT statement.
 		/// </summary>
 		private static readonly Regex _viewDefinitionRegex = new Regex(
-			@"^\s*(?<Command>CREATE\s+OR\s+ALTER|CREATE|ALTER)\s+VIEW\s+" +
+			@"^\s*(?:(?:--[^\r\n]*|/\*.*?\*/)\s*)*(?<Command>CREATE\s+OR\s+ALTER|CREATE|ALTER)\s+VIEW\s+" +
 			@"(?:(?<ViewSchema>\[(?:[^\]]|\]\])+\]|[^\s.\[\]()]+)\s*\.\s*)?" +
 			@"(?<ViewName>\[(?:[^\]]|\]\])+\]|[^\s.\[\]()]+)" +
 			@"(?<Columns>\s*\([^)]*\))?" +
@@ -408,14 +409,15 @@ namespace Seldanix.GISquirrel
 		}
 
 		/// <summary>
-		/// The name may come bare or as an ArcGIS dataset name such as "database.name"; only its
-		/// last part is looked up. DataSourceSchema is set first because the Name and DataSource
+		/// The name may come bare or as an ArcGIS dataset name such as "database.name"; the
+		/// DbFeatureClass strips the database the way it adds it, so a name that holds a dot itself
+		/// is looked up whole. DataSourceSchema is set first because the Name and DataSource
 		/// setters strip it. An unknown name gives null.
 		/// </summary>
 		internal override DbFeatureClass DatasetDetails(string dbFeatureClassName)
 		{
-			string dbName, ownerName, tableName;
-			ParseTableName(dbFeatureClassName, out dbName, out ownerName, out tableName);
+			DbFeatureClass dbFClass = new DbFeatureClass(_connectionFile);
+			dbFClass.Name = dbFeatureClassName;
 
 			using (SqlCommand cmd = CreateCommand(string.Format("SELECT {0},{1},{2},{3},{4},{5},{6},{7},{8} FROM {9} WHERE {1} = {10}",
 				QuoteIdentifier(_featureClassDataSourceSchemaColumn), QuoteIdentifier(_featureClassNameColumn), QuoteIdentifier(_featureClassEditingGroupColumn),
@@ -423,13 +425,12 @@ namespace Seldanix.GISquirrel
 				QuoteIdentifier(_featureClassGeometryColumnColumn), QuoteIdentifier(_featureClassSpatialReferenceColumn), QuoteIdentifier(_featureClassGeometryTypeColumn),
 				QualifyTableName(FeatureClassTableSchema, FeatureClassTableName, true), ParameterName("name"))))
 			{
-				cmd.Parameters.Add(CreateParameter("name", tableName, string.Empty));
+				cmd.Parameters.Add(CreateParameter("name", dbFClass.UnqualifiedName, string.Empty));
 				using (SqlDataReader dr = cmd.ExecuteReader())
 				{
 					if (!dr.Read())
 						return null;
 
-					DbFeatureClass dbFClass = new DbFeatureClass(_connectionFile);
 					dbFClass.DataSourceSchema = Convert.ToString(dr[_featureClassDataSourceSchemaColumn]);
 					dbFClass.Name = Convert.ToString(dr[_featureClassNameColumn]);
 					dbFClass.EditingGroup = Convert.ToString(dr[_featureClassEditingGroupColumn]);
@@ -1301,8 +1302,8 @@ namespace Seldanix.GISquirrel
 		/// <summary>
 		/// This turns a default as the catalogue stores it into its value: the parentheses around
 		/// it go, and a quoted string loses its quotes and N prefix, so ((0)) gives 0 and
-		/// (N'it''s') gives it's. Anything else, such as (getdate()), comes back as its text. No
-		/// default gives null.
+		/// (N'it''s') gives it's. Anything else, such as (getdate()) or (NULL), is no value and
+		/// gives null, as does no default.
 		/// </summary>
 		internal override string GetColumnDefault(string getSchemaDefault)
 		{
@@ -1315,8 +1316,9 @@ namespace Seldanix.GISquirrel
 			if (value.StartsWith("N'"))
 				value = value.Substring(1);
 			if (value.Length >= 2 && value.StartsWith("'") && value.EndsWith("'"))
-				value = value.Substring(1, value.Length - 2).Replace("''", "'");
-			return value;
+				return value.Substring(1, value.Length - 2).Replace("''", "'");
+			double number;
+			return Double.TryParse(value, NumberStyles.Float, _ciUS, out number) ? value : null;
 		}
 
 		/// <summary>

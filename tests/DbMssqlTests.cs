@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.Data;
+using ESRI.ArcGIS.Geodatabase;
 using Xunit;
 
 namespace Seldanix.GISquirrel.Tests
@@ -118,6 +121,46 @@ namespace Seldanix.GISquirrel.Tests
         public void NewColumnNamesAreUnquotedAndSanitised(DatabaseType databaseType, string identifier, bool sanitize, string formatted)
         {
             Assert.Equal(formatted, CreateDb(databaseType).FormatColumnName(identifier, sanitize));
+        }
+
+        /// <summary>
+        /// A text column's default reaches the field only when the catalogue holds a literal; an
+        /// expression or NULL would otherwise become the text of every new feature.
+        /// </summary>
+        [Theory]
+        [InlineData(DatabaseType.MssqlSpatial, "(NULL)", null)]
+        [InlineData(DatabaseType.MssqlSpatial, "(suser_sname())", null)]
+        [InlineData(DatabaseType.MssqlNonSpatial, "(N'it''s')", "it's")]
+        public void TextFieldsTakeOnlyLiteralDefaults(DatabaseType databaseType, string columnDefault, string defaultValue)
+        {
+            DataTable columns = new DataTable();
+            foreach (string name in new[] { "COLUMN_NAME", "DATA_TYPE", "IS_NULLABLE", "COLUMN_DEFAULT" })
+                columns.Columns.Add(name, typeof(string));
+            columns.Columns.Add("CHARACTER_MAXIMUM_LENGTH", typeof(int));
+            DataRow row = columns.Rows.Add("created_by", "nvarchar", "YES", columnDefault, 254);
+
+            IField field = CreateDb(databaseType).GetField(row);
+
+            Assert.Equal(defaultValue, field.DefaultValue);
+        }
+
+        /// <summary>
+        /// The server keeps comments written before CREATE VIEW, such as a scripting header, in
+        /// the stored definition; the header must still be read, or the view cannot be altered.
+        /// </summary>
+        [Theory]
+        [InlineData(DatabaseType.MssqlSpatial, "/****** Object:  View [dbo].[v] ******/\r\nCREATE VIEW [dbo].[v]\r\nAS\r\nSELECT id FROM t")]
+        [InlineData(DatabaseType.MssqlNonSpatial, "-- roads\r\nCREATE VIEW dbo.v AS\r\nSELECT id FROM t")]
+        public void StoredViewDefinitionsAreReadPastLeadingComments(DatabaseType databaseType, string definition)
+        {
+            DbBaseClass db = CreateDb(databaseType);
+
+            List<DbBaseClass.SqlViewStatementElement> elements = db.AnalyzeViewDefinition(definition);
+
+            Assert.Equal("CREATE", db.GetViewDefinitionElement("Command", elements));
+            Assert.Equal("dbo", db.GetViewDefinitionElement("ViewSchema", elements));
+            Assert.Equal("v", db.GetViewDefinitionElement("ViewName", elements));
+            Assert.Equal("SELECT id FROM t", db.GetViewDefinitionElement("SelectStatement", elements));
         }
     }
 }
