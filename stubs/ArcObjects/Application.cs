@@ -10,7 +10,7 @@ using ESRI.ArcGIS.Geometry;
 namespace ESRI.ArcGIS.Framework
 {
 	/// <summary>The application: it holds a document and the extensions that were added to it.</summary>
-	public class ApplicationClass : IApplication
+	public class ApplicationClass : IApplication, IDockableWindowManager
 	{
 		public ApplicationClass(object document) { Document = document; }
 
@@ -28,13 +28,13 @@ namespace ESRI.ArcGIS.Framework
 				string.Equals(id, e.GetType().GUID.ToString("B"), StringComparison.OrdinalIgnoreCase));
 		}
 
-		/// <summary>The filter that vets customization while it is locked; null when unlocked.</summary>
-		public ICustomizationFilter CustomizationFilter { get; private set; }
-
-		public void LockCustomization(string password, ICustomizationFilter filter) { CustomizationFilter = filter; }
-		public void UnlockCustomization(string password) { CustomizationFilter = null; }
+		/// <summary>The stand-in raises no customization events, so it has nothing for a filter to vet.</summary>
+		public void LockCustomization(string password, ICustomizationFilter filter) { }
+		public void UnlockCustomization(string password) { }
 
 		public IStatusBar StatusBar { get { throw Host.Needed("The status bar"); } }
+
+		public IDockableWindow GetDockableWindow(UID dockWinID) { throw Host.Needed("A dockable window"); }
 
 		/// <summary>The stand-in has no window.</summary>
 		public int hWnd { get { return 0; } }
@@ -153,14 +153,14 @@ namespace ESRI.ArcGIS.esriSystem
 		public void Reset() { _current = -1; }
 	}
 
-	/// <summary>A property set that keeps the XML it is given; reading single properties needs the host.</summary>
+	/// <summary>A property set that keeps the XML it is given and gives it back whole (empty path); reading single properties or paths needs the host.</summary>
 	public class XmlPropertySetClass : IPropertySet, IXmlPropertySet2
 	{
 		private string _xml = string.Empty;
 
 		public void GetAllProperties(out object names, out object values) { throw Host.Needed("Reading an XML property set"); }
 		public object GetProperty(string name) { throw Host.Needed("Reading an XML property set"); }
-		public string GetXml(string propertyPath) { return _xml; }
+		public string GetXml(string propertyPath) { return string.IsNullOrEmpty(propertyPath) ? _xml : throw Host.Needed("Reading a path of an XML property set"); }
 		public void SetXml(string xml) { _xml = xml; }
 	}
 }

@@ -16,8 +16,6 @@ namespace ESRI.ArcGIS.Geodatabase
 		public esriFieldType Type { get; set; }
 		public object DefaultValue { get; set; }
 		public int Length { get; set; }
-		public int Precision { get; set; }
-		public int Scale { get; set; }
 		public bool Editable { get; set; } = true;
 		public bool IsNullable { get; set; } = true;
 		public IDomain Domain { get; set; }
@@ -76,7 +74,7 @@ namespace ESRI.ArcGIS.Geodatabase
 	}
 
 	/// <summary>A geometry definition that keeps what is set.</summary>
-	public class GeometryDefClass : IGeometryDefEdit, IClone
+	internal class GeometryDefClass : IGeometryDefEdit, IClone
 	{
 		public esriGeometryType GeometryType { get; set; }
 		public bool HasM { get; set; }

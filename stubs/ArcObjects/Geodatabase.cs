@@ -68,7 +68,6 @@ namespace ESRI.ArcGIS.Geodatabase
 	public interface IDomain
 	{
 		string Description { set; }
-		esriDomainType Type { get; }
 		esriFieldType FieldType { get; set; }
 		esriMergePolicyType MergePolicy { get; set; }
 		string Name { get; set; }
@@ -168,8 +167,6 @@ namespace ESRI.ArcGIS.Geodatabase
 		bool IsNullable { set; }
 		new int Length { get; set; }
 		new string Name { get; set; }
-		int Precision { set; }
-		int Scale { set; }
 		new esriFieldType Type { get; set; }
 	}
 
@@ -419,7 +416,6 @@ namespace ESRI.ArcGIS.Geodatabase
 		public object get_Value(int Index) { return _codes[Index].Key; }
 
 		public string Description { get; set; }
-		public esriDomainType Type { get { return esriDomainType.esriDTCodedValue; } }
 		public esriFieldType FieldType { get; set; }
 		public esriMergePolicyType MergePolicy { get; set; }
 		public string Name { get; set; }
@@ -433,7 +429,6 @@ namespace ESRI.ArcGIS.Geodatabase
 		public object MinValue { get; set; }
 
 		public string Description { get; set; }
-		public esriDomainType Type { get { return esriDomainType.esriDTRange; } }
 		public esriFieldType FieldType { get; set; }
 		public esriMergePolicyType MergePolicy { get; set; }
 		public string Name { get; set; }
