@@ -60,6 +60,11 @@ namespace Seldanix.GISquirrel
             get { return "GISquirrelMessageWindow"; }
         }
 
+        public object UserData
+        {
+            get { return null; }
+        }
+
         #endregion
 
         private void ShowMessage(String messageText)

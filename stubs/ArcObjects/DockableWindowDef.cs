@@ -9,6 +9,7 @@ namespace ESRI.ArcGIS.Framework
         int ChildHWND { get; }
         string Caption { get; }
         string Name { get; }
+        object UserData { get; }
     }
 }
 
