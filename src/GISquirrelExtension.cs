@@ -582,17 +582,11 @@ namespace Seldanix.GISquirrel
             ApiCall = true;
             try
             {
-                // The workspace factory is created from its ProgID once and reused for later
-                // calls.
-                if (_workspaceFactory == null)
-                {
-                    var type = Type.GetTypeFromProgID("esriGeoDatabase.GISquirrelPluginWorkspaceFactory");
-                    _workspaceFactory = Activator.CreateInstance(type) as IWorkspaceFactory;
-                }
-                // The open workspace is cached and reopened only when a different connection file
-                // is passed.
+                // The open workspace is cached and reopened, through the factory of the file's
+                // database type, only when a different connection file is passed.
                 if (String.IsNullOrEmpty(_lastConnectionFile) || connectionFile != _lastConnectionFile || _featureWorkspace == null)
                 {
+                    _workspaceFactory = Activator.CreateInstance(GISquirrelUtilities.GetWorkspaceType(new ConnectionFile(connectionFile))) as IWorkspaceFactory;
                     _featureWorkspace = (IFeatureWorkspace)_workspaceFactory.OpenFromFile(connectionFile, 0);
                     _lastConnectionFile = connectionFile;
                 }
