@@ -23,9 +23,10 @@ namespace Seldanix.GISquirrel
         }
 
         /// <summary>
-        /// One entry per class changed in the edit workspace, as read by the last GetDataChanges.
+        /// One entry per class changed in the edit workspace, as read by the last GetDataChanges;
+        /// empty until then.
         /// </summary>
-        internal List<FeatureClassChanges> ChangedClasses { get; private set; }
+        internal List<FeatureClassChanges> ChangedClasses { get; private set; } = new List<FeatureClassChanges>();
 
         /// <summary>
         /// Reads the changes made since the edit session started; it must run while the session is

@@ -54,6 +54,8 @@ namespace Seldanix.GISquirrel.Tests
                 }
             };
             DataChanges changes = new DataChanges();
+            // A save outside an edit session reads no changes, and must not fail on them.
+            Assert.Empty(changes.ChangedClasses);
 
             changes.GetDataChanges(workspace, null);
 
