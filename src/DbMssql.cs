@@ -235,7 +235,8 @@ namespace Seldanix.GISquirrel
 		/// <summary>
 		/// This builds a field from one row of TableColumns without the database. Types with no
 		/// field type to match (xml, geography, sql_variant and the like) give null, and the
-		/// column is skipped. A default that is a literal becomes the field's default value.
+		/// column is skipped; so do binary columns, which the cursor never fills, lest a save write
+		/// null over the data. A default that is a literal becomes the field's default value.
 		/// </summary>
 		internal override IField GetField(DataRow dr)
 		{
@@ -278,11 +279,6 @@ namespace Seldanix.GISquirrel
 				case "uniqueidentifier":
 					fieldType = esriFieldType.esriFieldTypeGUID;
 					break;
-				case "binary":
-				case "varbinary":
-				case "image":
-					fieldType = esriFieldType.esriFieldTypeBlob;
-					break;
 				default:
 					return null;
 			}
@@ -306,7 +302,7 @@ namespace Seldanix.GISquirrel
 				double number;
 				if (fieldType == esriFieldType.esriFieldTypeString)
 					fieldEdit.DefaultValue = defaultValue;
-				else if (fieldType != esriFieldType.esriFieldTypeDate && fieldType != esriFieldType.esriFieldTypeGUID && fieldType != esriFieldType.esriFieldTypeBlob &&
+				else if (fieldType != esriFieldType.esriFieldTypeDate && fieldType != esriFieldType.esriFieldTypeGUID &&
 					Double.TryParse(defaultValue, NumberStyles.Float, _ciUS, out number))
 					fieldEdit.DefaultValue = number;
 			}

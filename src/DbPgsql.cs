@@ -202,7 +202,8 @@ namespace Seldanix.GISquirrel
 		/// <summary>
 		/// This builds a field from one row of TableColumns and needs no connection. Column types
 		/// that cannot be read and written back through the host's field types give null, and the
-		/// caller skips the column.
+		/// caller skips the column; so does bytea, which the cursor never fills, lest a save write
+		/// null over the data.
 		/// </summary>
 		internal override IField GetField(DataRow dr)
 		{
@@ -236,9 +237,6 @@ namespace Seldanix.GISquirrel
 					break;
 				case "uuid":
 					fieldType = esriFieldType.esriFieldTypeGUID;
-					break;
-				case "bytea":
-					fieldType = esriFieldType.esriFieldTypeBlob;
 					break;
 				default:
 					return null;

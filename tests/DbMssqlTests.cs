@@ -17,6 +17,16 @@ namespace Seldanix.GISquirrel.Tests
             return DbFactory.CreateDb(new ConnectionFile("sqlhost", "gis", AuthenticationType.DatabaseAuthentication, "editor", "secret", databaseType));
         }
 
+        /// <summary>A nullable column as TableColumns reads it from the catalogue.</summary>
+        private static DataRow ColumnRow(string columnName, string dataType, string columnDefault, int length)
+        {
+            DataTable columns = new DataTable();
+            foreach (string name in new[] { "COLUMN_NAME", "DATA_TYPE", "IS_NULLABLE", "COLUMN_DEFAULT" })
+                columns.Columns.Add(name, typeof(string));
+            columns.Columns.Add("CHARACTER_MAXIMUM_LENGTH", typeof(int));
+            return columns.Rows.Add(columnName, dataType, "YES", columnDefault, length);
+        }
+
         [Theory]
         [InlineData(DatabaseType.MssqlSpatial, "roads", "[roads]")]
         [InlineData(DatabaseType.MssqlSpatial, "[roads]", "[roads]")]
@@ -133,15 +143,21 @@ namespace Seldanix.GISquirrel.Tests
         [InlineData(DatabaseType.MssqlNonSpatial, "(N'it''s')", "it's")]
         public void TextFieldsTakeOnlyLiteralDefaults(DatabaseType databaseType, string columnDefault, string defaultValue)
         {
-            DataTable columns = new DataTable();
-            foreach (string name in new[] { "COLUMN_NAME", "DATA_TYPE", "IS_NULLABLE", "COLUMN_DEFAULT" })
-                columns.Columns.Add(name, typeof(string));
-            columns.Columns.Add("CHARACTER_MAXIMUM_LENGTH", typeof(int));
-            DataRow row = columns.Rows.Add("created_by", "nvarchar", "YES", columnDefault, 254);
-
-            IField field = CreateDb(databaseType).GetField(row);
+            IField field = CreateDb(databaseType).GetField(ColumnRow("created_by", "nvarchar", columnDefault, 254));
 
             Assert.Equal(defaultValue, field.DefaultValue);
+        }
+
+        /// <summary>
+        /// The cursor never fills a binary column, so a field for one would make every save write
+        /// null over its data.
+        /// </summary>
+        [Theory]
+        [InlineData(DatabaseType.MssqlSpatial, "varbinary")]
+        [InlineData(DatabaseType.MssqlNonSpatial, "image")]
+        public void BinaryColumnsGiveNoField(DatabaseType databaseType, string dataType)
+        {
+            Assert.Null(CreateDb(databaseType).GetField(ColumnRow("photo", dataType, null, -1)));
         }
 
         /// <summary>

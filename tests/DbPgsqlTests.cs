@@ -138,12 +138,14 @@ namespace Seldanix.GISquirrel.Tests
         public void TableColumnsGiveEachFieldItsTypeAndLength()
         {
             CreateTable("roads", "MultiLineString");
+            Sql("ALTER TABLE {0}.roads ADD COLUMN photo bytea");
             _db.OpenConnection();
             DataView columns = _db.TableColumns(FeatureClass("roads", esriGeometryType.esriGeometryPolyline));
             _db.CloseConnection();
 
             // A geometry column is no attribute field: the shape field stands for the one the
-            // feature class names, and any other is skipped.
+            // feature class names, and any other is skipped. So is a binary column, which the
+            // cursor never fills and a save would overwrite with null.
             Dictionary<string, IField> fields = columns.Cast<DataRowView>().Select(r => _db.GetField(r.Row)).Where(f => f != null).ToDictionary(f => f.Name);
             Assert.Equal(new[] { "id", "name", "count", "shape_length", "last_edited_by", "last_edited_date", "locked_by" }, fields.Keys);
             Assert.Equal(esriFieldType.esriFieldTypeInteger, fields["id"].Type);
