@@ -924,7 +924,8 @@ namespace Seldanix.GISquirrel
 
 		/// <summary>
 		/// This returns the view's full CREATE VIEW text as stored by the server, or null when
-		/// there is no such view.
+		/// there is no such view. The stored header may leave out the schema, so it is given back
+		/// with the view's schema and name; a header that does not parse is given as stored.
 		/// </summary>
 		internal override string GetViewDefinition(string viewSchema, string viewName)
 		{
@@ -932,7 +933,10 @@ namespace Seldanix.GISquirrel
 			{
 				cmd.Parameters.Add(CreateParameter("objectName", QualifyTableName(viewSchema, viewName, true), string.Empty));
 				object result = cmd.ExecuteScalar();
-				return (result == null || result is DBNull) ? null : result.ToString();
+				if (result == null || result is DBNull)
+					return null;
+				List<SqlViewStatementElement> elements = AnalyzeViewDefinition(result.ToString());
+				return elements == null ? result.ToString() : ComposeViewDefinition(ref elements, viewSchema, viewName);
 			}
 		}
 
