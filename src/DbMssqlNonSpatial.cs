@@ -44,7 +44,7 @@ namespace Seldanix.GISquirrel {
                             // Aggregates over the bounding-box columns. On an empty table all four
                             // come back NULL, GetDouble throws, and the catch falls back to the
                             // spatial reference domain.
-                            cmd.CommandText = "SELECT MIN(" + Resources.XMinColumn + "), MIN(" + Resources.YMinColumn + "), MAX(" + Resources.XMaxColumn + "), MAX(" + Resources.YMaxColumn + ") FROM " + QuoteIdentifier(dbFClass.DataSourceSchema) + "." + QuoteIdentifier(dbFClass.DataSource);
+                            cmd.CommandText = "SELECT MIN(" + QuoteIdentifier(Resources.XMinColumn) + "), MIN(" + QuoteIdentifier(Resources.YMinColumn) + "), MAX(" + QuoteIdentifier(Resources.XMaxColumn) + "), MAX(" + QuoteIdentifier(Resources.YMaxColumn) + ") FROM " + QuoteIdentifier(dbFClass.DataSourceSchema) + "." + QuoteIdentifier(dbFClass.DataSource);
 
                             using (SqlDataReader rdr = cmd.ExecuteReader()) {
                                 while (rdr.Read()) {
