@@ -271,6 +271,7 @@ namespace ESRI.ArcGIS.Geodatabase
 	public interface IPlugInMetadata
 	{
 		bool CanEditMetadata { get; }
+		IPropertySet get_Metadata(string localName);
 		void set_Metadata(string localName, IPropertySet Metadata);
 	}
 
