@@ -224,7 +224,8 @@ namespace Seldanix.GISquirrel.Tests
 
             Assert.Equal("21|p|7|t", Row("SELECT id, name, count, ST_Equals(geom, 'SRID=4326;POINT(1 2)') FROM {0}.points"));
             Assert.Equal("1|l|8|9|t", Row("SELECT id, name, count, shape_length, ST_Equals(geom, 'SRID=4326;MULTILINESTRING((0 0, 3 4, 3 8))') FROM {0}.lines"));
-            Assert.Equal("1|a|9|8|4|t", Row("SELECT id, name, count, shape_length, abs(shape_area), ST_Equals(geom, 'SRID=4326;MULTIPOLYGON(((0 0, 0 2, 2 2, 2 0, 0 0)))') FROM {0}.areas"));
+            // The host draws an exterior ring clockwise, which gives a positive area.
+            Assert.Equal("1|a|9|8|4|t", Row("SELECT id, name, count, shape_length, shape_area, ST_Equals(geom, 'SRID=4326;MULTIPOLYGON(((0 0, 0 2, 2 2, 2 0, 0 0)))') FROM {0}.areas"));
         }
 
         [Fact]

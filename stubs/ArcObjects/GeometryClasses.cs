@@ -13,8 +13,8 @@ namespace ESRI.ArcGIS.Geometry
 	/// Stand-in geometry: one object holding a point, a multipoint, a polyline (paths) or a polygon
 	/// (exterior rings, each with its interior rings), XY only. GeometryType follows the content,
 	/// so importing WKB may turn the object into another kind. Conventions of the stand-in:
-	/// Area is signed, positive when exterior rings run counter-clockwise and interior rings
-	/// clockwise; "simple" means no repeated consecutive vertices, no degenerate parts, no
+	/// Area is signed, positive when exterior rings run clockwise and interior rings
+	/// counter-clockwise, as in the host; "simple" means no repeated consecutive vertices, no degenerate parts, no
 	/// duplicate points, and for polygons a valid shape in that orientation. All segments are
 	/// straight and coordinates keep full double precision.
 	/// </summary>
@@ -134,7 +134,7 @@ namespace ESRI.ArcGIS.Geometry
 		/// <summary>Total length of the paths or of all rings; 0 for points.</summary>
 		public double Length { get { return _type == esriGeometryType.esriGeometryPoint || _type == esriGeometryType.esriGeometryMultipoint ? 0 : Parts().Sum(CoordMath.Length); } }
 
-		/// <summary>Signed area of all rings (counter-clockwise positive); 0 for other kinds.</summary>
+		/// <summary>Signed area of all rings (clockwise positive); 0 for other kinds.</summary>
 		public double Area { get { return _type == esriGeometryType.esriGeometryPolygon ? AllRings().Sum(r => CoordMath.SignedArea(r.Coords)) : 0; } }
 
 		public IGeometry ExteriorRingBag { get { return new GeometryBagClass(_rings.Select(WithReference), SpatialReference); } }
@@ -183,7 +183,7 @@ namespace ESRI.ArcGIS.Geometry
 		/// <summary>
 		/// Removes repeated consecutive vertices and duplicate points, drops paths under 2 vertices,
 		/// repairs an invalid polygon with NetTopologySuite's GeometryFixer and orients rings
-		/// (exterior counter-clockwise, interior clockwise).
+		/// (exterior clockwise, interior counter-clockwise).
 		/// </summary>
 		public void Simplify()
 		{
@@ -221,9 +221,9 @@ namespace ESRI.ArcGIS.Geometry
 			for (int i = 0; i < g.NumGeometries; i++)
 			{
 				if (!(g.GetGeometryN(i) is Nts.Polygon polygon) || polygon.IsEmpty) continue;
-				var exterior = new RingClass(CoordMath.Oriented(polygon.ExteriorRing.Coordinates, true));
+				var exterior = new RingClass(CoordMath.Oriented(polygon.ExteriorRing.Coordinates, false));
 				foreach (Nts.LineString hole in polygon.InteriorRings)
-					exterior.Holes.Add(new RingClass(CoordMath.Oriented(hole.Coordinates, false)));
+					exterior.Holes.Add(new RingClass(CoordMath.Oriented(hole.Coordinates, true)));
 				_rings.Add(exterior);
 			}
 		}
@@ -469,12 +469,12 @@ namespace ESRI.ArcGIS.Geometry
 			return length;
 		}
 
-		/// <summary>Shoelace area of a closed vertex list, counter-clockwise positive.</summary>
+		/// <summary>Shoelace area of a closed vertex list, clockwise positive.</summary>
 		internal static double SignedArea(List<Nts.Coordinate> coords)
 		{
 			double twice = 0;
 			for (int i = 1; i < coords.Count; i++)
-				twice += coords[i - 1].X * coords[i].Y - coords[i].X * coords[i - 1].Y;
+				twice += coords[i].X * coords[i - 1].Y - coords[i - 1].X * coords[i].Y;
 			return twice / 2;
 		}
 
