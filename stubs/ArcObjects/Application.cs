@@ -84,7 +84,7 @@ namespace ESRI.ArcGIS.Carto
 		public IndexedProperty<int, ILayer> Layer { get { return new IndexedProperty<int, ILayer>(i => _layers[i]); } }
 		public int LayerCount { get { return _layers.Count; } }
 		public IndexedProperty<UID, bool, IEnumLayer> Layers { get { return new IndexedProperty<UID, bool, IEnumLayer>(get_Layers); } }
-		public ISpatialReference SpatialReference { get; set; }
+		public ISpatialReference SpatialReference { get; }
 
 		/// <summary>
 		/// A null UID gives every layer; otherwise the layers whose type implements the interface

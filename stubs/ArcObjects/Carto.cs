@@ -119,8 +119,8 @@ namespace ESRI.ArcGIS.Carto
 	}
 
 	/// <summary>
-	/// A feature layer that keeps what is set. Dataset members come from its feature class;
-	/// selection and definition-query work need the host.
+	/// A feature layer that keeps the members it is read by. Dataset members come from its feature
+	/// class; selection and definition-query work need the host.
 	/// </summary>
 	public class FeatureLayerClass : IGeoFeatureLayer, IFeatureSelection, IFeatureLayerDefinition, IDisplayRelationshipClass,
 		IDataset, IGeoDataset, ITable, IDataLayer2
@@ -131,7 +131,7 @@ namespace ESRI.ArcGIS.Carto
 		public string Name { get; set; }
 		public IFeatureClass FeatureClass { get; set; }
 		public IFeatureRenderer Renderer { get; set; }
-		public bool Visible { get; set; }
+		public bool Visible { set { } }
 		public bool Valid { get { return FeatureClass != null; } }
 		public IEnvelope AreaOfInterest { get { return (FeatureClass as IGeoDataset)?.Extent; } }
 
@@ -146,7 +146,7 @@ namespace ESRI.ArcGIS.Carto
 		public void SelectFeatures(IQueryFilter Filter, esriSelectionResultEnum Method, bool justOne) { throw Host.Needed("Feature selection"); }
 		public ISelectionSet SelectionSet { get { throw Host.Needed("Feature selection"); } }
 
-		public string DefinitionExpression { get { return _definitionExpression; } set { _definitionExpression = value; } }
+		public string DefinitionExpression { set { _definitionExpression = value; } }
 		public ISelectionSet DefinitionSelectionSet { get { throw Host.Needed("Feature selection"); } }
 		public object RelationshipClass { get; private set; }
 		public void DisplayRelationshipClass(object relClass, esriJoinType JoinType) { RelationshipClass = relClass; }
@@ -158,14 +158,14 @@ namespace ESRI.ArcGIS.Carto
 		ISpatialReference IGeoDataset.SpatialReference { get { return (FeatureClass as IGeoDataset)?.SpatialReference; } }
 		IFields ITable.Fields { get { return FeatureClass?.Fields; } }
 
-		/// <summary>Name of the layer's data source, as set.</summary>
-		public IName DataSourceName { get; set; }
+		/// <summary>Name of the layer's data source; none without the host.</summary>
+		public IName DataSourceName { get; }
 	}
 
 	/// <summary>A layer file; reading one needs the host.</summary>
 	public class LayerFileClass : ILayerFile
 	{
-		public ILayer Layer { get; private set; }
+		public ILayer Layer { get; }
 		public void Open(string Filename) { throw Host.Needed("Reading a layer file"); }
 	}
 

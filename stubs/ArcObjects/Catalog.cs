@@ -54,14 +54,14 @@ namespace ESRI.ArcGIS.CatalogUI
 	/// <summary>Coclass interface of SpatialReferenceDialogClass.</summary>
 	public interface SpatialReferenceDialog : ISpatialReferenceDialog { }
 
-	/// <summary>Catalog dialog: keeps its settings and filters; showing it needs the host.</summary>
+	/// <summary>Catalog dialog: keeps its filters; showing it needs the host.</summary>
 	public class GxDialogClass : IGxDialog, IGxObjectFilterCollection
 	{
 		private readonly List<IGxObjectFilter> _filters = new List<IGxObjectFilter>();
 
-		public bool AllowMultiSelect { get; set; }
-		public bool RememberLocation { get; set; }
-		public string Title { get; set; }
+		public bool AllowMultiSelect { set { } }
+		public bool RememberLocation { set { } }
+		public string Title { set { } }
 
 		public bool DoModalOpen(int parentWindow, out IEnumGxObject selection) { throw Host.Needed("The catalog dialog"); }
 

@@ -6,7 +6,7 @@ using ESRI.ArcGIS.Geometry;
 
 namespace ESRI.ArcGIS.Geodatabase
 {
-	/// <summary>A field that keeps what is set. New fields are editable and nullable; the alias is the name until set.</summary>
+	/// <summary>A field that keeps what is read of it. New fields are editable; the alias is the name until set.</summary>
 	public class FieldClass : IFieldEdit2, IClone
 	{
 		private string _aliasName;
@@ -17,19 +17,13 @@ namespace ESRI.ArcGIS.Geodatabase
 		public object DefaultValue { get; set; }
 		public int Length { get; set; }
 		public bool Editable { get; set; } = true;
-		public bool IsNullable { get; set; } = true;
+		public bool IsNullable { set { } }
 		public IDomain Domain { get; set; }
-		public bool DomainFixed { get; set; }
+		public bool DomainFixed { set { } }
 		public IGeometryDef GeometryDef { get; set; }
 
-		/// <summary>A copy of the field; a GeometryDefClass is copied too.</summary>
-		public IClone Clone()
-		{
-			var copy = (FieldClass)MemberwiseClone();
-			if (GeometryDef is GeometryDefClass def)
-				copy.GeometryDef = (IGeometryDef)def.Clone();
-			return copy;
-		}
+		/// <summary>A copy of the field.</summary>
+		public IClone Clone() { return (IClone)MemberwiseClone(); }
 	}
 
 	/// <summary>An ordered field collection. Names and aliases are matched ignoring case.</summary>
@@ -73,15 +67,13 @@ namespace ESRI.ArcGIS.Geodatabase
 		}
 	}
 
-	/// <summary>A geometry definition that keeps what is set.</summary>
-	internal class GeometryDefClass : IGeometryDefEdit, IClone
+	/// <summary>A geometry definition; what is set is for the host, which reads it.</summary>
+	internal class GeometryDefClass : IGeometryDefEdit
 	{
-		public esriGeometryType GeometryType { get; set; }
-		public bool HasM { get; set; }
-		public bool HasZ { get; set; }
-		public ISpatialReference SpatialReference { get; set; }
-
-		public IClone Clone() { return (IClone)MemberwiseClone(); }
+		public esriGeometryType GeometryType { set { } }
+		public bool HasM { set { } }
+		public bool HasZ { set { } }
+		public ISpatialReference SpatialReference { set { } }
 	}
 
 	/// <summary>Describes a new feature class: its required fields are the OID (index 0) and "Shape" (index 1).</summary>
@@ -92,7 +84,7 @@ namespace ESRI.ArcGIS.Geodatabase
 			get
 			{
 				var fields = new FieldsClass();
-				fields.AddField(new FieldClass { Name = "OID", Type = esriFieldType.esriFieldTypeOID, Length = 4, Editable = false, IsNullable = false });
+				fields.AddField(new FieldClass { Name = "OID", Type = esriFieldType.esriFieldTypeOID, Length = 4, Editable = false });
 				fields.AddField(new FieldClass { Name = "Shape", Type = esriFieldType.esriFieldTypeGeometry, GeometryDef = new GeometryDefClass() });
 				return fields;
 			}

@@ -162,10 +162,10 @@ namespace ESRI.ArcGIS.Geodatabase
 	/// <summary>Edits a field.</summary>
 	public interface IFieldEdit : IField
 	{
-		new string AliasName { get; set; }
-		new object DefaultValue { get; set; }
+		new string AliasName { set; }
+		new object DefaultValue { set; }
 		bool IsNullable { set; }
-		new int Length { get; set; }
+		new int Length { set; }
 		new string Name { get; set; }
 		new esriFieldType Type { get; set; }
 	}
@@ -173,7 +173,7 @@ namespace ESRI.ArcGIS.Geodatabase
 	/// <summary>Edits a field's domain.</summary>
 	public interface IFieldEdit2 : IFieldEdit
 	{
-		new IDomain Domain { get; set; }
+		new IDomain Domain { set; }
 		bool DomainFixed { set; }
 	}
 
@@ -416,20 +416,20 @@ namespace ESRI.ArcGIS.Geodatabase
 		public string get_Name(int Index) { return _codes[Index].Value; }
 		public object get_Value(int Index) { return _codes[Index].Key; }
 
-		public string Description { get; set; }
+		public string Description { set { } }
 		public esriFieldType FieldType { get; set; }
 		public esriMergePolicyType MergePolicy { get; set; }
 		public string Name { get; set; }
 		public esriSplitPolicyType SplitPolicy { get; set; }
 	}
 
-	/// <summary>A range domain that keeps what is set.</summary>
+	/// <summary>A range domain that keeps what is read of it.</summary>
 	public class RangeDomainClass : IRangeDomain, IDomain
 	{
 		public object MaxValue { get; set; }
 		public object MinValue { get; set; }
 
-		public string Description { get; set; }
+		public string Description { set { } }
 		public esriFieldType FieldType { get; set; }
 		public esriMergePolicyType MergePolicy { get; set; }
 		public string Name { get; set; }
@@ -439,7 +439,7 @@ namespace ESRI.ArcGIS.Geodatabase
 	/// <summary>Checking names against a workspace's rules needs the host.</summary>
 	public class FieldCheckerClass : FieldChecker
 	{
-		public IWorkspace ValidateWorkspace { get; set; }
+		public IWorkspace ValidateWorkspace { set { } }
 		public void Validate(IFields fields, out IEnumFieldError error, out IFields fixedFields) { throw Host.Needed("Field validation"); }
 		public void ValidateTableName(string t, out string f) { throw Host.Needed("Table name validation"); }
 	}
@@ -450,10 +450,10 @@ namespace ESRI.ArcGIS.Geodatabase
 		public IFeatureCursor GetFeatures(IFeatureClass featureClass, ref int[] fids, bool Recycling) { throw Host.Needed("Fetching features by ID"); }
 	}
 
-	/// <summary>A query filter that keeps its where clause.</summary>
+	/// <summary>A query filter; its where clause is for the host's searches.</summary>
 	public class QueryFilterClass : IQueryFilter
 	{
-		public string WhereClause { get; set; }
+		public string WhereClause { set { } }
 	}
 
 	/// <summary>Dataset types.</summary>

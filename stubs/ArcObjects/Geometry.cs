@@ -231,7 +231,7 @@ namespace ESRI.ArcGIS.Geometry
 
 		public int FactoryCode { get; }
 		public string Name { get; }
-		public bool IsHighPrecision { get; set; }
+		public bool IsHighPrecision { set { } }
 
 		public void GetDomain(out double XMin, out double XMax, out double YMin, out double YMax)
 		{
