@@ -119,8 +119,8 @@ namespace ESRI.ArcGIS.Carto
 	}
 
 	/// <summary>
-	/// A feature layer that keeps the members it is read by. Dataset members come from its feature
-	/// class; selection and definition-query work need the host.
+	/// A feature layer that keeps what is read of it. Dataset members come from its feature class;
+	/// selection and definition-query work need the host.
 	/// </summary>
 	public class FeatureLayerClass : IGeoFeatureLayer, IFeatureSelection, IFeatureLayerDefinition, IDisplayRelationshipClass,
 		IDataset, IGeoDataset, ITable, IDataLayer2

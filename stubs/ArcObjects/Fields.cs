@@ -67,7 +67,7 @@ namespace ESRI.ArcGIS.Geodatabase
 		}
 	}
 
-	/// <summary>A geometry definition; what is set is for the host, which reads it.</summary>
+	/// <summary>A geometry definition; only the host reads what is set, so the stand-in keeps none of it.</summary>
 	internal class GeometryDefClass : IGeometryDefEdit
 	{
 		public esriGeometryType GeometryType { set { } }
