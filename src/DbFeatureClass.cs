@@ -274,6 +274,10 @@ namespace Seldanix.GISquirrel
                 }
 
                 _connectionFile = value;
+                // The database helper and the default schemas belong to the earlier connection.
+                _db = null;
+                _userDefaultSchema = null;
+                _globalDefaultSchema = null;
                 // A null value throws here, after _connectionFile has already been replaced.
                 _catalog = _connectionFile.Database;
                 _name = QualifyName(_name, false);

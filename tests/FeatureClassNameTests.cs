@@ -20,5 +20,17 @@ namespace Seldanix.GISquirrel.Tests
             Assert.Equal("\"roads\"", fc.DataSource);
             Assert.Equal("\"roads\"", fc.UnqualifiedName);
         }
+
+        [Fact]
+        public void NamesAreStrippedByTheNewConnectionsRulesOnceTheConnectionIsChanged()
+        {
+            DbFeatureClass fc = new DbFeatureClass(new ConnectionFile("sqlhost", "gis", AuthenticationType.DatabaseAuthentication, "u", "p", DatabaseType.MssqlSpatial)) { DataSourceSchema = "public" };
+            fc.DataSource = "[public].[roads]";
+
+            fc.ConnectionFile = new ConnectionFile("localhost", 5432, SslMode.Disable, "gis", "u", "p");
+            fc.DataSource = "\"public\".\"roads\"";
+
+            Assert.Equal("\"roads\"", fc.DataSource);
+        }
     }
 }
