@@ -136,9 +136,9 @@ namespace Seldanix.GISquirrel
             bool proceed = false;
             bool success = false;
 
+            DbBaseClass dbb = DbFactory.CreateDb(_connectionFile);
             try
             {
-                DbBaseClass dbb = DbFactory.CreateDb(_connectionFile);
                 dbb.OpenConnection();
 
                 // Identifiers are unquoted before the catalog lookup, which compares raw names.
@@ -176,6 +176,10 @@ namespace Seldanix.GISquirrel
             catch
             {
                 throw;
+            }
+            finally
+            {
+                dbb.CloseConnection();
             }
         }
 
