@@ -496,9 +496,8 @@ namespace Seldanix.GISquirrel
             }
         }
         /// <summary>
-        /// Unlike the other queries, this command is not enlisted in _dbTransaction, so it can fail
-        /// while a transaction is open on the connection. The caller must close the returned
-        /// reader.
+        /// Like the other queries, this command is enlisted in _dbTransaction when one is open on
+        /// the connection. The caller must close the returned reader.
         /// </summary>
         internal override IDataReader FeatureCountBySrid(DbFeatureClass dbFClass)
         {
@@ -509,6 +508,8 @@ namespace Seldanix.GISquirrel
                 {
                     using (SqlCommand cmd = _dbConnection.CreateCommand())
                     {
+                        if (_dbTransaction != null)
+                            cmd.Transaction = _dbTransaction;
                         cmd.CommandTimeout = Seldanix.GISquirrel.Properties.Settings.Default.CommandTimeout;
                         cmd.CommandText = string.Format("SELECT {0}.STSrid AS STSrid,COUNT(*) AS count FROM {1}  GROUP BY {0}.STSrid", QuoteIdentifier(dbFClass.GeometryColumn), QualifyTableName(dbFClass.DataSourceSchema, dbFClass.DataSource, true));
                         dr = cmd.ExecuteReader();
