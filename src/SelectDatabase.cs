@@ -80,7 +80,8 @@ namespace Seldanix.GISquirrel
                     // IntPtr.Zero.
                     var wndOwner = new System.Windows.Interop.WindowInteropHelper(_selectDbTypeWindow)
                                      {Owner = owner.Equals(IntPtr.Zero) ? new IntPtr(app.hWnd) : owner};
-                    _selectDbTypeWindow.Owner = owningWindow;
+                    if (owningWindow != null)
+                        _selectDbTypeWindow.Owner = owningWindow;
                     _selectDbTypeWindow.ShowDialog();
                 }
                 catch
