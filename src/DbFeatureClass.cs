@@ -102,8 +102,14 @@ namespace Seldanix.GISquirrel
                     _db = DbFactory.CreateDb(_connectionFile);
 
                 _db.OpenConnection();
-                dbFClass = _db.DatasetDetails(datasetName);
-                _db.CloseConnection();
+                try
+                {
+                    dbFClass = _db.DatasetDetails(datasetName);
+                }
+                finally
+                {
+                    _db.CloseConnection();
+                }
 
                 if (dbFClass == null)
                     return;
