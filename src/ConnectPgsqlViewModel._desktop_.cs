@@ -110,10 +110,14 @@ namespace Seldanix.GISquirrel
                     // Check if it is a PostGIS database
                     DbBaseClass db = DbFactory.CreateDb(_connection);
                     db.OpenConnection();
-                    // The type reported by the database replaces the PostGIS default, so the
-                    // metadata check runs against what the server actually is.
-                    _connection.DatabaseType = db.DatabaseType();
-                    db.CloseConnection();
+                    try {
+                        // The type reported by the database replaces the PostGIS default, so the
+                        // metadata check runs against what the server actually is.
+                        _connection.DatabaseType = db.DatabaseType();
+                    }
+                    finally {
+                        db.CloseConnection();
+                    }
 
                     // Check if Squirrel can work with the database
                     if (GISquirrelUtilities.CheckMetadataTable(db, true)) {
