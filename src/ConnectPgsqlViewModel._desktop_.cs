@@ -310,6 +310,7 @@ namespace Seldanix.GISquirrel
             // Create connection
             NpgsqlConnection conn;
             if (connFile != null) {
+                string database = connFile.Database;
                 // A missing database name forces template1, so the connection string always names
                 // a database.
                 resetDatabase |= String.IsNullOrEmpty(connFile.Database);
@@ -322,11 +323,11 @@ namespace Seldanix.GISquirrel
                         connFile.Server, connFile.Port, connFile.Database, connFile.Username, connFile.Password, Enum.GetName(typeof(SslMode), connFile.SslMode)));
                 }
                 finally {
-                    // Cleared in finally so template1 never stays in the connection file, even if
+                    // Put back in finally so template1 never stays in the connection file, even if
                     // building the connection throws. When a reset was requested, a database
-                    // already entered is cleared as well.
+                    // already entered is kept.
                     if (resetDatabase) {
-                        connFile.Database = null;
+                        connFile.Database = database;
                     }
                 }
             } 
