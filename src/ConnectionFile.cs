@@ -270,7 +270,7 @@ namespace Seldanix.GISquirrel
         {
             get
             {
-                if (ValidateServer() == null && ValidateUsername() == null && ValidatePassword() == null && ValidateDatabase() == null && ValidateConnectionFile() == null)
+                if (ValidateServer() == null && ValidatePort() == null && ValidateUsername() == null && ValidatePassword() == null && ValidateDatabase() == null && ValidateConnectionFile() == null)
                 {
                     return null;
                 }
