@@ -247,7 +247,7 @@ namespace Seldanix.GISquirrel
 					// Spaces are stripped from the sets because " |" is always added as its own
 					// alternative.
 					var invalidStartCharactersNoSpaces = InvalidStartingCharacters.Replace(" ", String.Empty);
-					if (!String.IsNullOrEmpty(InvalidStartingCharacters))
+					if (!String.IsNullOrEmpty(invalidStartCharactersNoSpaces))
 						regexExpression.AppendFormat(@"(^({0})|", (" |" + string.Join("|", invalidStartCharactersNoSpaces.ToCharArray().Select(c => Regex.Escape(c.ToString())).ToArray())));
 
 					var invalidCharactersNoSpaces = InvalidCharacters.Replace(" ", String.Empty);
