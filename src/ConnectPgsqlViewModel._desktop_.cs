@@ -35,7 +35,7 @@ namespace Seldanix.GISquirrel
             ConnectionFile cf = null;
             // A remembered file is reused only if it is a PostGIS connection; any other type falls
             // back to the defaults below.
-            if (!String.IsNullOrEmpty(Settings.Default.LastUsedConnectionFile)) {
+            if (!String.IsNullOrEmpty(Settings.Default.LastUsedConnectionFile) && System.IO.File.Exists(Settings.Default.LastUsedConnectionFile)) {
                 cf = new ConnectionFile(Settings.Default.LastUsedConnectionFile);
                 if (cf.DatabaseType != DatabaseType.PostGis)
                     cf = null;
