@@ -317,7 +317,7 @@ namespace Seldanix.GISquirrel
 
                // The schema list is loaded on first use. If it cannot be loaded, the value is not
                // applied.
-               if (BulkImportViewModel.Instance._dbSchemas == null || BulkImportViewModel.Instance.RefreshSchemas())
+               if (BulkImportViewModel.Instance._dbSchemas != null || BulkImportViewModel.Instance.RefreshSchemas())
                {
                   string s = BulkImportViewModel.Instance._dbSchemas.FirstOrDefault(c => string.Equals(c, value));
 
