@@ -1461,9 +1461,9 @@ namespace Seldanix.GISquirrel
       }
 
       /// <summary>
-      /// A null connection or the current one does nothing. The new connection is remembered in the
-      /// settings only when its metadata check passes. The field values are replaced before the
-      /// check, so a failed check still leaves the dialog pointing at the new database.
+      /// A null connection or the current one does nothing. The dialog switches to the new
+      /// connection, and remembers it in the settings, only when its metadata check passes; a
+      /// failed check leaves the dialog on its database, and an error it throws is shown.
       /// </summary>
       private void SwitchDatabase(ConnectionFile connFile)
       {
@@ -1473,11 +1473,12 @@ namespace Seldanix.GISquirrel
 
             try
             {
-               _connectionFile = connFile;
-               _db = DbFactory.CreateDb(_connectionFile);
+               DbBaseClass db = DbFactory.CreateDb(connFile);
 
-               if (GISquirrelUtilities.CheckMetadataTable(_db, true))
+               if (GISquirrelUtilities.CheckMetadataTable(db, true))
                {
+                  _connectionFile = connFile;
+                  _db = db;
                   Settings.Default.LastUsedConnectionFile = _connectionFile.File;
                   Settings.Default.LastUsedDatabaseType = Enum.GetName(typeof(DatabaseType), _connectionFile.DatabaseType);
                   Settings.Default.Save();
@@ -1513,6 +1514,12 @@ namespace Seldanix.GISquirrel
                      InitializeImportDatasets();
                   }
                }
+            }
+            catch (Exception ex)
+            {
+               MessageBox.Show(string.Format("Failed to connect to database ({0} on server {1}):\n\n{2}",
+                                             connFile.Database, connFile.Server, ex.Message),
+                               Resources.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             finally
             {
@@ -1585,8 +1592,9 @@ namespace Seldanix.GISquirrel
       }
 
       /// <summary>
-      /// Makes a test connection and saves the settings. Only rows with a layer are handed over, so
-      /// the placeholder row is never passed on.
+      /// Makes a test connection and saves the settings; when that fails, the error is shown and the
+      /// dialog stays open. Only rows with a layer are handed over, so the placeholder row is never
+      /// passed on.
       /// </summary>
       private void OkCommandClick(object param)
       {
@@ -1602,6 +1610,7 @@ namespace Seldanix.GISquirrel
          catch (Exception ex)
          {
             MessageBox.Show("Server responded with an error: " + ex.Message, Resources.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Stop);
+            return;
          }
 
          if (CloseBulkImportWindowEvent != null)
