@@ -272,8 +272,9 @@ namespace Seldanix.GISquirrel
         /// <summary>
         /// For an existing view, walks the elements backward, so ViewSchema and ViewName are
         /// compared before Command. A changed schema or name turns ALTER into CREATE, because the
-        /// view is then created under the new name. Empty elements are restored from the backup. A
-        /// new view returns the SQL as typed.
+        /// view is then created under the new name, which the header takes from the schema and view
+        /// name fields. Empty elements are restored from the backup. A new view returns the SQL as
+        /// typed.
         /// </summary>
         private string ComposeFinalViewDefintion()
         {
@@ -289,14 +290,14 @@ namespace Seldanix.GISquirrel
                             if (_dbFeatureClass.DataSourceSchema != _viewStatementElementsBackup[i].Value)
                             {
                                 schemaOrViewChanged = true;
-                                _dbFeatureClass.DataSourceSchema = current.Value;
+                                _viewStatementElements[i] = new DbBaseClass.SqlViewStatementElement(current.Name, _dbFeatureClass.DataSourceSchema);
                             }
                             continue;
                         case "ViewName":
                             if (_dbFeatureClass.DataSource != _viewStatementElementsBackup[i].Value)
                             {
                                 schemaOrViewChanged = true;
-                                _dbFeatureClass.DataSource = current.Value;
+                                _viewStatementElements[i] = new DbBaseClass.SqlViewStatementElement(current.Name, _dbFeatureClass.DataSource);
                             }
                             continue;
                         case "Command":
