@@ -986,6 +986,7 @@ namespace Seldanix.GISquirrel
                {
                   object o;
 
+                  selSet.Reset();
                   while ((o = selSet.Next()) != null)
                   {
                      if (o as IGeoFeatureLayer != null)
@@ -1070,6 +1071,7 @@ namespace Seldanix.GISquirrel
                {
                   object o;
 
+                  selSet.Reset();
                   while ((o = selSet.Next()) != null)
                   {
                      IGeoFeatureLayer il = o as IGeoFeatureLayer;

@@ -152,10 +152,11 @@ namespace ESRI.ArcGIS.esriSystem
 		object GetProperty(string name);
 	}
 
-	/// <summary>A set of objects; Next returns null at the end.</summary>
+	/// <summary>A set of objects; Next returns null at the end, Reset starts it again.</summary>
 	public interface ISet
 	{
 		object Next();
+		void Reset();
 	}
 
 	/// <summary>A progress bar.</summary>
