@@ -1691,7 +1691,7 @@ namespace Seldanix.GISquirrel
       /// <summary>
       /// Builds the combined error text of all rows, one line per row, with trailing line breaks
       /// removed. An empty result enables OK. While the placeholder row may exist, the last row is
-      /// left out and at least one row must have a layer.
+      /// left out when it has no layer, and at least one row must have a layer.
       /// </summary>
       private string ValidateImportFeatureClasses()
       {
@@ -1703,7 +1703,7 @@ namespace Seldanix.GISquirrel
             if (!_importDatasets.Any(ids => ids.Layer != null))
                return "No datasets selected";
 
-            return _importDatasets.Take(_importDatasets.Count() - 1).Aggregate(new StringBuilder(), (sb, il) => sb.AppendLine(il.Error)).ToString().TrimEnd('\r', '\n');
+            return _importDatasets.Take(_importDatasets.Count() - (_importDatasets.Last().Layer == null ? 1 : 0)).Aggregate(new StringBuilder(), (sb, il) => sb.AppendLine(il.Error)).ToString().TrimEnd('\r', '\n');
          }
 
          return _importDatasets.Aggregate(new StringBuilder(), (sb, il) => sb.AppendLine(il.Error)).ToString().TrimEnd('\r', '\n');
