@@ -82,13 +82,13 @@ namespace Seldanix.GISquirrel
         }
 
         /// <summary>
-        /// A key released with a check box as the source flips it. A null IsChecked stays null,
-        /// since negating a null bool? gives null.
+        /// The space bar released with a check box as the source flips it; keys that only move the
+        /// focus leave it. A null IsChecked stays null, since negating a null bool? gives null.
         /// </summary>
-        private void DataGridAutoCommitCheckBoxColumn_KeyUp(object sender, RoutedEventArgs e)
+        private void DataGridAutoCommitCheckBoxColumn_KeyUp(object sender, KeyEventArgs e)
         {
             CheckBox checkBox = e.OriginalSource as CheckBox;
-            if (checkBox != null)
+            if (checkBox != null && e.Key == Key.Space)
             {
                 checkBox.IsChecked = !checkBox.IsChecked;
             }
