@@ -1226,6 +1226,7 @@ namespace Seldanix.GISquirrel
                      layerFile.Open(obj.FullName);
 
                      IGeoFeatureLayer fLayer = layerFile.Layer as IGeoFeatureLayer;
+                     layerFile.Close();
 
                      if (fLayer != null)
                      {

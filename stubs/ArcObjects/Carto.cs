@@ -88,6 +88,7 @@ namespace ESRI.ArcGIS.Carto
 	/// <summary>A layer file on disk.</summary>
 	public interface ILayerFile
 	{
+		void Close();
 		ILayer Layer { get; }
 		void Open(string Filename);
 	}
@@ -165,6 +166,7 @@ namespace ESRI.ArcGIS.Carto
 	/// <summary>A layer file; reading one needs the host.</summary>
 	public class LayerFileClass : ILayerFile
 	{
+		public void Close() { }
 		public ILayer Layer { get; }
 		public void Open(string Filename) { throw Host.Needed("Reading a layer file"); }
 	}
