@@ -1234,7 +1234,7 @@ namespace Seldanix.GISquirrel
 
                         if (layer != null)
                         {
-                           ReplaceDataset(ids, fLayer);
+                           ReplaceDataset(ids, layer);
                         }
                         else
                         {
