@@ -460,11 +460,12 @@ namespace Seldanix.GISquirrel
                 if (spatialRef != null)
                 {
                     // Factory code 0 means the chosen system is not built in; it is replaced by
-                    // Unknown and the user is warned. Here no change notice is raised.
+                    // Unknown and the user is warned.
                     if (spatialRef.FactoryCode == 0)
                     {
                         MessageBox.Show(string.Format("'{0}' is not a built-in ArcGIS coordinate system.", spatialRef.Name), Properties.Resources.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Exclamation);
                         this.SpatialReference = new UnknownCoordinateSystemClass();
+                        OnPropertyChanged("SpatialReference");
                     }
                     else
                     {
