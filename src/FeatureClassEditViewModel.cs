@@ -143,10 +143,10 @@ namespace Seldanix.GISquirrel
                     OnPropertyChanged("SpatialReference");
                 }
 
-                // The test reads UserDefaultSchema, yet the value assigned is GlobalDefaultSchema.
+                // The user's default schema is preselected when the database reports one.
                 if (_dbFeatureClass.UserDefaultSchema != null)
                 {
-                    _dbFeatureClass.DataSourceSchema = _dbFeatureClass.GlobalDefaultSchema;
+                    _dbFeatureClass.DataSourceSchema = _dbFeatureClass.UserDefaultSchema;
                     OnPropertyChanged("DbTables");
                 }
             }
