@@ -194,8 +194,14 @@ namespace Seldanix.GISquirrel
                 // raised afterwards.
                 DbBaseClass db = DbFactory.CreateDb(_dbFeatureClass.ConnectionFile);
                 db.OpenConnection();
-                _dbFeatureClass.DataSourceType = db.GetDataSourceType(_dbFeatureClass);
-                db.CloseConnection();
+                try
+                {
+                    _dbFeatureClass.DataSourceType = db.GetDataSourceType(_dbFeatureClass);
+                }
+                finally
+                {
+                    db.CloseConnection();
+                }
 
                 Properties.Settings.Default.Save();
             }
