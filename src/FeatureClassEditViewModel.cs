@@ -190,8 +190,7 @@ namespace Seldanix.GISquirrel
             try
             {
                 // A separate connection is used here to record the data source type before saving
-                // settings; a failure is only shown to the user, and the close event is still
-                // raised afterwards.
+                // settings; a failure is shown to the user, and the dialog stays open.
                 DbBaseClass db = DbFactory.CreateDb(_dbFeatureClass.ConnectionFile);
                 db.OpenConnection();
                 try
@@ -208,6 +207,7 @@ namespace Seldanix.GISquirrel
             catch (Exception ex)
             {
                 System.Windows.MessageBox.Show(string.Format("Server responded with an error: {0}", ex.Message), Properties.Resources.ApplicationName, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);
+                return;
             }
 
             if (CloseFeatureClassWindowEvent != null)
