@@ -569,13 +569,15 @@ namespace Seldanix.GISquirrel
             // ShowDialog returns a nullable bool; cancelling returns false and nothing changes.
             if (openFileDialog.ShowDialog().Value)
             {
-                _dbFeatureClass.ConnectionFile = new ConnectionFile(openFileDialog.FileName);
-                // _db and the connection file are replaced before the metadata check, so a failed
-                // check still leaves them pointing at the new file.
-                _db = DbFactory.CreateDb(_dbFeatureClass.ConnectionFile);
+                ConnectionFile connectionFile = new ConnectionFile(openFileDialog.FileName);
+                // _db and the connection file are replaced only when the metadata check passes, so
+                // a failed check leaves the dialog on its database.
+                DbBaseClass db = DbFactory.CreateDb(connectionFile);
                 // check for the metadata table
-                if (GISquirrelUtilities.CheckMetadataTable(_db, true))
+                if (GISquirrelUtilities.CheckMetadataTable(db, true))
                 {
+                    _dbFeatureClass.ConnectionFile = connectionFile;
+                    _db = db;
                     _dbFeatureClass.DataSourceSchema = _dbFeatureClass.UserDefaultSchema;
                     Properties.Settings.Default.LastUsedConnectionFile = _dbFeatureClass.ConnectionFile.File;
                     // Cached schemas and names belong to the previous database; clearing them
