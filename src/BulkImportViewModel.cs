@@ -317,7 +317,7 @@ namespace Seldanix.GISquirrel
 
                // The schema list is loaded on first use. If it cannot be loaded, the value is not
                // applied.
-               if (BulkImportViewModel.Instance._dbSchemas == null || BulkImportViewModel.Instance.RefreshSchemas())
+               if (BulkImportViewModel.Instance._dbSchemas != null || BulkImportViewModel.Instance.RefreshSchemas())
                {
                   string s = BulkImportViewModel.Instance._dbSchemas.FirstOrDefault(c => string.Equals(c, value));
 
@@ -986,6 +986,7 @@ namespace Seldanix.GISquirrel
                {
                   object o;
 
+                  selSet.Reset();
                   while ((o = selSet.Next()) != null)
                   {
                      if (o as IGeoFeatureLayer != null)
@@ -1070,6 +1071,7 @@ namespace Seldanix.GISquirrel
                {
                   object o;
 
+                  selSet.Reset();
                   while ((o = selSet.Next()) != null)
                   {
                      IGeoFeatureLayer il = o as IGeoFeatureLayer;
@@ -1224,6 +1226,7 @@ namespace Seldanix.GISquirrel
                      layerFile.Open(obj.FullName);
 
                      IGeoFeatureLayer fLayer = layerFile.Layer as IGeoFeatureLayer;
+                     layerFile.Close();
 
                      if (fLayer != null)
                      {
@@ -1231,7 +1234,7 @@ namespace Seldanix.GISquirrel
 
                         if (layer != null)
                         {
-                           ReplaceDataset(ids, fLayer);
+                           ReplaceDataset(ids, layer);
                         }
                         else
                         {
@@ -1461,9 +1464,9 @@ namespace Seldanix.GISquirrel
       }
 
       /// <summary>
-      /// A null connection or the current one does nothing. The new connection is remembered in the
-      /// settings only when its metadata check passes. The field values are replaced before the
-      /// check, so a failed check still leaves the dialog pointing at the new database.
+      /// A null connection or the current one does nothing. The dialog switches to the new
+      /// connection, and remembers it in the settings, only when its metadata check passes; a
+      /// failed check leaves the dialog on its database, and an error it throws is shown.
       /// </summary>
       private void SwitchDatabase(ConnectionFile connFile)
       {
@@ -1473,11 +1476,12 @@ namespace Seldanix.GISquirrel
 
             try
             {
-               _connectionFile = connFile;
-               _db = DbFactory.CreateDb(_connectionFile);
+               DbBaseClass db = DbFactory.CreateDb(connFile);
 
-               if (GISquirrelUtilities.CheckMetadataTable(_db, true))
+               if (GISquirrelUtilities.CheckMetadataTable(db, true))
                {
+                  _connectionFile = connFile;
+                  _db = db;
                   Settings.Default.LastUsedConnectionFile = _connectionFile.File;
                   Settings.Default.LastUsedDatabaseType = Enum.GetName(typeof(DatabaseType), _connectionFile.DatabaseType);
                   Settings.Default.Save();
@@ -1513,6 +1517,12 @@ namespace Seldanix.GISquirrel
                      InitializeImportDatasets();
                   }
                }
+            }
+            catch (Exception ex)
+            {
+               MessageBox.Show(string.Format("Failed to connect to database ({0} on server {1}):\n\n{2}",
+                                             connFile.Database, connFile.Server, ex.Message),
+                               Resources.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             finally
             {
@@ -1585,8 +1595,9 @@ namespace Seldanix.GISquirrel
       }
 
       /// <summary>
-      /// Makes a test connection and saves the settings. Only rows with a layer are handed over, so
-      /// the placeholder row is never passed on.
+      /// Makes a test connection and saves the settings; when that fails, the error is shown and the
+      /// dialog stays open. Only rows with a layer are handed over, so the placeholder row is never
+      /// passed on.
       /// </summary>
       private void OkCommandClick(object param)
       {
@@ -1602,6 +1613,7 @@ namespace Seldanix.GISquirrel
          catch (Exception ex)
          {
             MessageBox.Show("Server responded with an error: " + ex.Message, Resources.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Stop);
+            return;
          }
 
          if (CloseBulkImportWindowEvent != null)
@@ -1680,7 +1692,7 @@ namespace Seldanix.GISquirrel
       /// <summary>
       /// Builds the combined error text of all rows, one line per row, with trailing line breaks
       /// removed. An empty result enables OK. While the placeholder row may exist, the last row is
-      /// left out and at least one row must have a layer.
+      /// left out when it has no layer, and at least one row must have a layer.
       /// </summary>
       private string ValidateImportFeatureClasses()
       {
@@ -1692,7 +1704,7 @@ namespace Seldanix.GISquirrel
             if (!_importDatasets.Any(ids => ids.Layer != null))
                return "No datasets selected";
 
-            return _importDatasets.Take(_importDatasets.Count() - 1).Aggregate(new StringBuilder(), (sb, il) => sb.AppendLine(il.Error)).ToString().TrimEnd('\r', '\n');
+            return _importDatasets.Take(_importDatasets.Count() - (_importDatasets.Last().Layer == null ? 1 : 0)).Aggregate(new StringBuilder(), (sb, il) => sb.AppendLine(il.Error)).ToString().TrimEnd('\r', '\n');
          }
 
          return _importDatasets.Aggregate(new StringBuilder(), (sb, il) => sb.AppendLine(il.Error)).ToString().TrimEnd('\r', '\n');

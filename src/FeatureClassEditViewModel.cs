@@ -143,10 +143,10 @@ namespace Seldanix.GISquirrel
                     OnPropertyChanged("SpatialReference");
                 }
 
-                // The test reads UserDefaultSchema, yet the value assigned is GlobalDefaultSchema.
+                // The user's default schema is preselected when the database reports one.
                 if (_dbFeatureClass.UserDefaultSchema != null)
                 {
-                    _dbFeatureClass.DataSourceSchema = _dbFeatureClass.GlobalDefaultSchema;
+                    _dbFeatureClass.DataSourceSchema = _dbFeatureClass.UserDefaultSchema;
                     OnPropertyChanged("DbTables");
                 }
             }
@@ -190,18 +190,24 @@ namespace Seldanix.GISquirrel
             try
             {
                 // A separate connection is used here to record the data source type before saving
-                // settings; a failure is only shown to the user, and the close event is still
-                // raised afterwards.
+                // settings; a failure is shown to the user, and the dialog stays open.
                 DbBaseClass db = DbFactory.CreateDb(_dbFeatureClass.ConnectionFile);
                 db.OpenConnection();
-                _dbFeatureClass.DataSourceType = db.GetDataSourceType(_dbFeatureClass);
-                db.CloseConnection();
+                try
+                {
+                    _dbFeatureClass.DataSourceType = db.GetDataSourceType(_dbFeatureClass);
+                }
+                finally
+                {
+                    db.CloseConnection();
+                }
 
                 Properties.Settings.Default.Save();
             }
             catch (Exception ex)
             {
                 System.Windows.MessageBox.Show(string.Format("Server responded with an error: {0}", ex.Message), Properties.Resources.ApplicationName, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);
+                return;
             }
 
             if (CloseFeatureClassWindowEvent != null)
@@ -460,11 +466,12 @@ namespace Seldanix.GISquirrel
                 if (spatialRef != null)
                 {
                     // Factory code 0 means the chosen system is not built in; it is replaced by
-                    // Unknown and the user is warned. Here no change notice is raised.
+                    // Unknown and the user is warned.
                     if (spatialRef.FactoryCode == 0)
                     {
                         MessageBox.Show(string.Format("'{0}' is not a built-in ArcGIS coordinate system.", spatialRef.Name), Properties.Resources.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Exclamation);
                         this.SpatialReference = new UnknownCoordinateSystemClass();
+                        OnPropertyChanged("SpatialReference");
                     }
                     else
                     {
@@ -562,13 +569,15 @@ namespace Seldanix.GISquirrel
             // ShowDialog returns a nullable bool; cancelling returns false and nothing changes.
             if (openFileDialog.ShowDialog().Value)
             {
-                _dbFeatureClass.ConnectionFile = new ConnectionFile(openFileDialog.FileName);
-                // _db and the connection file are replaced before the metadata check, so a failed
-                // check still leaves them pointing at the new file.
-                _db = DbFactory.CreateDb(_dbFeatureClass.ConnectionFile);
+                ConnectionFile connectionFile = new ConnectionFile(openFileDialog.FileName);
+                // _db and the connection file are replaced only when the metadata check passes, so
+                // a failed check leaves the dialog on its database.
+                DbBaseClass db = DbFactory.CreateDb(connectionFile);
                 // check for the metadata table
-                if (GISquirrelUtilities.CheckMetadataTable(_db, true))
+                if (GISquirrelUtilities.CheckMetadataTable(db, true))
                 {
+                    _dbFeatureClass.ConnectionFile = connectionFile;
+                    _db = db;
                     _dbFeatureClass.DataSourceSchema = _dbFeatureClass.UserDefaultSchema;
                     Properties.Settings.Default.LastUsedConnectionFile = _dbFeatureClass.ConnectionFile.File;
                     // Cached schemas and names belong to the previous database; clearing them
