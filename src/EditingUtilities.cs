@@ -780,6 +780,7 @@ namespace Seldanix.GISquirrel
 
                         try
                         {
+                            editedLayer = editDetails.EditLayers[keyValuePair.Key];
                             string whereUpdatedIds;
                             string whereInsertedIds;
                             string whereDeletedIds;
@@ -789,7 +790,6 @@ namespace Seldanix.GISquirrel
                                 out whereDeletedIds);
 
                             Dictionary<int, IFeature> originalFeatures = editDetails.OriginalFeatures[keyValuePair.Key];
-                            editedLayer = editDetails.EditLayers[keyValuePair.Key];
                             IEnvelope editLayerBounds = editDetails.OriginalLayers[keyValuePair.Key].AreaOfInterest;
                             IEnvelope newBounds = null;
 
@@ -956,13 +956,14 @@ namespace Seldanix.GISquirrel
                             }
 
                             // The return value is the layer name and message, separated by a tab.
-                            // The connection opened above is not closed on this path.
+                            // The connection opened above is closed in the finally below.
                             return editedLayer.Name + "\t" + ex.Message;
                         }
                     }
                 }
                 catch
                 {
+                    throw;
                 }
                 finally
                 {
@@ -971,11 +972,11 @@ namespace Seldanix.GISquirrel
                         System.Runtime.InteropServices.Marshal.FinalReleaseComObject(insertedCursor);
                         insertedCursor = null;
                     }
-                }
 
-                if (db != null)
-                {
-                    db.CloseConnection();
+                    if (db != null)
+                    {
+                        db.CloseConnection();
+                    }
                 }
 
                 return string.Empty;

@@ -466,6 +466,22 @@ namespace Seldanix.GISquirrel.Tests
             Assert.Equal("fits", Row("SELECT name FROM {0}.strict"));
         }
 
+        [Fact]
+        public void ABulkSaveThatCannotStartOnItsFirstLayerReportsTheLayer()
+        {
+            // The feature class's table is gone, so the save cannot make its bulk update tables.
+            EditDetails details = EditSession(FeatureClass("dropped", esriGeometryType.esriGeometryPoint));
+            try
+            {
+                Assert.StartsWith("dropped edit\t", EditingUtilities.SaveFeaturesBulk(details, false));
+            }
+            finally
+            {
+                EditingUtilities.EditChanges = null;
+                details.Clear();
+            }
+        }
+
         #endregion
 
         #region Helpers
@@ -549,6 +565,30 @@ namespace Seldanix.GISquirrel.Tests
             fc.GeometryType = geometryType;
             fc.SpatialReference = _spatialReference;
             return fc;
+        }
+
+        /// <summary>
+        /// An edit session on one feature class whose only change is the deletion of its feature 1.
+        /// </summary>
+        private EditDetails EditSession(DbFeatureClass fc)
+        {
+            EditDetails details = EditDetails.Instance;
+            details.OriginalLayers = new List<IGeoFeatureLayer>();
+            details.OriginalLayers.Add(new FeatureLayerClass { Name = fc.DataSource });
+            details.OriginalDbFeatureClasses.Add(fc);
+            details.EditLayers.Add(new FeatureLayerClass { Name = fc.DataSource + " edit", FeatureClass = new EditCopy(Fields()) });
+            details.EditLayerLockable.Add(false);
+            details.EditLayerHasLastEditedByField.Add(false);
+            details.EditLayerHasLastEditedDateField.Add(false);
+            details.EditLayerHasShapeLengthField.Add(false);
+            details.EditLayerHasShapeAreaField.Add(false);
+            details.OriginalFeatures.Add(new Dictionary<int, IFeature> { [1] = Feature("POINT(1 1)", "a", 1) });
+            EditingUtilities.EditChanges = new DataChanges();
+            EditingUtilities.EditChanges.ChangedClasses.Add(new DataChanges.FeatureClassChanges
+            {
+                ClassName = "EDIT", InsertedIds = new Dictionary<int, int>(), UpdatedIds = new Dictionary<int, int>(), DeletedIds = new Dictionary<int, int> { [1] = 1 }
+            });
+            return details;
         }
 
         private IGeometry Geometry(string wkt)
@@ -649,6 +689,18 @@ namespace Seldanix.GISquirrel.Tests
             public int FeatureCount(IQueryFilter QueryFilter) { throw new NotSupportedException(); }
             public IFeatureCursor Insert(bool useBuffering) { throw new NotSupportedException(); }
             public IFeatureCursor Search(IQueryFilter filter, bool Recycling) { throw new NotSupportedException(); }
+        }
+
+        /// <summary>
+        /// A layer's copy in the scratch edit workspace, named as the changes name it.
+        /// </summary>
+        private class EditCopy : SourceFeatureClass, IDataset
+        {
+            public EditCopy(IFields fields) : base(fields) { }
+
+            public string Category { get { return null; } }
+            public string Name { get { return "EDIT"; } }
+            public IWorkspace Workspace { get { return null; } }
         }
 
         #endregion
