@@ -999,7 +999,7 @@ namespace Seldanix.GISquirrel
             {
                 // Save a copy of original features in case of rollback
                 List<Dictionary<int, IFeature>> savedDictionary = new List<Dictionary<int, IFeature>>();
-                savedDictionary.AddRange(editDetails.OriginalFeatures);
+                savedDictionary.AddRange(editDetails.CloneOriginalFeatures());
 
                 DbBaseClass db = DbFactory.CreateDb(editDetails.OriginalDbFeatureClasses[0].ConnectionFile);
                 db.OpenConnection();

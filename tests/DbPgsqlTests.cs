@@ -482,6 +482,27 @@ namespace Seldanix.GISquirrel.Tests
             }
         }
 
+        [Fact]
+        public void AFailedSaveKeepsTheOriginalFeaturesForTheNextSave()
+        {
+            // The deleted feature is still referenced from another table, so the delete fails.
+            CreateTable("parcels", "Point");
+            Sql("INSERT INTO {0}.parcels (geom) VALUES (ST_GeomFromText('POINT(1 1)', 4326))");
+            Sql("CREATE TABLE {0}.owners (parcel integer REFERENCES {0}.parcels (id))");
+            Sql("INSERT INTO {0}.owners VALUES (1)");
+            EditDetails details = EditSession(FeatureClass("parcels", esriGeometryType.esriGeometryPoint));
+            try
+            {
+                Assert.StartsWith("parcels edit\t", EditingUtilities.SaveFeatures(ref details, false));
+                Assert.Equal(new[] { 1 }, details.OriginalFeatures[0].Keys);
+            }
+            finally
+            {
+                EditingUtilities.EditChanges = null;
+                details.Clear();
+            }
+        }
+
         #endregion
 
         #region Helpers
