@@ -1168,6 +1168,7 @@ namespace Seldanix.GISquirrel
                 }
                 catch
                 {
+                    throw;
                 }
                 finally
                 {
@@ -1176,11 +1177,11 @@ namespace Seldanix.GISquirrel
                         System.Runtime.InteropServices.Marshal.FinalReleaseComObject(featureCursor);
                         featureCursor = null;
                     }
-                }
 
-                if (db != null)
-                {
-                    db.CloseConnection();
+                    if (db != null)
+                    {
+                        db.CloseConnection();
+                    }
                 }
 
                 return string.Empty;
