@@ -311,7 +311,7 @@ namespace Seldanix.GISquirrel
             if (StartEditing(groupName, databaseName, string.Empty, ref errors, allFeatures))
             {
                 editLayers = new Dictionary<IGeoFeatureLayer, IGeoFeatureLayer>();
-                for (var i = 0; i < EditDetailsInstance.OriginalLayers.Count; i++)
+                for (var i = 0; i < EditDetailsInstance.EditLayers.Count; i++)
                 {
                     editLayers.Add(EditDetailsInstance.OriginalLayers[i], EditDetailsInstance.EditLayers[i]);
                 }
@@ -343,7 +343,7 @@ namespace Seldanix.GISquirrel
             if (StartEditing(null, null, layerName, ref errors, allFeatures))
             {
                 editLayers = new Dictionary<IGeoFeatureLayer, IGeoFeatureLayer>();
-                for (var i = 0; i < EditDetailsInstance.OriginalLayers.Count; i++)
+                for (var i = 0; i < EditDetailsInstance.EditLayers.Count; i++)
                 {
                     editLayers.Add(EditDetailsInstance.OriginalLayers[i], EditDetailsInstance.EditLayers[i]);
                 }
@@ -381,7 +381,7 @@ namespace Seldanix.GISquirrel
                 originalLayers = new IGeoFeatureLayer[EditDetailsInstance.OriginalLayers.Count + 1];
                 editLayers = new IGeoFeatureLayer[EditDetailsInstance.OriginalLayers.Count + 1];
 
-                for (var i = 0; i < EditDetailsInstance.OriginalLayers.Count; i++)
+                for (var i = 0; i < EditDetailsInstance.EditLayers.Count; i++)
                 {
                     originalLayers[i] = EditDetailsInstance.OriginalLayers[i];
                     editLayers[i] = EditDetailsInstance.EditLayers[i];
@@ -416,7 +416,7 @@ namespace Seldanix.GISquirrel
                 originalLayers = new IGeoFeatureLayer[EditDetailsInstance.OriginalLayers.Count + 1];
                 editLayers = new IGeoFeatureLayer[EditDetailsInstance.OriginalLayers.Count + 1];
 
-                for (var i = 0; i < EditDetailsInstance.OriginalLayers.Count; i++)
+                for (var i = 0; i < EditDetailsInstance.EditLayers.Count; i++)
                 {
                     originalLayers[i] = EditDetailsInstance.OriginalLayers[i];
                     editLayers[i] = EditDetailsInstance.EditLayers[i];
@@ -668,7 +668,7 @@ namespace Seldanix.GISquirrel
                 // resets the flag if starting fails.
                 ApiCall = true;
                 StartEditingLayers(!allFeatures, ref errors, false);
-                return true;
+                return EditDetailsInstance.EditLayers.Count > 0;
             }
             catch (Exception generalException)
             {
@@ -740,6 +740,7 @@ namespace Seldanix.GISquirrel
                             {
                                 // If for some reason we didn't get all the records locked, release them.
                                 UnlockEditingGroup(i, db);
+                                errors.Add(string.Format("Not every feature of {0} could be locked, so it and the layers after it are not being edited.", fl.Name));
 
                                 break;
                             }
@@ -751,6 +752,7 @@ namespace Seldanix.GISquirrel
                             {
                                 // If for some reason we didn't get all the records locked, release them.
                                 UnlockEditingGroup(i, db);
+                                errors.Add(string.Format("Not every feature of {0} could be locked, so it and the layers after it are not being edited.", fl.Name));
 
                                 break;
                             }
