@@ -378,8 +378,8 @@ namespace Seldanix.GISquirrel
 
             if (StartEditing(groupName, databaseName, string.Empty, ref errors, allFeatures))
             {
-                originalLayers = new IGeoFeatureLayer[EditDetailsInstance.OriginalLayers.Count + 1];
-                editLayers = new IGeoFeatureLayer[EditDetailsInstance.OriginalLayers.Count + 1];
+                originalLayers = new IGeoFeatureLayer[EditDetailsInstance.EditLayers.Count];
+                editLayers = new IGeoFeatureLayer[EditDetailsInstance.EditLayers.Count];
 
                 for (var i = 0; i < EditDetailsInstance.EditLayers.Count; i++)
                 {
@@ -413,8 +413,8 @@ namespace Seldanix.GISquirrel
 
             if (StartEditing(null, null, layerName, ref errors, allFeatures))
             {
-                originalLayers = new IGeoFeatureLayer[EditDetailsInstance.OriginalLayers.Count + 1];
-                editLayers = new IGeoFeatureLayer[EditDetailsInstance.OriginalLayers.Count + 1];
+                originalLayers = new IGeoFeatureLayer[EditDetailsInstance.EditLayers.Count];
+                editLayers = new IGeoFeatureLayer[EditDetailsInstance.EditLayers.Count];
 
                 for (var i = 0; i < EditDetailsInstance.EditLayers.Count; i++)
                 {
