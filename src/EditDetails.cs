@@ -183,10 +183,9 @@ namespace Seldanix.GISquirrel
         internal void Clear()
         {
             _editWorkspace = null;
-            // Throws if OriginalLayers was set to null, because the lists are cleared in place
-            // rather than replaced.
-            _originalLayers.Clear();
-            _originaldbFeatureClasses.Clear();
+            // The lists are cleared in place; after OriginalLayers was set to null there are none.
+            if (_originalLayers != null) _originalLayers.Clear();
+            if (_originaldbFeatureClasses != null) _originaldbFeatureClasses.Clear();
             _editLayers.Clear();
             _editLayersLockable.Clear();
             _editLayersHasLastEditedByField.Clear();

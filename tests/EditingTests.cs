@@ -86,5 +86,17 @@ namespace Seldanix.GISquirrel.Tests
             Assert.Empty(details.EditLayerHasShapeLengthField);
             Assert.Empty(details.EditLayerHasShapeAreaField);
         }
+
+        [Fact]
+        public void StoppingASessionWithoutOriginalLayersClearsTheRest()
+        {
+            EditDetails details = EditDetails.Instance;
+            details.EditLayerLockable.Add(true);
+            details.OriginalLayers = null;
+
+            details.Clear();
+
+            Assert.Empty(details.EditLayerLockable);
+        }
     }
 }
