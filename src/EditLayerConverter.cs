@@ -116,8 +116,8 @@ namespace Seldanix.GISquirrel
 
         /// <summary>
         /// Maps a selected display name back to layers: a group name returns every layer in that
-        /// group, a numbered name returns a single layer chosen by its suffix, otherwise all layers
-        /// with that name.
+        /// group, a numbered name that no layer has returns a single layer chosen by its suffix,
+        /// otherwise all layers with that name.
         /// </summary>
         public object ConvertBack(object value, Type targetType, object parameter,
                                   System.Globalization.CultureInfo culture)
@@ -128,7 +128,9 @@ namespace Seldanix.GISquirrel
                 return _layers.FindAll(MatchEditingGroup);
 
             var suffixNum = -1;
-            _layerName = StripLayerNameSuffix(value.ToString(), ref suffixNum);
+            // A layer whose own name ends in " (n)" is matched whole, not by the suffix.
+            if (!_layers.Exists(MatchLayerName))
+                _layerName = StripLayerNameSuffix(value.ToString(), ref suffixNum);
 
             var matchingLayers = _layers.FindAll(MatchLayerName);
 
