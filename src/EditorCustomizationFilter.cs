@@ -44,6 +44,7 @@ namespace Seldanix.GISquirrel
 			// no editing session (EditorCustomizationFilter out of scope)
 			WinApi.ToggleWindowCloseButtonState(new IntPtr(_app.hWnd), false);
 			WinApi.EnableAltF4();
+			GC.SuppressFinalize(this);
 		}
 
 		#region ICustomizationFilter Members
