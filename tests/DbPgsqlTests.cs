@@ -418,6 +418,28 @@ namespace Seldanix.GISquirrel.Tests
             Assert.Equal("0", Row("SELECT COUNT(*) FROM {0}.undone"));
         }
 
+        [Fact]
+        public void ALookupOtherThanTheDomainUnderItsNameGetsTheNextFreeName()
+        {
+            Sql("CREATE TABLE {0}.kinds (domainvalue varchar(10), domainname varchar(50), sortorder integer)");
+            Sql("INSERT INTO {0}.kinds VALUES ('a', 'Alpha', 0)");
+            IFeatureWorkspace workspace = new EditDomainTests.ScratchWorkspace();
+            CodedValueDomainClass other = new CodedValueDomainClass { Name = "kinds", FieldType = esriFieldType.esriFieldTypeString };
+            other.AddCode("b", "Beta");
+            ((IWorkspaceDomains2)workspace).AddDomain(other);
+            IDbCommand command;
+            IDbDataAdapter adapter;
+            _db.CreateDbCommand(_connectionFile, null, out command, out adapter);
+            string error = null;
+
+            IDomain domain = EditingUtilities.CreateCodedDomain(ref workspace, _db, command, new FieldClass { Name = "KIND", Type = esriFieldType.esriFieldTypeString },
+                _schema, "kinds", esriSplitPolicyType.esriSPTDefaultValue, esriMergePolicyType.esriMPTDefaultValue, ref error);
+            command.Connection.Close();
+
+            Assert.Null(error);
+            Assert.Equal("kinds_1", domain.Name);
+        }
+
         #endregion
 
         #region Rules and error paths

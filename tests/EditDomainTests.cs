@@ -11,7 +11,7 @@ namespace Seldanix.GISquirrel.Tests
     public class EditDomainTests
     {
         /// <summary>A scratch workspace; like the host's, it holds one domain per name.</summary>
-        private class ScratchWorkspace : IFeatureWorkspace, IWorkspaceDomains2
+        internal class ScratchWorkspace : IFeatureWorkspace, IWorkspaceDomains2
         {
             private readonly Dictionary<string, IDomain> _domains = new Dictionary<string, IDomain>();
 
