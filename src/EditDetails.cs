@@ -63,7 +63,7 @@ namespace Seldanix.GISquirrel
             get { return _originalLayers; }
             // Setting null also drops the matching DbFeatureClass list. Assigning the same list
             // instance again keeps the existing wrappers. Any other list gets one new
-            // DbFeatureClass per layer, in the same order.
+            // DbFeatureClass per layer, in the same order, and its dataset names are read anew.
             set
             {
                 if (value == null)
@@ -75,6 +75,7 @@ namespace Seldanix.GISquirrel
                 if (!value.Equals(_originalLayers))
                 {
                     _originalLayers = value;
+                    _datasetNames.Clear();
                     _originaldbFeatureClasses = new List<DbFeatureClass>(_originalLayers.Count);
                     foreach (IGeoFeatureLayer lyr in _originalLayers)
                     {
