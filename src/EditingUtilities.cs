@@ -347,9 +347,10 @@ namespace Seldanix.GISquirrel
             }
             else
             {
-                // "false" as a definition expression is meant to hide every feature when the whole
-                // layer is being edited.
-                sqlString = "false";
+                // "1 = 0" as a definition expression hides every feature when the whole layer is
+                // being edited; the databases read it alike, where a bare "false" is no condition
+                // in SQL Server.
+                sqlString = "1 = 0";
             }
 
             ((IFeatureLayerDefinition)featureLayer).DefinitionExpression = sqlString;
