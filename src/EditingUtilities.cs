@@ -257,19 +257,18 @@ namespace Seldanix.GISquirrel
         internal static string LockEditFeatures(DbFeatureClass originalDbFeatureClass, bool lockAll, ref int numAffected,
             ref List<string> featureIds, ref IGeoFeatureLayer geoFeatureLayer)
         {
+            DbBaseClass db = null;
             try
             {
                 // A value of -1 means nothing was locked. It is kept when no IDs are given and
                 // lockAll is false.
                 numAffected = -1;
-                DbBaseClass db = null;
 
                 if (lockAll)
                 {
                     db = DbFactory.CreateDb(originalDbFeatureClass.ConnectionFile);
                     db.OpenConnection();
                     numAffected = db.LockAllFeatures(originalDbFeatureClass);
-                    db.CloseConnection();
 
                     return string.Empty;
                 }
@@ -284,7 +283,6 @@ namespace Seldanix.GISquirrel
                         // IDs are joined into a comma-separated list, for example "4,7,12", and
                         // passed as-is to the database call.
                         numAffected = db.LockSelectedFeatures(originalDbFeatureClass, string.Join(",", featureIds.ToArray()));
-                        db.CloseConnection();
 
                         return string.Empty;
                     }
@@ -295,6 +293,13 @@ namespace Seldanix.GISquirrel
             catch
             {
                 throw;
+            }
+            finally
+            {
+                if (db != null)
+                {
+                    db.CloseConnection();
+                }
             }
         }
 
