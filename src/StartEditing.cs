@@ -67,19 +67,22 @@ namespace Seldanix.GISquirrel
 
 					List<String> errorList = _selectLayerWindowViewModel.ErrorList;
 					// Errors are shown only when some exist. With no editable layers a warning is
-					// shown; with exactly one, the user is asked whether to edit it.
+					// shown; with exactly one, the user is asked whether to edit it. Either way the
+					// picker is not opened when there is nothing left to edit.
 					if (errorList.Count > 0)
 					{
 						String error = String.Join(Environment.NewLine, errorList.ToArray());
 						if (geoFeatureLayers.Count == 0)
 						{
 							MessageBox.Show("There are no editable layers." + "\n" + error, Properties.Resources.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Warning);
+							return;
 						}
 						else if (geoFeatureLayers.Count == 1)
 						{
 							if (MessageBox.Show(error + String.Format("\n{0} is the only editable layer. Do you want to edit layer {0}?", geoFeatureLayers[0].Name), Properties.Resources.ApplicationName, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.No)
 							{
 								geoFeatureLayers.RemoveAt(0);
+								return;
 							}
 						}
 					}
