@@ -63,7 +63,7 @@ namespace Seldanix.GISquirrel
             get { return _originalLayers; }
             // Setting null also drops the matching DbFeatureClass list. Assigning the same list
             // instance again keeps the existing wrappers. Any other list gets one new
-            // DbFeatureClass per layer, in the same order.
+            // DbFeatureClass per layer, in the same order, and its dataset names are read anew.
             set
             {
                 if (value == null)
@@ -75,6 +75,7 @@ namespace Seldanix.GISquirrel
                 if (!value.Equals(_originalLayers))
                 {
                     _originalLayers = value;
+                    _datasetNames.Clear();
                     _originaldbFeatureClasses = new List<DbFeatureClass>(_originalLayers.Count);
                     foreach (IGeoFeatureLayer lyr in _originalLayers)
                     {
@@ -183,10 +184,9 @@ namespace Seldanix.GISquirrel
         internal void Clear()
         {
             _editWorkspace = null;
-            // Throws if OriginalLayers was set to null, because the lists are cleared in place
-            // rather than replaced.
-            _originalLayers.Clear();
-            _originaldbFeatureClasses.Clear();
+            // The lists are cleared in place; after OriginalLayers was set to null there are none.
+            if (_originalLayers != null) _originalLayers.Clear();
+            if (_originaldbFeatureClasses != null) _originaldbFeatureClasses.Clear();
             _editLayers.Clear();
             _editLayersLockable.Clear();
             _editLayersHasLastEditedByField.Clear();

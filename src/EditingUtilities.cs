@@ -257,19 +257,18 @@ namespace Seldanix.GISquirrel
         internal static string LockEditFeatures(DbFeatureClass originalDbFeatureClass, bool lockAll, ref int numAffected,
             ref List<string> featureIds, ref IGeoFeatureLayer geoFeatureLayer)
         {
+            DbBaseClass db = null;
             try
             {
                 // A value of -1 means nothing was locked. It is kept when no IDs are given and
                 // lockAll is false.
                 numAffected = -1;
-                DbBaseClass db = null;
 
                 if (lockAll)
                 {
                     db = DbFactory.CreateDb(originalDbFeatureClass.ConnectionFile);
                     db.OpenConnection();
                     numAffected = db.LockAllFeatures(originalDbFeatureClass);
-                    db.CloseConnection();
 
                     return string.Empty;
                 }
@@ -284,7 +283,6 @@ namespace Seldanix.GISquirrel
                         // IDs are joined into a comma-separated list, for example "4,7,12", and
                         // passed as-is to the database call.
                         numAffected = db.LockSelectedFeatures(originalDbFeatureClass, string.Join(",", featureIds.ToArray()));
-                        db.CloseConnection();
 
                         return string.Empty;
                     }
@@ -295,6 +293,13 @@ namespace Seldanix.GISquirrel
             catch
             {
                 throw;
+            }
+            finally
+            {
+                if (db != null)
+                {
+                    db.CloseConnection();
+                }
             }
         }
 
@@ -347,9 +352,10 @@ namespace Seldanix.GISquirrel
             }
             else
             {
-                // "false" as a definition expression is meant to hide every feature when the whole
-                // layer is being edited.
-                sqlString = "false";
+                // "1 = 0" as a definition expression hides every feature when the whole layer is
+                // being edited; the databases read it alike, where a bare "false" is no condition
+                // in SQL Server.
+                sqlString = "1 = 0";
             }
 
             ((IFeatureLayerDefinition)featureLayer).DefinitionExpression = sqlString;
@@ -780,6 +786,7 @@ namespace Seldanix.GISquirrel
 
                         try
                         {
+                            editedLayer = editDetails.EditLayers[keyValuePair.Key];
                             string whereUpdatedIds;
                             string whereInsertedIds;
                             string whereDeletedIds;
@@ -789,7 +796,6 @@ namespace Seldanix.GISquirrel
                                 out whereDeletedIds);
 
                             Dictionary<int, IFeature> originalFeatures = editDetails.OriginalFeatures[keyValuePair.Key];
-                            editedLayer = editDetails.EditLayers[keyValuePair.Key];
                             IEnvelope editLayerBounds = editDetails.OriginalLayers[keyValuePair.Key].AreaOfInterest;
                             IEnvelope newBounds = null;
 
@@ -956,13 +962,14 @@ namespace Seldanix.GISquirrel
                             }
 
                             // The return value is the layer name and message, separated by a tab.
-                            // The connection opened above is not closed on this path.
+                            // The connection opened above is closed in the finally below.
                             return editedLayer.Name + "\t" + ex.Message;
                         }
                     }
                 }
                 catch
                 {
+                    throw;
                 }
                 finally
                 {
@@ -971,11 +978,11 @@ namespace Seldanix.GISquirrel
                         System.Runtime.InteropServices.Marshal.FinalReleaseComObject(insertedCursor);
                         insertedCursor = null;
                     }
-                }
 
-                if (db != null)
-                {
-                    db.CloseConnection();
+                    if (db != null)
+                    {
+                        db.CloseConnection();
+                    }
                 }
 
                 return string.Empty;
@@ -998,7 +1005,7 @@ namespace Seldanix.GISquirrel
             {
                 // Save a copy of original features in case of rollback
                 List<Dictionary<int, IFeature>> savedDictionary = new List<Dictionary<int, IFeature>>();
-                savedDictionary.AddRange(editDetails.OriginalFeatures);
+                savedDictionary.AddRange(editDetails.CloneOriginalFeatures());
 
                 DbBaseClass db = DbFactory.CreateDb(editDetails.OriginalDbFeatureClasses[0].ConnectionFile);
                 db.OpenConnection();
@@ -1167,6 +1174,7 @@ namespace Seldanix.GISquirrel
                 }
                 catch
                 {
+                    throw;
                 }
                 finally
                 {
@@ -1175,11 +1183,11 @@ namespace Seldanix.GISquirrel
                         System.Runtime.InteropServices.Marshal.FinalReleaseComObject(featureCursor);
                         featureCursor = null;
                     }
-                }
 
-                if (db != null)
-                {
-                    db.CloseConnection();
+                    if (db != null)
+                    {
+                        db.CloseConnection();
+                    }
                 }
 
                 return string.Empty;

@@ -418,6 +418,28 @@ namespace Seldanix.GISquirrel.Tests
             Assert.Equal("0", Row("SELECT COUNT(*) FROM {0}.undone"));
         }
 
+        [Fact]
+        public void ALookupOtherThanTheDomainUnderItsNameGetsTheNextFreeName()
+        {
+            Sql("CREATE TABLE {0}.kinds (domainvalue varchar(10), domainname varchar(50), sortorder integer)");
+            Sql("INSERT INTO {0}.kinds VALUES ('a', 'Alpha', 0)");
+            IFeatureWorkspace workspace = new EditDomainTests.ScratchWorkspace();
+            CodedValueDomainClass other = new CodedValueDomainClass { Name = "kinds", FieldType = esriFieldType.esriFieldTypeString };
+            other.AddCode("b", "Beta");
+            ((IWorkspaceDomains2)workspace).AddDomain(other);
+            IDbCommand command;
+            IDbDataAdapter adapter;
+            _db.CreateDbCommand(_connectionFile, null, out command, out adapter);
+            string error = null;
+
+            IDomain domain = EditingUtilities.CreateCodedDomain(ref workspace, _db, command, new FieldClass { Name = "KIND", Type = esriFieldType.esriFieldTypeString },
+                _schema, "kinds", esriSplitPolicyType.esriSPTDefaultValue, esriMergePolicyType.esriMPTDefaultValue, ref error);
+            command.Connection.Close();
+
+            Assert.Null(error);
+            Assert.Equal("kinds_1", domain.Name);
+        }
+
         #endregion
 
         #region Rules and error paths
@@ -464,6 +486,43 @@ namespace Seldanix.GISquirrel.Tests
             _db.InsertFeature(fc, null, Feature("POINT(2 2)", "fits", 2), false, null, null, null, false, false);
 
             Assert.Equal("fits", Row("SELECT name FROM {0}.strict"));
+        }
+
+        [Fact]
+        public void ABulkSaveThatCannotStartOnItsFirstLayerReportsTheLayer()
+        {
+            // The feature class's table is gone, so the save cannot make its bulk update tables.
+            EditDetails details = EditSession(FeatureClass("dropped", esriGeometryType.esriGeometryPoint));
+            try
+            {
+                Assert.StartsWith("dropped edit\t", EditingUtilities.SaveFeaturesBulk(details, false));
+            }
+            finally
+            {
+                EditingUtilities.EditChanges = null;
+                details.Clear();
+            }
+        }
+
+        [Fact]
+        public void AFailedSaveKeepsTheOriginalFeaturesForTheNextSave()
+        {
+            // The deleted feature is still referenced from another table, so the delete fails.
+            CreateTable("parcels", "Point");
+            Sql("INSERT INTO {0}.parcels (geom) VALUES (ST_GeomFromText('POINT(1 1)', 4326))");
+            Sql("CREATE TABLE {0}.owners (parcel integer REFERENCES {0}.parcels (id))");
+            Sql("INSERT INTO {0}.owners VALUES (1)");
+            EditDetails details = EditSession(FeatureClass("parcels", esriGeometryType.esriGeometryPoint));
+            try
+            {
+                Assert.StartsWith("parcels edit\t", EditingUtilities.SaveFeatures(ref details, false));
+                Assert.Equal(new[] { 1 }, details.OriginalFeatures[0].Keys);
+            }
+            finally
+            {
+                EditingUtilities.EditChanges = null;
+                details.Clear();
+            }
         }
 
         #endregion
@@ -549,6 +608,30 @@ namespace Seldanix.GISquirrel.Tests
             fc.GeometryType = geometryType;
             fc.SpatialReference = _spatialReference;
             return fc;
+        }
+
+        /// <summary>
+        /// An edit session on one feature class whose only change is the deletion of its feature 1.
+        /// </summary>
+        private EditDetails EditSession(DbFeatureClass fc)
+        {
+            EditDetails details = EditDetails.Instance;
+            details.OriginalLayers = new List<IGeoFeatureLayer>();
+            details.OriginalLayers.Add(new FeatureLayerClass { Name = fc.DataSource });
+            details.OriginalDbFeatureClasses.Add(fc);
+            details.EditLayers.Add(new FeatureLayerClass { Name = fc.DataSource + " edit", FeatureClass = new EditCopy(Fields()) });
+            details.EditLayerLockable.Add(false);
+            details.EditLayerHasLastEditedByField.Add(false);
+            details.EditLayerHasLastEditedDateField.Add(false);
+            details.EditLayerHasShapeLengthField.Add(false);
+            details.EditLayerHasShapeAreaField.Add(false);
+            details.OriginalFeatures.Add(new Dictionary<int, IFeature> { [1] = Feature("POINT(1 1)", "a", 1) });
+            EditingUtilities.EditChanges = new DataChanges();
+            EditingUtilities.EditChanges.ChangedClasses.Add(new DataChanges.FeatureClassChanges
+            {
+                ClassName = "EDIT", InsertedIds = new Dictionary<int, int>(), UpdatedIds = new Dictionary<int, int>(), DeletedIds = new Dictionary<int, int> { [1] = 1 }
+            });
+            return details;
         }
 
         private IGeometry Geometry(string wkt)
@@ -649,6 +732,18 @@ namespace Seldanix.GISquirrel.Tests
             public int FeatureCount(IQueryFilter QueryFilter) { throw new NotSupportedException(); }
             public IFeatureCursor Insert(bool useBuffering) { throw new NotSupportedException(); }
             public IFeatureCursor Search(IQueryFilter filter, bool Recycling) { throw new NotSupportedException(); }
+        }
+
+        /// <summary>
+        /// A layer's copy in the scratch edit workspace, named as the changes name it.
+        /// </summary>
+        private class EditCopy : SourceFeatureClass, IDataset
+        {
+            public EditCopy(IFields fields) : base(fields) { }
+
+            public string Category { get { return null; } }
+            public string Name { get { return "EDIT"; } }
+            public IWorkspace Workspace { get { return null; } }
         }
 
         #endregion
