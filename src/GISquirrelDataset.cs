@@ -89,6 +89,8 @@ namespace Seldanix.GISquirrel {
                     return (IEnvelope)((IClone)_bounds).Clone();
                 }
                 catch {
+                    // An extent that failed to read is not kept; the next access reads it again.
+                    _bounds = null;
                     throw;
                 }
             }
