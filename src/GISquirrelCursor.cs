@@ -262,8 +262,7 @@ namespace Seldanix.GISquirrel
 				_dataReader.GetBytes(GEOM_COLUMN_ORDINAL, 0, buffer, 0, Convert.ToInt32(bytes));
 
 				//Create IWkb interface to turn bytes into geometry
-				if (_wkb == null)
-					_wkb = (IWkb)geometry;
+				_wkb = (IWkb)geometry;
 
 				int Bytestream = Convert.ToInt32(bytes);
 

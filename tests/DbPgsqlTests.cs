@@ -77,6 +77,35 @@ namespace Seldanix.GISquirrel.Tests
         }
 
         [Fact]
+        public void CursorFillsTheGeometryGivenForEachRow()
+        {
+            CreateTable("places", "Point");
+            Sql("INSERT INTO {0}.places (geom, name, count) VALUES (ST_GeomFromText('POINT(1 2)', 4326), 'a', 1), (ST_GeomFromText('POINT(3 4)', 4326), 'b', 2)");
+            DbFeatureClass fc = FeatureClass("places", esriGeometryType.esriGeometryPoint);
+
+            AppSettings settings = AppSettings.Instance(AppSettings.Config.SharedFile);
+            string stored = settings.GetSetting("EvaluationStartDate");
+            try
+            {
+                settings.SaveSetting("EvaluationStartDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+                Licence.Instance.LoadLicenceKey();
+                GISquirrelCursor cursor = new GISquirrelCursor(Fields(), -1, new[] { 0, 1, 2, 3 }, null, fc, null);
+                IPoint first = new PointClass(), second = new PointClass();
+
+                cursor.QueryShape(first);
+                cursor.NextRecord();
+                cursor.QueryShape(second);
+
+                Assert.Equal(new[] { 1.0, 2, 3, 4 }, new[] { first.X, first.Y, second.X, second.Y });
+            }
+            finally
+            {
+                settings.SaveSetting("EvaluationStartDate", stored ?? string.Empty);
+                Licence.Instance.LoadLicenceKey();
+            }
+        }
+
+        [Fact]
         public void ImportCreatesTheTableWithDomainsKeepsSourceIdsAndIndexesIt()
         {
             DropMetadataTables();
