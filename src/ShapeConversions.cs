@@ -453,12 +453,12 @@ namespace Seldanix.GISquirrel {
               pline.SimplifyEx(true);
               continue;
             } else {
-              return null;
+              throw;
             }
           }
         }
       } catch {
-        return null;
+        throw;
       }
     }
 
@@ -576,12 +576,12 @@ namespace Seldanix.GISquirrel {
               polygon.SimplifyEx(true, true, false);
               continue;
             } else {
-              return null;
+              throw;
             }
           }
         }
       }catch{
-        return null;
+        throw;
       }
     }
 
