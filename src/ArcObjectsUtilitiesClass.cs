@@ -313,9 +313,8 @@ namespace Seldanix.GISquirrel
         {
             //The earliest date to Access is January 1, 100.  The earliest date to SQL Server is January 1,1753
             //The Earliest date .NET doesn't break is January 1,0001
-            //To make it unequivocal that nobody is using a date earlier than January 1 100 (since the month assumption has a 
-            //non-zero component), we add 2 days to the left hand side.
-            return (netDate - _comBaseDate).Ticks / 864000000000 + 2;
+            //Days since the COM base date, the time of day as the fraction, as EsriDateTimeDefaultToDotNetDateTime reads them.
+            return (netDate - _comBaseDate).TotalDays;
         }
 
         #endregion

@@ -74,6 +74,17 @@ namespace Seldanix.GISquirrel.Tests
         }
 
         [Fact]
+        public void DateWithATimeConvertsToTheComDateAndBack()
+        {
+            System.DateTime date = new System.DateTime(2026, 12, 14, 18, 0, 0);
+
+            double comDate = ArcObjectsUtilitiesClass.DotNetDateTimeToEsriDateTimeDefault(date);
+
+            Assert.Equal(date.ToOADate(), comDate, 9);
+            Assert.Equal(date, ArcObjectsUtilitiesClass.EsriDateTimeDefaultToDotNetDateTime(comDate));
+        }
+
+        [Fact]
         public void StoppingASessionForgetsItsShapeFieldFlags()
         {
             EditDetails details = EditDetails.Instance;
