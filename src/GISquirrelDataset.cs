@@ -74,16 +74,16 @@ namespace Seldanix.GISquirrel {
 
         public IEnvelope Bounds {
             get {
+                DbBaseClass db = null;
                 try {
                     // The extent costs a database round trip, so it is read once and cached.
                     // Callers get a clone because FetchByEnvelope projects what it receives.
                     if (_bounds == null) {
                         _bounds = new EnvelopeClass();
                         _bounds.SpatialReference = _dbFeatureClass.SpatialReference;
-                        var db = DbFactory.CreateDb(_dbFeatureClass.ConnectionFile);
+                        db = DbFactory.CreateDb(_dbFeatureClass.ConnectionFile);
                         db.OpenConnection();
                         var env = db.Envelope(_dbFeatureClass);
-                        db.CloseConnection();
                         _bounds.PutCoords(env.XMin, env.YMin, env.XMax, env.YMax);
                     }
                     return (IEnvelope)((IClone)_bounds).Clone();
@@ -92,6 +92,10 @@ namespace Seldanix.GISquirrel {
                     // An extent that failed to read is not kept; the next access reads it again.
                     _bounds = null;
                     throw;
+                }
+                finally {
+                    if (db != null)
+                        db.CloseConnection();
                 }
             }
         }
