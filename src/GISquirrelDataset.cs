@@ -146,14 +146,14 @@ namespace Seldanix.GISquirrel {
         /// Rebuilt on every call with a fresh query of the table columns. Any failure returns null.
         /// </summary>
         public IFields get_Fields(int ClassIndex) {
+            DbBaseClass db = null;
             try {
                 IObjectClassDescription objectClassDescription = new FeatureClassDescriptionClass();
                 _fields = objectClassDescription.RequiredFields;
                 IFieldsEdit _fieldsEdit = (IFieldsEdit)_fields;
-                var db = DbFactory.CreateDb(_dbFeatureClass.ConnectionFile);
+                db = DbFactory.CreateDb(_dbFeatureClass.ConnectionFile);
                 db.OpenConnection();
                 var columns = db.TableColumns(_dbFeatureClass);
-                db.CloseConnection();
 
                 // задаём имя идентификационного поля
                 for (int i = 0; i < _fieldsEdit.FieldCount; i++) {
@@ -227,6 +227,10 @@ namespace Seldanix.GISquirrel {
             }
             catch (Exception) {
                 return null;
+            }
+            finally {
+                if (db != null)
+                    db.CloseConnection();
             }
         }
         #endregion
