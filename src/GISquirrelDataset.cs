@@ -178,7 +178,7 @@ namespace Seldanix.GISquirrel {
                     var field = db.GetField(dataRow);   // сравнительно дорогая операция
                     // On a name clash, the column name moves to the alias and the field gets a
                     // numbered name.
-                    if (_fieldsEdit.FindField(columnName) != -1) {   // если в _fieldsEdit уже есть поле  
+                    if (field != null && _fieldsEdit.FindField(columnName) != -1) {   // если в _fieldsEdit уже есть поле  
                         var field2 = (IFieldEdit2)field;
                         field2.AliasName = field2.Name;
                         field2.Name = GetUniqueFieldName(field2.Name, _fields);
