@@ -67,11 +67,16 @@ namespace Seldanix.GISquirrel
 				}
 
 				// With no reader or no rows, NextRecord throws. The catch below absorbs it, so the
-				// cursor is still built, with _isFinished true.
+				// cursor is still built, with _isFinished true. Any other failure closes the
+				// connection and is thrown on.
 				NextRecord();
 			}
 			catch (Exception)
 			{
+				if (_db != null)
+					_db.CloseConnection();
+				if (!_isFinished)
+					throw;
 			}
 		}
 
