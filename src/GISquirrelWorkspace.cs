@@ -39,17 +39,16 @@ namespace Seldanix.GISquirrel {
     }
 
     public IArray get_DatasetNames(esriDatasetType DatasetType) {
+      DbBaseClass db = null;
       try {
         if (_connectionFile == null) { return null; }
-
-        DbBaseClass db;
 
         switch (DatasetType) {
           case esriDatasetType.esriDTAny:
           case esriDatasetType.esriDTTable: 
             
             // Before names are listed, the connection is opened and the OGC metadata table is
-            // ensured. Any exception skips CloseConnection, so the connection stays open.
+            // ensured. The connection is closed on every way out.
             db = DbFactory.CreateDb(_connectionFile);
             db.OpenConnection();
             db.CreateMetadataTableOgc(true);
@@ -61,7 +60,6 @@ namespace Seldanix.GISquirrel {
                   new GISquirrelDataset(_connectionFile, layerName));
             }
 
-            db.CloseConnection();
             return retArr;
         }
 
@@ -69,6 +67,8 @@ namespace Seldanix.GISquirrel {
         return null;
       } catch {
         throw;
+      } finally {
+        if (db != null) { db.CloseConnection(); }
       }
 
     }
