@@ -93,10 +93,13 @@ namespace Seldanix.GISquirrel {
       string xmlString = xmlPropSet.GetXml("");
       DbBaseClass db = DbFactory.CreateDb(_connectionFile);
       db.OpenConnection();
-      // Metadata is stored under the unqualified table name, so it is keyed without any owner or
-      // schema prefix.
-      db.set_Metadata(dbFC.UnqualifiedName, xmlPropSet.GetXml(""));
-      db.CloseConnection();
+      try {
+        // Metadata is stored under the unqualified table name, so it is keyed without any owner or
+        // schema prefix.
+        db.set_Metadata(dbFC.UnqualifiedName, xmlPropSet.GetXml(""));
+      } finally {
+        db.CloseConnection();
+      }
     }
 
     public IPropertySet get_Metadata(string localName) {
@@ -106,8 +109,12 @@ namespace Seldanix.GISquirrel {
           = new DbFeatureClass(_connectionFile, localName);
       DbBaseClass db = DbFactory.CreateDb(_connectionFile);
       db.OpenConnection();
-      string xmlString = db.get_Metadata(dbFC.UnqualifiedName);
-      db.CloseConnection();
+      string xmlString;
+      try {
+        xmlString = db.get_Metadata(dbFC.UnqualifiedName);
+      } finally {
+        db.CloseConnection();
+      }
       IXmlPropertySet2 xmlPropSet
           = new XmlPropertySetClass();
       if (!string.IsNullOrEmpty(xmlString)) {
