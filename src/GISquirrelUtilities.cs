@@ -31,7 +31,7 @@ namespace Seldanix.GISquirrel
         internal static DatabaseType UpgradeWorkspaceFile(string filePath, out bool upgraded)
         {
             // Stays false on every path that returns Unknown, including a wrong extension, a
-            // missing DatabaseType element or any read or write failure.
+            // missing DatabaseType element or any read failure, and when the rewrite fails.
             upgraded = false;
             if (System.IO.Path.GetExtension(filePath).Equals("."+Resources.FileExtension, StringComparison.CurrentCultureIgnoreCase))
             {
@@ -46,8 +46,16 @@ namespace Seldanix.GISquirrel
                     if (upgraded)
                     {
                         ConnectionFile cFile = new ConnectionFile(filePath);
-                        if (cFile != null)
-                            cFile.WriteConnectionFile();
+                        try
+                        {
+                            if (cFile != null)
+                                cFile.WriteConnectionFile();
+                        }
+                        catch
+                        {
+                            // A file that cannot be rewritten, e.g. read-only, keeps its type.
+                            upgraded = false;
+                        }
                     }
                     return dbType;
                 }
