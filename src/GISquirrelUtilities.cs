@@ -334,32 +334,38 @@ namespace Seldanix.GISquirrel
                 // otherwise the list passed in stays as it was.
                 errors = new List<string>();
                 ILayer lyr;
-                while ((lyr = layers.Next()) != null)
+                try
                 {
-                    if (lyr.Valid && lyr is IGeoFeatureLayer && IsGISquirrelLayer(lyr as IGeoFeatureLayer))
+                    while ((lyr = layers.Next()) != null)
                     {
-                        DbFeatureClass dbFClass = new DbFeatureClass(lyr as IGeoFeatureLayer);
-                        // One connection is kept open while consecutive layers share a connection
-                        // string, and is swapped only when that string changes.
-                        if (dbFClass.ConnectionFile.ConnectionString != connStr)
+                        if (lyr.Valid && lyr is IGeoFeatureLayer && IsGISquirrelLayer(lyr as IGeoFeatureLayer))
                         {
-                            if (dbConn != null)
-                                 dbConn.CloseConnection();
-                            dbConn = DbFactory.CreateDb(dbFClass.ConnectionFile);
-                            dbConn.OpenConnection();
-                            connStr = dbFClass.ConnectionFile.ConnectionString;
+                            DbFeatureClass dbFClass = new DbFeatureClass(lyr as IGeoFeatureLayer);
+                            // One connection is kept open while consecutive layers share a connection
+                            // string, and is swapped only when that string changes.
+                            if (dbFClass.ConnectionFile.ConnectionString != connStr)
+                            {
+                                if (dbConn != null)
+                                     dbConn.CloseConnection();
+                                dbConn = DbFactory.CreateDb(dbFClass.ConnectionFile);
+                                dbConn.OpenConnection();
+                                connStr = dbFClass.ConnectionFile.ConnectionString;
+                            }
+                            string errReason = string.Empty;
+                            if (!dbConn.IsUpdatable(dbFClass.DataSourceSchema, dbFClass.DataSource, ref errReason))
+                            {
+                                errors.Add(string.Format("\n'{0}' is not editable.\nReason: {1}", lyr.Name, errReason));
+                            }
+                            else
+                                layersCol.Add(lyr as IGeoFeatureLayer);
                         }
-                        string errReason = string.Empty;
-                        if (!dbConn.IsUpdatable(dbFClass.DataSourceSchema, dbFClass.DataSource, ref errReason))
-                        {
-                            errors.Add(string.Format("\n'{0}' is not editable.\nReason: {1}", lyr.Name, errReason));
-                        }
-                        else
-                            layersCol.Add(lyr as IGeoFeatureLayer);
                     }
                 }
-                if (dbConn != null)
-                    dbConn.CloseConnection();
+                finally
+                {
+                    if (dbConn != null)
+                        dbConn.CloseConnection();
+                }
             }
             return layersCol;
         }
