@@ -27,12 +27,12 @@ namespace Seldanix.GISquirrel
             string strKey = "Software\\ESRI\\ArcMap\\Settings\\PremierToolbars\\";
             // Creates the parent key first so that the OpenSubKey call below succeeds on a clean
             // profile.
-            Registry.CurrentUser.CreateSubKey(strKey);
+            Registry.CurrentUser.CreateSubKey(strKey)?.Close();
 
             RegistryKey softESRIkey = Registry.CurrentUser.OpenSubKey(strKey, true);
             if (softESRIkey != null)
             {
-                softESRIkey.CreateSubKey(name);
+                softESRIkey.CreateSubKey(name)?.Close();
                 softESRIkey.Close();
             }
         }
