@@ -525,14 +525,16 @@ namespace Seldanix.GISquirrel
 
                 if (fileVersion > 9)
                 {
+                    esriReg.Close();
                     esriReg = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
                         string.Format(@"SOFTWARE\ESRI\Desktop{0}", desktopVersion));
                 }
 
                 // Expecting: C:\Program Files\ArcGIS\bin\PluginWorkspaceFactory.dll
-                return string.Format("\"{0}\"", System.IO.Path.Combine(
-                    Convert.ToString(esriReg.GetValue("InstallDir")),
-                    @"bin\PluginWorkspaceFactory.dll"));
+                using (esriReg)
+                    return string.Format("\"{0}\"", System.IO.Path.Combine(
+                        Convert.ToString(esriReg.GetValue("InstallDir")),
+                        @"bin\PluginWorkspaceFactory.dll"));
             }
             catch
             {
