@@ -445,7 +445,7 @@ namespace Seldanix.GISquirrel
                 string pluginWSPath = GetPluginWSPath();
                 // Runs regsvr32 silently on the ArcGIS PluginWorkspaceFactory.dll and does not
                 // wait for it to finish.
-                var process = new System.Diagnostics.Process
+                using var process = new System.Diagnostics.Process
                 {
                     EnableRaisingEvents = false,
                     StartInfo = {
