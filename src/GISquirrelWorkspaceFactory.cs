@@ -482,7 +482,7 @@ namespace Seldanix.GISquirrel
 
                 // After unregistering this plugin, we have to re-register it so the add-in can be loaded.
                 string pluginWSPath = GetPluginWSPath();
-                var process = new System.Diagnostics.Process
+                using var process = new System.Diagnostics.Process
                 {
                     EnableRaisingEvents = false,
                     StartInfo = {
