@@ -67,11 +67,16 @@ namespace Seldanix.GISquirrel
 				}
 
 				// With no reader or no rows, NextRecord throws. The catch below absorbs it, so the
-				// cursor is still built, with _isFinished true.
+				// cursor is still built, with _isFinished true. Any other failure closes the
+				// connection and is thrown on.
 				NextRecord();
 			}
 			catch (Exception)
 			{
+				if (_db != null)
+					_db.CloseConnection();
+				if (!_isFinished)
+					throw;
 			}
 		}
 
@@ -262,8 +267,7 @@ namespace Seldanix.GISquirrel
 				_dataReader.GetBytes(GEOM_COLUMN_ORDINAL, 0, buffer, 0, Convert.ToInt32(bytes));
 
 				//Create IWkb interface to turn bytes into geometry
-				if (_wkb == null)
-					_wkb = (IWkb)geometry;
+				_wkb = (IWkb)geometry;
 
 				int Bytestream = Convert.ToInt32(bytes);
 

@@ -74,22 +74,28 @@ namespace Seldanix.GISquirrel {
 
         public IEnvelope Bounds {
             get {
+                DbBaseClass db = null;
                 try {
                     // The extent costs a database round trip, so it is read once and cached.
                     // Callers get a clone because FetchByEnvelope projects what it receives.
                     if (_bounds == null) {
                         _bounds = new EnvelopeClass();
                         _bounds.SpatialReference = _dbFeatureClass.SpatialReference;
-                        var db = DbFactory.CreateDb(_dbFeatureClass.ConnectionFile);
+                        db = DbFactory.CreateDb(_dbFeatureClass.ConnectionFile);
                         db.OpenConnection();
                         var env = db.Envelope(_dbFeatureClass);
-                        db.CloseConnection();
                         _bounds.PutCoords(env.XMin, env.YMin, env.XMax, env.YMax);
                     }
                     return (IEnvelope)((IClone)_bounds).Clone();
                 }
                 catch {
+                    // An extent that failed to read is not kept; the next access reads it again.
+                    _bounds = null;
                     throw;
+                }
+                finally {
+                    if (db != null)
+                        db.CloseConnection();
                 }
             }
         }
@@ -140,14 +146,14 @@ namespace Seldanix.GISquirrel {
         /// Rebuilt on every call with a fresh query of the table columns. Any failure returns null.
         /// </summary>
         public IFields get_Fields(int ClassIndex) {
+            DbBaseClass db = null;
             try {
                 IObjectClassDescription objectClassDescription = new FeatureClassDescriptionClass();
                 _fields = objectClassDescription.RequiredFields;
                 IFieldsEdit _fieldsEdit = (IFieldsEdit)_fields;
-                var db = DbFactory.CreateDb(_dbFeatureClass.ConnectionFile);
+                db = DbFactory.CreateDb(_dbFeatureClass.ConnectionFile);
                 db.OpenConnection();
                 var columns = db.TableColumns(_dbFeatureClass);
-                db.CloseConnection();
 
                 // задаём имя идентификационного поля
                 for (int i = 0; i < _fieldsEdit.FieldCount; i++) {
@@ -172,7 +178,7 @@ namespace Seldanix.GISquirrel {
                     var field = db.GetField(dataRow);   // сравнительно дорогая операция
                     // On a name clash, the column name moves to the alias and the field gets a
                     // numbered name.
-                    if (_fieldsEdit.FindField(columnName) != -1) {   // если в _fieldsEdit уже есть поле  
+                    if (field != null && _fieldsEdit.FindField(columnName) != -1) {   // если в _fieldsEdit уже есть поле  
                         var field2 = (IFieldEdit2)field;
                         field2.AliasName = field2.Name;
                         field2.Name = GetUniqueFieldName(field2.Name, _fields);
@@ -221,6 +227,10 @@ namespace Seldanix.GISquirrel {
             }
             catch (Exception) {
                 return null;
+            }
+            finally {
+                if (db != null)
+                    db.CloseConnection();
             }
         }
         #endregion

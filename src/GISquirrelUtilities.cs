@@ -31,7 +31,7 @@ namespace Seldanix.GISquirrel
         internal static DatabaseType UpgradeWorkspaceFile(string filePath, out bool upgraded)
         {
             // Stays false on every path that returns Unknown, including a wrong extension, a
-            // missing DatabaseType element or any read or write failure.
+            // missing DatabaseType element or any read failure, and when the rewrite fails.
             upgraded = false;
             if (System.IO.Path.GetExtension(filePath).Equals("."+Resources.FileExtension, StringComparison.CurrentCultureIgnoreCase))
             {
@@ -46,8 +46,16 @@ namespace Seldanix.GISquirrel
                     if (upgraded)
                     {
                         ConnectionFile cFile = new ConnectionFile(filePath);
-                        if (cFile != null)
-                            cFile.WriteConnectionFile();
+                        try
+                        {
+                            if (cFile != null)
+                                cFile.WriteConnectionFile();
+                        }
+                        catch
+                        {
+                            // A file that cannot be rewritten, e.g. read-only, keeps its type.
+                            upgraded = false;
+                        }
                     }
                     return dbType;
                 }
@@ -326,32 +334,38 @@ namespace Seldanix.GISquirrel
                 // otherwise the list passed in stays as it was.
                 errors = new List<string>();
                 ILayer lyr;
-                while ((lyr = layers.Next()) != null)
+                try
                 {
-                    if (lyr.Valid && lyr is IGeoFeatureLayer && IsGISquirrelLayer(lyr as IGeoFeatureLayer))
+                    while ((lyr = layers.Next()) != null)
                     {
-                        DbFeatureClass dbFClass = new DbFeatureClass(lyr as IGeoFeatureLayer);
-                        // One connection is kept open while consecutive layers share a connection
-                        // string, and is swapped only when that string changes.
-                        if (dbFClass.ConnectionFile.ConnectionString != connStr)
+                        if (lyr.Valid && lyr is IGeoFeatureLayer && IsGISquirrelLayer(lyr as IGeoFeatureLayer))
                         {
-                            if (dbConn != null)
-                                 dbConn.CloseConnection();
-                            dbConn = DbFactory.CreateDb(dbFClass.ConnectionFile);
-                            dbConn.OpenConnection();
-                            connStr = dbFClass.ConnectionFile.ConnectionString;
+                            DbFeatureClass dbFClass = new DbFeatureClass(lyr as IGeoFeatureLayer);
+                            // One connection is kept open while consecutive layers share a connection
+                            // string, and is swapped only when that string changes.
+                            if (dbFClass.ConnectionFile.ConnectionString != connStr)
+                            {
+                                if (dbConn != null)
+                                     dbConn.CloseConnection();
+                                dbConn = DbFactory.CreateDb(dbFClass.ConnectionFile);
+                                dbConn.OpenConnection();
+                                connStr = dbFClass.ConnectionFile.ConnectionString;
+                            }
+                            string errReason = string.Empty;
+                            if (!dbConn.IsUpdatable(dbFClass.DataSourceSchema, dbFClass.DataSource, ref errReason))
+                            {
+                                errors.Add(string.Format("\n'{0}' is not editable.\nReason: {1}", lyr.Name, errReason));
+                            }
+                            else
+                                layersCol.Add(lyr as IGeoFeatureLayer);
                         }
-                        string errReason = string.Empty;
-                        if (!dbConn.IsUpdatable(dbFClass.DataSourceSchema, dbFClass.DataSource, ref errReason))
-                        {
-                            errors.Add(string.Format("\n'{0}' is not editable.\nReason: {1}", lyr.Name, errReason));
-                        }
-                        else
-                            layersCol.Add(lyr as IGeoFeatureLayer);
                     }
                 }
-                if (dbConn != null)
-                    dbConn.CloseConnection();
+                finally
+                {
+                    if (dbConn != null)
+                        dbConn.CloseConnection();
+                }
             }
             return layersCol;
         }

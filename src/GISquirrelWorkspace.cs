@@ -39,17 +39,16 @@ namespace Seldanix.GISquirrel {
     }
 
     public IArray get_DatasetNames(esriDatasetType DatasetType) {
+      DbBaseClass db = null;
       try {
         if (_connectionFile == null) { return null; }
-
-        DbBaseClass db;
 
         switch (DatasetType) {
           case esriDatasetType.esriDTAny:
           case esriDatasetType.esriDTTable: 
             
             // Before names are listed, the connection is opened and the OGC metadata table is
-            // ensured. Any exception skips CloseConnection, so the connection stays open.
+            // ensured. The connection is closed on every way out.
             db = DbFactory.CreateDb(_connectionFile);
             db.OpenConnection();
             db.CreateMetadataTableOgc(true);
@@ -61,7 +60,6 @@ namespace Seldanix.GISquirrel {
                   new GISquirrelDataset(_connectionFile, layerName));
             }
 
-            db.CloseConnection();
             return retArr;
         }
 
@@ -69,6 +67,8 @@ namespace Seldanix.GISquirrel {
         return null;
       } catch {
         throw;
+      } finally {
+        if (db != null) { db.CloseConnection(); }
       }
 
     }
@@ -93,10 +93,13 @@ namespace Seldanix.GISquirrel {
       string xmlString = xmlPropSet.GetXml("");
       DbBaseClass db = DbFactory.CreateDb(_connectionFile);
       db.OpenConnection();
-      // Metadata is stored under the unqualified table name, so it is keyed without any owner or
-      // schema prefix.
-      db.set_Metadata(dbFC.UnqualifiedName, xmlPropSet.GetXml(""));
-      db.CloseConnection();
+      try {
+        // Metadata is stored under the unqualified table name, so it is keyed without any owner or
+        // schema prefix.
+        db.set_Metadata(dbFC.UnqualifiedName, xmlPropSet.GetXml(""));
+      } finally {
+        db.CloseConnection();
+      }
     }
 
     public IPropertySet get_Metadata(string localName) {
@@ -106,8 +109,12 @@ namespace Seldanix.GISquirrel {
           = new DbFeatureClass(_connectionFile, localName);
       DbBaseClass db = DbFactory.CreateDb(_connectionFile);
       db.OpenConnection();
-      string xmlString = db.get_Metadata(dbFC.UnqualifiedName);
-      db.CloseConnection();
+      string xmlString;
+      try {
+        xmlString = db.get_Metadata(dbFC.UnqualifiedName);
+      } finally {
+        db.CloseConnection();
+      }
       IXmlPropertySet2 xmlPropSet
           = new XmlPropertySetClass();
       if (!string.IsNullOrEmpty(xmlString)) {

@@ -445,7 +445,7 @@ namespace Seldanix.GISquirrel
                 string pluginWSPath = GetPluginWSPath();
                 // Runs regsvr32 silently on the ArcGIS PluginWorkspaceFactory.dll and does not
                 // wait for it to finish.
-                var process = new System.Diagnostics.Process
+                using var process = new System.Diagnostics.Process
                 {
                     EnableRaisingEvents = false,
                     StartInfo = {
@@ -482,7 +482,7 @@ namespace Seldanix.GISquirrel
 
                 // After unregistering this plugin, we have to re-register it so the add-in can be loaded.
                 string pluginWSPath = GetPluginWSPath();
-                var process = new System.Diagnostics.Process
+                using var process = new System.Diagnostics.Process
                 {
                     EnableRaisingEvents = false,
                     StartInfo = {
@@ -525,14 +525,16 @@ namespace Seldanix.GISquirrel
 
                 if (fileVersion > 9)
                 {
+                    esriReg.Close();
                     esriReg = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
                         string.Format(@"SOFTWARE\ESRI\Desktop{0}", desktopVersion));
                 }
 
                 // Expecting: C:\Program Files\ArcGIS\bin\PluginWorkspaceFactory.dll
-                return string.Format("\"{0}\"", System.IO.Path.Combine(
-                    Convert.ToString(esriReg.GetValue("InstallDir")),
-                    @"bin\PluginWorkspaceFactory.dll"));
+                using (esriReg)
+                    return string.Format("\"{0}\"", System.IO.Path.Combine(
+                        Convert.ToString(esriReg.GetValue("InstallDir")),
+                        @"bin\PluginWorkspaceFactory.dll"));
             }
             catch
             {
