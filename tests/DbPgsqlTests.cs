@@ -77,35 +77,6 @@ namespace Seldanix.GISquirrel.Tests
         }
 
         [Fact]
-        public void CursorFillsTheGeometryGivenForEachRow()
-        {
-            CreateTable("places", "Point");
-            Sql("INSERT INTO {0}.places (geom, name, count) VALUES (ST_GeomFromText('POINT(1 2)', 4326), 'a', 1), (ST_GeomFromText('POINT(3 4)', 4326), 'b', 2)");
-            DbFeatureClass fc = FeatureClass("places", esriGeometryType.esriGeometryPoint);
-
-            AppSettings settings = AppSettings.Instance(AppSettings.Config.SharedFile);
-            string stored = settings.GetSetting("EvaluationStartDate");
-            try
-            {
-                settings.SaveSetting("EvaluationStartDate", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
-                Licence.Instance.LoadLicenceKey();
-                GISquirrelCursor cursor = new GISquirrelCursor(Fields(), -1, new[] { 0, 1, 2, 3 }, null, fc, null);
-                IPoint first = new PointClass(), second = new PointClass();
-
-                cursor.QueryShape(first);
-                cursor.NextRecord();
-                cursor.QueryShape(second);
-
-                Assert.Equal(new[] { 1.0, 2, 3, 4 }, new[] { first.X, first.Y, second.X, second.Y });
-            }
-            finally
-            {
-                settings.SaveSetting("EvaluationStartDate", stored ?? string.Empty);
-                Licence.Instance.LoadLicenceKey();
-            }
-        }
-
-        [Fact]
         public void ImportCreatesTheTableWithDomainsKeepsSourceIdsAndIndexesIt()
         {
             DropMetadataTables();
@@ -715,10 +686,11 @@ namespace Seldanix.GISquirrel.Tests
         {
             IFields fields = Fields();
             GISquirrelCursor cursor = new GISquirrelCursor(fields, oid, new[] { 0, 1, 2, 3 }, envelope, fc, whereClause);
-            IPoint shape = new PointClass();
             List<string> rows = new List<string>();
             while (!cursor.IsFinished())
             {
+                // As the host may, each row's shape is asked for with a new geometry.
+                IPoint shape = new PointClass();
                 FeatureStandIn row = new FeatureStandIn(fields);
                 int id = cursor.QueryValues(row);
                 cursor.QueryShape(shape);
