@@ -289,16 +289,20 @@ namespace Seldanix.GISquirrel {
         public int RowCount {
             get {
                 int num = 0;
+                DbBaseClass db = null;
                 try {
-                    var db = DbFactory.CreateDb(_dbFeatureClass.ConnectionFile);
+                    db = DbFactory.CreateDb(_dbFeatureClass.ConnectionFile);
                     db.OpenConnection();
                     num = db.FeatureCount(_dbFeatureClass);
-                    db.CloseConnection();
                     return num;
                 }
                 catch (Exception) {
                     // Any failure reports -1 rather than throwing.
                     return -1;
+                }
+                finally {
+                    if (db != null)
+                        db.CloseConnection();
                 }
             }
         }
