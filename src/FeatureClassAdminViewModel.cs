@@ -147,12 +147,13 @@ namespace Seldanix.GISquirrel
         private void CloseFeatureClassNewWindow(DbFeatureClass dbFClass, string originalFeatureClassName,
             IGeoFeatureLayer geoFeatureLayer, bool addLayerToMap, ImportMethodEnum importmethod)
         {
+            DbBaseClass db = null;
             try
             {
                 if (dbFClass != null)
                 {
                     //Add new FeatureClass to connection file and FeatureClassTable
-                    DbBaseClass db = DbFactory.CreateDb(dbFClass.ConnectionFile);
+                    db = DbFactory.CreateDb(dbFClass.ConnectionFile);
                     db.OpenConnection();
 
                     //Check whether a FeatureClass with the supplied name already exists
@@ -167,8 +168,6 @@ namespace Seldanix.GISquirrel
                     {
                         db.InsertFeatureClass(dbFClass);
                     }
-
-                    db.CloseConnection();
                 }
                 // The window is closed and unsubscribed here only when no DbException was thrown;
                 // after a database error the dialog stays open for another try.
@@ -185,6 +184,11 @@ namespace Seldanix.GISquirrel
             catch
             {
                 throw;
+            }
+            finally
+            {
+                if (db != null)
+                    db.CloseConnection();
             }
             // Setting the cache to null and raising the change notice makes the bound list call
             // the FeatureClasses getter again, which reloads from the database.
@@ -284,12 +288,13 @@ namespace Seldanix.GISquirrel
         private void CloseFeatureClassEditWindow(DbFeatureClass dbFClass, string originalFeatureClassName,
             IGeoFeatureLayer geoFeatureLayer, bool addLayerToMap, ImportMethodEnum importMethod)
         {
+            DbBaseClass db = null;
             try
             {
                 if (dbFClass != null)
                 {
                     //Update FeatureClass in FeatureClassTable
-                    DbBaseClass db = DbFactory.CreateDb(dbFClass.ConnectionFile);
+                    db = DbFactory.CreateDb(dbFClass.ConnectionFile);
                     db.OpenConnection();
 
                     //Check whether a FeatureClass with the supplied name already exists
@@ -306,7 +311,6 @@ namespace Seldanix.GISquirrel
                         _featureClassEditWindowViewModel.CloseFeatureClassWindowEvent -= CloseFeatureClassEditWindow;
                         _featureClassEditWindow.Close();
                     }
-                    db.CloseConnection();
                 }
                 else
                 {
@@ -317,6 +321,11 @@ namespace Seldanix.GISquirrel
             catch
             {
                 throw;
+            }
+            finally
+            {
+                if (db != null)
+                    db.CloseConnection();
             }
             _featureClasses = null;
             OnPropertyChanged("FeatureClasses");
@@ -353,6 +362,7 @@ namespace Seldanix.GISquirrel
         /// </summary>
         private void DeleteCommandClick(object param)
         {
+            DbBaseClass db = null;
             try
             {
                 if (System.Windows.MessageBox.Show("Do you really want to delete feature class '" + _selectedFeatureClass["Name"] + "'?\n\n" +
@@ -361,10 +371,9 @@ namespace Seldanix.GISquirrel
                                     System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question,
                                     System.Windows.MessageBoxResult.No) == System.Windows.MessageBoxResult.Yes)
                 {
-                    DbBaseClass db = DbFactory.CreateDb(_connectionFile);
+                    db = DbFactory.CreateDb(_connectionFile);
                     db.OpenConnection();
                     db.DeleteFeatureClass(_selectedFeatureClass["Name"].ToString());
-                    db.CloseConnection();
                 }
             }
             catch (Exception ex)
@@ -373,6 +382,8 @@ namespace Seldanix.GISquirrel
             }
             finally
             {
+                if (db != null)
+                    db.CloseConnection();
                 _featureClasses = null;
                 OnPropertyChanged("FeatureClasses");
             }
