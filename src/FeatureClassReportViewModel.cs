@@ -77,6 +77,7 @@ namespace Seldanix.GISquirrel
         private string GetReportText()
         {
             StringBuilder sb = new StringBuilder();
+            DbBaseClass db = null;
             try
             {
                 sb.AppendLine("Feature Class definition");
@@ -96,7 +97,7 @@ namespace Seldanix.GISquirrel
                 sb.Append(Environment.NewLine);
                 sb.AppendLine("Features stored in feature class");
                 IDataReader rdr = null;
-                DbBaseClass db = DbFactory.CreateDb(_dbFeatureClass.ConnectionFile);
+                db = DbFactory.CreateDb(_dbFeatureClass.ConnectionFile);
                 db.OpenConnection();
                 int fCount = db.FeatureCount(_dbFeatureClass);
                 // A count of -1 is how FeatureCount reports failure.
@@ -136,7 +137,6 @@ namespace Seldanix.GISquirrel
                     sb.AppendLine(string.Format("\tXMax: {0}", env.XMax));
                     sb.AppendLine(string.Format("\tYMax: {0}", env.YMax));
                 }
-                db.CloseConnection();
                 return sb.ToString();
             }
             catch (Exception ex)
@@ -144,6 +144,12 @@ namespace Seldanix.GISquirrel
                 sb.Append(Environment.NewLine);
                 sb.Append(ex.Message);
                 return sb.ToString();
+            }
+            finally
+            {
+                // Closing the connection also releases a reader left open by a failure.
+                if (db != null)
+                    db.CloseConnection();
             }
         }
         #endregion
