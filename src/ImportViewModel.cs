@@ -66,6 +66,7 @@ namespace Seldanix.GISquirrel
         internal void ImportLayer(IApplication application, DbFeatureClass dbFClass, IGeoFeatureLayer geoFeatureLayer, bool addLayerToMap, ImportMethodEnum importMethod,
             Boolean batchMode = false, bool showProgress = true)
         {
+            DbBaseClass db = null;
             try
             {
                 // no licensing for batch
@@ -81,7 +82,7 @@ namespace Seldanix.GISquirrel
                 _stopped = false;
                 ProgressText = string.Format("Importing {0}...", geoFeatureLayer.Name);
 
-                DbBaseClass db = DbFactory.CreateDb(dbFClass.ConnectionFile);
+                db = DbFactory.CreateDb(dbFClass.ConnectionFile);
 
                 if (GISquirrelUtilities.CheckMetadataTable(db, false)) // Catalog only
                 {
@@ -357,9 +358,6 @@ namespace Seldanix.GISquirrel
                         }
                     }
                 }
-                // Also reached when the metadata table or feature class check fails, in which case
-                // nothing is imported and ImportComplete is not set.
-                db.CloseConnection();
             }
             catch (Exception ex)
             {
@@ -374,7 +372,11 @@ namespace Seldanix.GISquirrel
             finally
             {
                 // Runs on every path, including the early return, so Close becomes available again
-                // and Stop is disabled.
+                // and Stop is disabled. The connection is closed here too, also when the metadata
+                // table or feature class check fails, and closing it ends the identity insert that
+                // a failed import left switched on.
+                if (db != null)
+                    db.CloseConnection();
                 _importing = false;
                 // Hide progress bar
                 application.StatusBar.ProgressBar.Hide();
