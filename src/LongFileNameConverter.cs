@@ -10,8 +10,8 @@ namespace Seldanix.GISquirrel
     public class LongFileNameConverter : System.Windows.Data.IValueConverter
     {
         /// <summary>
-        /// Static and overwritten by any binding that passes a parameter, so one binding's length
-        /// carries over to every later use that passes none.
+        /// The length used by a binding that passes no parameter; a parameter applies to its own
+        /// binding only.
         /// </summary>
         public static int MaxLength = 60;
 
@@ -22,16 +22,16 @@ namespace Seldanix.GISquirrel
             if (!string.IsNullOrEmpty(filePath))
             {
                 int maxLength;
-                if (parameter != null && int.TryParse(parameter.ToString(), out maxLength))
+                if (parameter == null || !int.TryParse(parameter.ToString(), out maxLength))
                 {
-                    MaxLength = maxLength;
+                    maxLength = MaxLength;
                 }
 
-                if (filePath.Length > MaxLength)
+                if (filePath.Length > maxLength)
                 {
-                    // Each end keeps MaxLength/2 - 2 characters around " ... "; at 60 that is 28 +
+                    // Each end keeps maxLength/2 - 2 characters around " ... "; at 60 that is 28 +
                     // 5 + 28 = 61 characters.
-                    int shortLength = (MaxLength / 2) - 2;
+                    int shortLength = (maxLength / 2) - 2;
                     return filePath.Substring(0, shortLength) + " ... " + filePath.Substring(filePath.Length - shortLength, shortLength);
                 }
             }
