@@ -132,13 +132,13 @@ namespace Seldanix.GISquirrel
                         Settings.Default.Save();
 
                         // Tell the dialog to close
-                        if (CloseConnectPgqlWindowEvent != null)
-                            CloseConnectPgqlWindowEvent(_connection);
+                        if (CloseConnectPgsqlWindowEvent != null)
+                            CloseConnectPgsqlWindowEvent(_connection);
                     }
                     else {
                         // Tell the dialog to close
-                        if (CloseConnectPgqlWindowEvent != null)
-                            CloseConnectPgqlWindowEvent(null);
+                        if (CloseConnectPgsqlWindowEvent != null)
+                            CloseConnectPgsqlWindowEvent(null);
                     }
                 }
             }
@@ -149,8 +149,8 @@ namespace Seldanix.GISquirrel
                     MessageBoxButton.OK, MessageBoxImage.Stop);
 
                 // Tell the dialog to close
-                if (CloseConnectPgqlWindowEvent != null)
-                    CloseConnectPgqlWindowEvent(null);
+                if (CloseConnectPgsqlWindowEvent != null)
+                    CloseConnectPgsqlWindowEvent(null);
             }
         }
         private bool CanOk {
@@ -179,8 +179,8 @@ namespace Seldanix.GISquirrel
         private void CancelCommandClick(object param)
         {
             // Tell the dialog to close
-            if (CloseConnectPgqlWindowEvent != null)
-                CloseConnectPgqlWindowEvent(null);
+            if (CloseConnectPgsqlWindowEvent != null)
+                CloseConnectPgsqlWindowEvent(null);
         }
 
         #endregion
@@ -421,7 +421,7 @@ namespace Seldanix.GISquirrel
 
         #region Event handler for window closing 
 
-        internal event CloseConnectPgsqlWindowEventHandler CloseConnectPgqlWindowEvent;
+        internal event CloseConnectPgsqlWindowEventHandler CloseConnectPgsqlWindowEvent;
         internal delegate void CloseConnectPgsqlWindowEventHandler(ConnectionFile connectionFile);
 
         #endregion

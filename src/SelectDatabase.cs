@@ -154,7 +154,7 @@ namespace Seldanix.GISquirrel
 
                     _connectPgsqlWin = new ConnectPgsqlWindow();
                     _connectPgsqlViewModel = new ConnectPgsqlViewModel();
-                    _connectPgsqlViewModel.CloseConnectPgqlWindowEvent += CloseConnectPgsqlWindow;
+                    _connectPgsqlViewModel.CloseConnectPgsqlWindowEvent += CloseConnectPgsqlWindow;
                     _connectPgsqlWin.DataContext = _connectPgsqlViewModel;
                     var wndOwner = new System.Windows.Interop.WindowInteropHelper(_connectPgsqlWin)
                     {
@@ -174,7 +174,7 @@ namespace Seldanix.GISquirrel
 
         private static void CloseConnectPgsqlWindow(ConnectionFile connFile)
         {
-            _connectPgsqlViewModel.CloseConnectPgqlWindowEvent -= CloseConnectPgsqlWindow;
+            _connectPgsqlViewModel.CloseConnectPgsqlWindowEvent -= CloseConnectPgsqlWindow;
             _connectPgsqlWin.Close();
             _connectPgsqlWin = null;
             _connectPgsqlViewModel = null;
