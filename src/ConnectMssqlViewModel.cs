@@ -51,7 +51,7 @@ namespace Seldanix.GISquirrel
                 // spatial or not; any other type keeps the fresh spatial default.
                 if (!String.IsNullOrEmpty(Properties.Settings.Default.LastUsedConnectionFile))
                 {
-                    ConnectionFile cf = new ConnectionFile(Properties.Settings.Default.LastUsedConnectionFile.ToString());
+                    ConnectionFile cf = new ConnectionFile(Properties.Settings.Default.LastUsedConnectionFile);
                     if (cf.DatabaseType == DatabaseType.MssqlNonSpatial || 
                         cf.DatabaseType == DatabaseType.MssqlSpatial)
                     {
