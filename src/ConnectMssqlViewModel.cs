@@ -403,8 +403,6 @@ namespace Seldanix.GISquirrel
         private void File(object param)
         {
            
-            Boolean result = default(Boolean);
-
             Microsoft.Win32.SaveFileDialog dlg = new Microsoft.Win32.SaveFileDialog();
             dlg.DefaultExt = Properties.Resources.FileExtension;
             dlg.Filter = String.Format("Connection files (.{0})|*.{0}", dlg.DefaultExt);
@@ -418,7 +416,7 @@ namespace Seldanix.GISquirrel
                 dlg.FileName = Path.GetFileName(_connection.File);
             }
 
-            result = dlg.ShowDialog().Value;
+            Boolean result = dlg.ShowDialog().Value;
 
             if (result == true)
             {
