@@ -273,11 +273,10 @@ namespace Seldanix.GISquirrel
                         // template1, and sorts the rest by name.
                         databases =
                             (from r in all_databases.AsEnumerable()
-                             select new {r, dbName = r.Field<string>("database_name")} into a
-                             where !a.dbName.ToLower().StartsWith("template")
-                             select a.dbName into t
-                             orderby t
-                             select t).ToArray();
+                             let dbName = r.Field<string>("database_name")
+                             where !dbName.ToLower().StartsWith("template")
+                             orderby dbName
+                             select dbName).ToArray();
                     }
                 }
             }
