@@ -132,13 +132,13 @@ namespace Seldanix.GISquirrel
                         Settings.Default.Save();
 
                         // Tell the dialog to close
-                        if (CloseConnectPgqlWindowEvent != null)
-                            CloseConnectPgqlWindowEvent(_connection);
+                        if (CloseConnectPgsqlWindowEvent != null)
+                            CloseConnectPgsqlWindowEvent(_connection);
                     }
                     else {
                         // Tell the dialog to close
-                        if (CloseConnectPgqlWindowEvent != null)
-                            CloseConnectPgqlWindowEvent(null);
+                        if (CloseConnectPgsqlWindowEvent != null)
+                            CloseConnectPgsqlWindowEvent(null);
                     }
                 }
             }
@@ -149,8 +149,8 @@ namespace Seldanix.GISquirrel
                     MessageBoxButton.OK, MessageBoxImage.Stop);
 
                 // Tell the dialog to close
-                if (CloseConnectPgqlWindowEvent != null)
-                    CloseConnectPgqlWindowEvent(null);
+                if (CloseConnectPgsqlWindowEvent != null)
+                    CloseConnectPgsqlWindowEvent(null);
             }
         }
         private bool CanOk {
@@ -179,8 +179,8 @@ namespace Seldanix.GISquirrel
         private void CancelCommandClick(object param)
         {
             // Tell the dialog to close
-            if (CloseConnectPgqlWindowEvent != null)
-                CloseConnectPgqlWindowEvent(null);
+            if (CloseConnectPgsqlWindowEvent != null)
+                CloseConnectPgsqlWindowEvent(null);
         }
 
         #endregion
@@ -273,11 +273,10 @@ namespace Seldanix.GISquirrel
                         // template1, and sorts the rest by name.
                         databases =
                             (from r in all_databases.AsEnumerable()
-                             select new {r, dbName = r.Field<string>("database_name")} into a
-                             where !a.dbName.ToLower().StartsWith("template")
-                             select a.dbName into t
-                             orderby t
-                             select t).ToArray();
+                             let dbName = r.Field<string>("database_name")
+                             where !dbName.ToLower().StartsWith("template")
+                             orderby dbName
+                             select dbName).ToArray();
                     }
                 }
             }
@@ -421,7 +420,7 @@ namespace Seldanix.GISquirrel
 
         #region Event handler for window closing 
 
-        internal event CloseConnectPgsqlWindowEventHandler CloseConnectPgqlWindowEvent;
+        internal event CloseConnectPgsqlWindowEventHandler CloseConnectPgsqlWindowEvent;
         internal delegate void CloseConnectPgsqlWindowEventHandler(ConnectionFile connectionFile);
 
         #endregion
