@@ -452,14 +452,13 @@ namespace Seldanix.GISquirrel
 
          /// <summary>
          /// Resets this row and rebinds it to other's layer. This row's own feature class name,
-         /// editing group and add-to-map flag are kept. The local named schema actually holds the
-         /// feature class name.
+         /// editing group and add-to-map flag are kept.
          /// </summary>
          internal void Clone(ImportDataset other)
          {
             if (other != null)
             {
-               string schema = FeatureClassName;
+               string featureClassName = FeatureClassName;
                string group = EditingGroup;
                bool addToMap = AddToMap;
 
@@ -467,8 +466,8 @@ namespace Seldanix.GISquirrel
 
                Layer = other.Layer;
 
-               if (!string.IsNullOrEmpty(schema))
-                  FeatureClassName = schema;
+               if (!string.IsNullOrEmpty(featureClassName))
+                  FeatureClassName = featureClassName;
 
                if (!string.IsNullOrEmpty(group))
                   EditingGroup = group;
