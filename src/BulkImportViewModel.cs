@@ -1311,16 +1311,16 @@ namespace Seldanix.GISquirrel
 
       // Spatial references
 
-      private List<ISpatialReference> _spatialReferencesCommand;
+      private List<ISpatialReference> _spatialReferences;
 
       public List<ISpatialReference> SpatialReferences
       {
          get
          {
-            if (_spatialReferencesCommand == null)
-               _spatialReferencesCommand = ASSpatialReferences.SpatialReferences;
+            if (_spatialReferences == null)
+               _spatialReferences = ASSpatialReferences.SpatialReferences;
 
-            return _spatialReferencesCommand;
+            return _spatialReferences;
          }
       }
 
