@@ -962,8 +962,6 @@ namespace Seldanix.GISquirrel
       {
          get
          {
-            object selItem = _contentsView.SelectedItem;
-
             // Simple case: selection is a well-defined feature layer:
             if (_contentsView.SelectedItem is IGeoFeatureLayer)
                return true;
@@ -1016,8 +1014,6 @@ namespace Seldanix.GISquirrel
       {
          var errorList = new List<KeyValuePair<string, string>>();
          ImportDataset ids;
-
-         object selItem = _contentsView.SelectedItem;
 
          // Simple case: selection is a well-defined feature layer:
          if (_contentsView.SelectedItem is IGeoFeatureLayer)
