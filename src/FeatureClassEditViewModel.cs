@@ -462,7 +462,7 @@ namespace Seldanix.GISquirrel
             try
             {
                 SpatialReferenceDialog spatialRefDlg = new SpatialReferenceDialogClass();
-                ISpatialReference3 spatialRef = ((ISpatialReferenceDialog)spatialRefDlg).DoModalCreate(true, false, false, _app.hWnd) as ISpatialReference3;
+                ISpatialReference3 spatialRef = spatialRefDlg.DoModalCreate(true, false, false, _app.hWnd) as ISpatialReference3;
                 if (spatialRef != null)
                 {
                     // Factory code 0 means the chosen system is not built in; it is replaced by
