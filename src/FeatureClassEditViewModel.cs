@@ -952,15 +952,15 @@ namespace Seldanix.GISquirrel
             if (_layer != null)
             {
                 int i = 1;
-                string newName1 = columnName;
+                string newName = columnName;
                 // check for existing
-                while (_layer.FeatureClass.Fields.FindField(newName1) != -1)
+                while (_layer.FeatureClass.Fields.FindField(newName) != -1)
                 {
-                    newName1 = string.Format("{0}_{1}", columnName, i);
+                    newName = string.Format("{0}_{1}", columnName, i);
                     i++;
                 }
 
-                return newName1;
+                return newName;
             }
 
             return columnName;
