@@ -629,10 +629,10 @@ namespace Seldanix.GISquirrel
             // Cancelling either step (Unknown type or null connection) leaves the current
             // connection unchanged. Unlike opening a file, this path does not update the last used
             // file setting.
-            DatabaseType dbType = SelectDatabase.GetDatabaseType((IApplication)_app, _window, _hWnd);
+            DatabaseType dbType = SelectDatabase.GetDatabaseType(_app, _window, _hWnd);
             if (dbType != DatabaseType.Unknown)
             {
-                ConnectionFile connectionFile = SelectDatabase.GetDatabaseConnection((IApplication)_app, dbType, _window, _hWnd);
+                ConnectionFile connectionFile = SelectDatabase.GetDatabaseConnection(_app, dbType, _window, _hWnd);
                 if (connectionFile != null)
                 {
                     _connectionFile = connectionFile;
