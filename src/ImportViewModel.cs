@@ -190,7 +190,7 @@ namespace Seldanix.GISquirrel
                                 progressBar.MinRange = 0;
                                 // MaxRange is an int, so counts above Int32.MaxValue are clamped,
                                 // e.g. 3,000,000,000 features gives a range of 2,147,483,647.
-                                if(featureCount > 2147483647)
+                                if(featureCount > Int32.MaxValue)
                                 {
                                     // cope with numbers bigger than C# 32 bit int
                                     progressBar.MaxRange = Int32.MaxValue;
