@@ -70,7 +70,7 @@ namespace Seldanix.GISquirrel
                 // built again on the next read, and the database is queried again.
                 if (string.IsNullOrEmpty(_reportText))
                     _reportText = GetReportText();
-                return _reportText.ToString();
+                return _reportText;
             }
         }
 
