@@ -224,29 +224,29 @@ namespace Seldanix.GISquirrel {
 
                 // Geographic coordinate systems
                 // -----------------------------
-                var sorter1 = new Sorter<ISpatialReference>();
-                var srFactory1 = new SpatialReferenceEnvironment();
+                var sorter = new Sorter<ISpatialReference>();
+                var srFactory = new SpatialReferenceEnvironment();
 
                 foreach (var srid in Enum.GetValues(typeof(esriSRGeoCSType)))
                 {
-                    try { spatialReferences.Add(srFactory1.CreateGeographicCoordinateSystem((int)srid)); }
+                    try { spatialReferences.Add(srFactory.CreateGeographicCoordinateSystem((int)srid)); }
                     catch { }
                 }
 
                 foreach (var srid in Enum.GetValues(typeof(esriSRGeoCS2Type)))
                 {
-                    try { spatialReferences.Add(srFactory1.CreateGeographicCoordinateSystem((int)srid)); }
+                    try { spatialReferences.Add(srFactory.CreateGeographicCoordinateSystem((int)srid)); }
                     catch { }
                 }
 
                 foreach (var srid in Enum.GetValues(typeof(esriSRGeoCS3Type)))
                 {
-                    try { spatialReferences.Add(srFactory1.CreateGeographicCoordinateSystem((int)srid)); }
+                    try { spatialReferences.Add(srFactory.CreateGeographicCoordinateSystem((int)srid)); }
                     catch { }
                 }
 
-                sorter1.SortString = "Name";
-                spatialReferences.Sort(sorter1);
+                sorter.SortString = "Name";
+                spatialReferences.Sort(sorter);
 
 
 
@@ -256,29 +256,29 @@ namespace Seldanix.GISquirrel {
 
                 foreach (var srid in Enum.GetValues(typeof(esriSRProjCSType)))
                 {
-                    try { projCoordSystems.Add(srFactory1.CreateProjectedCoordinateSystem((int)srid)); }
+                    try { projCoordSystems.Add(srFactory.CreateProjectedCoordinateSystem((int)srid)); }
                     catch { }
                 }
 
                 foreach (var srid in Enum.GetValues(typeof(esriSRProjCS2Type)))
                 {
-                    try { projCoordSystems.Add(srFactory1.CreateProjectedCoordinateSystem((int)srid)); }
+                    try { projCoordSystems.Add(srFactory.CreateProjectedCoordinateSystem((int)srid)); }
                     catch { }
                 }
 
                 foreach (var srid in Enum.GetValues(typeof(esriSRProjCS3Type)))
                 {
-                    try { projCoordSystems.Add(srFactory1.CreateProjectedCoordinateSystem((int)srid)); }
+                    try { projCoordSystems.Add(srFactory.CreateProjectedCoordinateSystem((int)srid)); }
                     catch { }
                 }
 
                 foreach (var srid in Enum.GetValues(typeof(esriSRProjCS4Type)))
                 {
-                    try { projCoordSystems.Add(srFactory1.CreateProjectedCoordinateSystem((int)srid)); }
+                    try { projCoordSystems.Add(srFactory.CreateProjectedCoordinateSystem((int)srid)); }
                     catch { }
                 }
 
-                projCoordSystems.Sort(sorter1);
+                projCoordSystems.Sort(sorter);
                 
                 spatialReferences.AddRange(projCoordSystems);
 
