@@ -70,8 +70,7 @@ namespace Seldanix.GISquirrel {
                 if (value is int)
                 {
                     var srid = System.Convert.ToInt32(value);
-                    var srName = ComposeSpatialRefString(GetSpatialReferenceSystem(srid));
-                    return srName;
+                    return ComposeSpatialRefString(GetSpatialReferenceSystem(srid));
                 }
                 else if (value is ESRI.ArcGIS.Geometry.ISpatialReference)
                 {
