@@ -518,7 +518,7 @@ namespace Seldanix.GISquirrel
         #endregion
 
         #region Command "IntegrityCheck"
-        public System.Windows.Input.ICommand IntegrityCheck
+        public System.Windows.Input.ICommand IntegrityCheckCommand
         {
             get
             {
