@@ -85,7 +85,7 @@ namespace Seldanix.GISquirrel
         /// The space bar released with a check box as the source flips it; keys that only move the
         /// focus leave it. A null IsChecked stays null, since negating a null bool? gives null.
         /// </summary>
-        private void DataGridAutoCommitCheckBoxColumn_KeyUp(object sender, KeyEventArgs e)
+        private void DataGridImportDatasets_KeyUp(object sender, KeyEventArgs e)
         {
             CheckBox checkBox = e.OriginalSource as CheckBox;
             if (checkBox != null && e.Key == Key.Space)
