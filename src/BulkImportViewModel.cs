@@ -452,14 +452,13 @@ namespace Seldanix.GISquirrel
 
          /// <summary>
          /// Resets this row and rebinds it to other's layer. This row's own feature class name,
-         /// editing group and add-to-map flag are kept. The local named schema actually holds the
-         /// feature class name.
+         /// editing group and add-to-map flag are kept.
          /// </summary>
          internal void Clone(ImportDataset other)
          {
             if (other != null)
             {
-               string schema = FeatureClassName;
+               string featureClassName = FeatureClassName;
                string group = EditingGroup;
                bool addToMap = AddToMap;
 
@@ -467,8 +466,8 @@ namespace Seldanix.GISquirrel
 
                Layer = other.Layer;
 
-               if (!string.IsNullOrEmpty(schema))
-                  FeatureClassName = schema;
+               if (!string.IsNullOrEmpty(featureClassName))
+                  FeatureClassName = featureClassName;
 
                if (!string.IsNullOrEmpty(group))
                   EditingGroup = group;
@@ -963,8 +962,6 @@ namespace Seldanix.GISquirrel
       {
          get
          {
-            object selItem = _contentsView.SelectedItem;
-
             // Simple case: selection is a well-defined feature layer:
             if (_contentsView.SelectedItem is IGeoFeatureLayer)
                return true;
@@ -1017,8 +1014,6 @@ namespace Seldanix.GISquirrel
       {
          var errorList = new List<KeyValuePair<string, string>>();
          ImportDataset ids;
-
-         object selItem = _contentsView.SelectedItem;
 
          // Simple case: selection is a well-defined feature layer:
          if (_contentsView.SelectedItem is IGeoFeatureLayer)
@@ -1312,16 +1307,16 @@ namespace Seldanix.GISquirrel
 
       // Spatial references
 
-      private List<ISpatialReference> _spatialReferencesCommand;
+      private List<ISpatialReference> _spatialReferences;
 
       public List<ISpatialReference> SpatialReferences
       {
          get
          {
-            if (_spatialReferencesCommand == null)
-               _spatialReferencesCommand = ASSpatialReferences.SpatialReferences;
+            if (_spatialReferences == null)
+               _spatialReferences = ASSpatialReferences.SpatialReferences;
 
-            return _spatialReferencesCommand;
+            return _spatialReferences;
          }
       }
 

@@ -462,7 +462,7 @@ namespace Seldanix.GISquirrel
             try
             {
                 SpatialReferenceDialog spatialRefDlg = new SpatialReferenceDialogClass();
-                ISpatialReference3 spatialRef = ((ISpatialReferenceDialog)spatialRefDlg).DoModalCreate(true, false, false, _app.hWnd) as ISpatialReference3;
+                ISpatialReference3 spatialRef = spatialRefDlg.DoModalCreate(true, false, false, _app.hWnd) as ISpatialReference3;
                 if (spatialRef != null)
                 {
                     // Factory code 0 means the chosen system is not built in; it is replaced by
@@ -618,11 +618,11 @@ namespace Seldanix.GISquirrel
 
         private void NewDatabase()
         {
-            // The window handle and au come from the base class.
-            DatabaseType dbType = SelectDatabase.GetDatabaseType(_app, _window, au);
+            // The window and WindowHandle come from the base class.
+            DatabaseType dbType = SelectDatabase.GetDatabaseType(_app, _window, WindowHandle);
             if (dbType != DatabaseType.Unknown)
             {
-                ConnectionFile cf = SelectDatabase.GetDatabaseConnection(_app, dbType, _window, au);
+                ConnectionFile cf = SelectDatabase.GetDatabaseConnection(_app, dbType, _window, WindowHandle);
                 if (cf != null)
                 {
                     _dbFeatureClass.ConnectionFile = cf;
@@ -952,15 +952,15 @@ namespace Seldanix.GISquirrel
             if (_layer != null)
             {
                 int i = 1;
-                string newName1 = columnName;
+                string newName = columnName;
                 // check for existing
-                while (_layer.FeatureClass.Fields.FindField(newName1) != -1)
+                while (_layer.FeatureClass.Fields.FindField(newName) != -1)
                 {
-                    newName1 = string.Format("{0}_{1}", columnName, i);
+                    newName = string.Format("{0}_{1}", columnName, i);
                     i++;
                 }
 
-                return newName1;
+                return newName;
             }
 
             return columnName;
