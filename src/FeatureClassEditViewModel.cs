@@ -618,11 +618,11 @@ namespace Seldanix.GISquirrel
 
         private void NewDatabase()
         {
-            // The window handle and au come from the base class.
-            DatabaseType dbType = SelectDatabase.GetDatabaseType(_app, _window, au);
+            // The window and WindowHandle come from the base class.
+            DatabaseType dbType = SelectDatabase.GetDatabaseType(_app, _window, WindowHandle);
             if (dbType != DatabaseType.Unknown)
             {
-                ConnectionFile cf = SelectDatabase.GetDatabaseConnection(_app, dbType, _window, au);
+                ConnectionFile cf = SelectDatabase.GetDatabaseConnection(_app, dbType, _window, WindowHandle);
                 if (cf != null)
                 {
                     _dbFeatureClass.ConnectionFile = cf;

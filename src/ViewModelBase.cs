@@ -32,7 +32,7 @@ namespace Seldanix.GISquirrel
         /// <summary>
         /// The handle of the view's window; the same handle as _hWnd.
         /// </summary>
-        protected IntPtr au
+        protected IntPtr WindowHandle
         {
             get { return _hWnd; }
         }
