@@ -15,7 +15,7 @@ namespace Seldanix.GISquirrel
 	    }
 	}
 
-	public void IMenuDef(int pos, IItemDef itemDef)
+	public void GetItemInfo(int pos, IItemDef itemDef)
         {
 	    switch (pos)
             {
@@ -46,7 +46,7 @@ namespace Seldanix.GISquirrel
 
 	void ESRI.ArcGIS.SystemUI.IMenuDef.GetItemInfo(int pos, IItemDef itemDef)
         {
-	    this.IMenuDef(pos, itemDef);
+	    this.GetItemInfo(pos, itemDef);
 	}
 
 	public int ItemCount
