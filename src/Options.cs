@@ -27,11 +27,10 @@ namespace Seldanix.GISquirrel
 		    ArcObjectsUtilitiesClass.ShowWaitCursor();
 		    _optionsWindow = new OptionsWindow();
 		    _optionsViewModel = new OptionsViewModel();
-		    OptionsViewModel viewModel = _optionsViewModel;
-		    viewModel.Close = (OptionsViewModel.CloseDelegate) Delegate.Combine(viewModel.Close, new OptionsViewModel.CloseDelegate(delegate (bool save) {
+		    _optionsViewModel.Close += delegate (bool save) {
                         Seldanix.GISquirrel.Properties.Settings.Default.Save();
                         _optionsWindow.Close();
-                    }));
+                    };
                     _optionsWindow.DataContext = _optionsViewModel;
                     WindowInteropHelper helper = new WindowInteropHelper(_optionsWindow);
                     helper.Owner = new IntPtr((long) _app.hWnd);
