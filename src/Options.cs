@@ -33,7 +33,7 @@ namespace Seldanix.GISquirrel
                     };
                     _optionsWindow.DataContext = _optionsViewModel;
                     WindowInteropHelper helper = new WindowInteropHelper(_optionsWindow);
-                    helper.Owner = new IntPtr((long) _app.hWnd);
+                    helper.Owner = new IntPtr(_app.hWnd);
                     _optionsWindow.ShowDialog();
                 }
                 catch (Exception ex)
