@@ -15,10 +15,10 @@ namespace Seldanix.GISquirrel
 		static MessageWindow _messageWindow = null;
 		static MessageViewModel _messageWindowViewModel = null;
 
-		internal static void RaiseMessageWindow (string messageText, string messageHeader, IApplication _app, Window owningWindow = null)
+		internal static void RaiseMessageWindow (string messageText, string messageHeader, IApplication app, Window owningWindow = null)
 		{
 			// With no application, nothing is shown.
-			if (_app != null)
+			if (app != null)
 			{
 				_messageWindow = new MessageWindow();
 				_messageWindowViewModel = new MessageViewModel();
@@ -28,8 +28,8 @@ namespace Seldanix.GISquirrel
 				_messageWindowViewModel.CloseMessageWindowEvent += new EventHandler(CloseMessageWindow);
 
 				_messageWindow.DataContext = _messageWindowViewModel;
-				WindowInteropHelper windowHandle = new WindowInteropHelper(_messageWindow);
-				windowHandle.Owner = new IntPtr(_app.hWnd);
+				WindowInteropHelper wih = new WindowInteropHelper(_messageWindow);
+				wih.Owner = new IntPtr(app.hWnd);
 
 				if (owningWindow != null)
 				{
