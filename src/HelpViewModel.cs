@@ -31,8 +31,7 @@ namespace Seldanix.GISquirrel
             {
                 if (_okCommand == null)
                 {
-                    var openCommand = new System.Action<object>(this.Ok);
-                    _okCommand = new RelayCommand(openCommand);
+                    _okCommand = new RelayCommand(this.Ok);
                 }
                 return _okCommand;
             }
@@ -51,8 +50,7 @@ namespace Seldanix.GISquirrel
             {
                 if (_onlineHelpCommand == null)
                 {
-                    var openCommand = new System.Action<object>(this.OnlineHelp);
-                    _onlineHelpCommand = new RelayCommand(openCommand);
+                    _onlineHelpCommand = new RelayCommand(this.OnlineHelp);
                 }
                 return _onlineHelpCommand;
             }
