@@ -74,8 +74,7 @@ namespace Seldanix.GISquirrel
             {
                 if (_okCommand == null)
                 {
-                    var openCommand = new System.Action<object>(this.OkCommandClick);
-                    _okCommand = new RelayCommand(openCommand);
+                    _okCommand = new RelayCommand(this.OkCommandClick);
                 }
                 return _okCommand;
             }
@@ -107,8 +106,7 @@ namespace Seldanix.GISquirrel
             {
                 if (_cancelCommand == null)
                 {
-                    var openCommand = new System.Action<object>(this.CancelCommandClick);
-                    _cancelCommand = new RelayCommand(openCommand);
+                    _cancelCommand = new RelayCommand(this.CancelCommandClick);
                 }
                 return _cancelCommand;
             }
