@@ -169,14 +169,9 @@ namespace Seldanix.GISquirrel
             switch (assemblyToLoad.Count())
             {
                 case 0:
-                    var resolvedAssembly =
-                        (from a in _loadedAssemblies
-                         join af in files on
-                         a.FullName.Substring(0, a.FullName.IndexOf(',')) equals Path.GetFileNameWithoutExtension(af.Name) select a).FirstOrDefault();
                     return;
                 case 1:
                     var assemblyFile = assemblyToLoad.First();
-                    var searchDirectory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
                     var assemblyDirectory = new DirectoryInfo(Path.GetDirectoryName(assemblyFile));
                     // This branch is taken only when the entry has neither a directory nor an
                     // extension, so the value can be passed to Assembly.Load as a plain name.
