@@ -62,7 +62,7 @@ namespace Seldanix.GISquirrel
 				if (commandItem == null)
 					return false;
 
-				switch (((ESRI.ArcGIS.esriSystem.IUID)commandItem.ID).Value.ToString())
+				switch (commandItem.ID.Value.ToString())
 				{
 					// For these two command IDs, the add-in's own stop-editing runs instead, and
 					// returning true suppresses the standard command.
