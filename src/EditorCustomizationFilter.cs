@@ -72,9 +72,9 @@ namespace Seldanix.GISquirrel
 						{
 							GISquirrelExtension.StopEdit = true;
 
-							List<String> dirtyLayers = new List<String>();
+							List<String> errorList = new List<String>();
 
-							GISquirrelExtension.StopEditingLayers(true, ArcObjectsUtilitiesClass.Map(_app), ref dirtyLayers, !GISquirrelExtension.ApiCall);
+							GISquirrelExtension.StopEditingLayers(true, ArcObjectsUtilitiesClass.Map(_app), ref errorList, !GISquirrelExtension.ApiCall);
 
 							return true; // prevents the standard command from running
 						}
@@ -89,8 +89,8 @@ namespace Seldanix.GISquirrel
 					case "{119591DB-0255-11D2-8D20-080009EE4E51}":
 						if (_app != null)
 						{
-							List<String> dirtyLayers = new List<String>();
-							GISquirrelExtension.StopEditingLayers(true, ArcObjectsUtilitiesClass.Map(_app), ref dirtyLayers, !GISquirrelExtension.ApiCall);
+							List<String> errorList = new List<String>();
+							GISquirrelExtension.StopEditingLayers(true, ArcObjectsUtilitiesClass.Map(_app), ref errorList, !GISquirrelExtension.ApiCall);
 						}
 						else if (_showMsg)
 						{
