@@ -1280,7 +1280,7 @@ namespace Seldanix.GISquirrel
                                 {
                                     // A null lock value gives an empty string from ToString, so
                                     // unlocked features show up as a blank user entry.
-                                    lockedBy = ((object)feature.get_Value(feature.Fields.FindField(Properties.Resources.LockedByColumn)))
+                                    lockedBy = feature.get_Value(feature.Fields.FindField(Properties.Resources.LockedByColumn))
                                         .ToString();
 
                                     // Names are compared case-sensitively against the connection's
