@@ -709,8 +709,7 @@ namespace Seldanix.GISquirrel
                     ((IDisplayRelationshipClass)geoFeatureLayer).DisplayRelationshipClass(null, esriJoinType.esriLeftInnerJoin);
                 }
 
-                IFeatureWorkspace outWorkspace = newWorkspace;
-                IFeatureClass outFeatureClass = outWorkspace.OpenFeatureClass(newDataset);
+                IFeatureClass outFeatureClass = newWorkspace.OpenFeatureClass(newDataset);
 
                 geoFeatureLayer.FeatureClass = outFeatureClass;
 
