@@ -415,7 +415,7 @@ namespace Seldanix.GISquirrel
                 ISelectionSet selectionSet = ((IFeatureSelection)featureLayer).SelectionSet;
                 selectionSet.Search(null, false, out ICursor cursor);
                 fCursor = (IFeatureCursor)cursor;
-                IFeatureClass outFClass = GetFCWorkspace(outWorkspace, outDatasetName);
+                IFeatureClass outFClass = GetFeatureClass(outWorkspace, outDatasetName);
                 insertCursor = outFClass.Insert(true);
                 int index = 0;
                 int childID = 1;
@@ -499,7 +499,7 @@ namespace Seldanix.GISquirrel
             try
             {
                 fCursor = featureLayer.Search(null, false);
-                IFeatureClass outFClass = GetFCWorkspace(outWorkspace, outDatasetName);
+                IFeatureClass outFClass = GetFeatureClass(outWorkspace, outDatasetName);
                 insertCursor = outFClass.Insert(true);
                 int index = 0;
                 int childID = 1;
@@ -564,7 +564,7 @@ namespace Seldanix.GISquirrel
         /// <param name="workspace">Workspace to be examined</param>
         /// <param name="name">Name to be used to find the feature class</param>
         /// <returns>Feature class found, or null if not found</returns>
-        internal static IFeatureClass GetFCWorkspace(IWorkspace workspace, string name)
+        internal static IFeatureClass GetFeatureClass(IWorkspace workspace, string name)
         {
             try
             {
