@@ -737,7 +737,7 @@ namespace Seldanix.GISquirrel
                 List<Dictionary<int, IFeature>> savedDictionary = editDetails.CloneOriginalFeatures();
 
                 IGeoFeatureLayer editedLayer = null;
-                IFeature originalFeature = null;
+                IFeature editedFeature = null;
                 IFeature newFeature = null;
 
                 DbBaseClass db = DbFactory.CreateDb(editDetails.OriginalDbFeatureClasses[0].ConnectionFile);
@@ -770,7 +770,7 @@ namespace Seldanix.GISquirrel
                                   changeClassIndex = cc.Index
                               };
                 Dictionary<int, int> changedLayers = edited.ToDictionary(kv => kv.editLayerIndex, kv => kv.changeClassIndex);
-                IFeatureCursor insertedCursor = null;
+                IFeatureCursor featureCursor = null;
 
                 try
                 {
@@ -799,13 +799,13 @@ namespace Seldanix.GISquirrel
                             IEnvelope newBounds = null;
 
                             // Get an arbitrary feature to be updated or copied as a template
-                            insertedCursor = editedLayer.FeatureClass.Search(null, false);
-                            originalFeature = insertedCursor.NextFeature();
-                            Marshal.ReleaseComObject(insertedCursor);
+                            featureCursor = editedLayer.FeatureClass.Search(null, false);
+                            editedFeature = featureCursor.NextFeature();
+                            Marshal.ReleaseComObject(featureCursor);
 
-                            if (originalFeature != null)
+                            if (editedFeature != null)
                             {
-                                newFeature = originalFeature; // Use edited feature as template, as more efficient
+                                newFeature = editedFeature; // Use edited feature as template, as more efficient
                             }
                             else if (originalFeatures != null)
                             {
@@ -836,31 +836,31 @@ namespace Seldanix.GISquirrel
 
                             if (objectIds.Length > 0)
                             {
-                                insertedCursor = geoDatabaseBridge.GetFeatures(editDetails.EditLayers[keyValuePair.Key].FeatureClass,
+                                featureCursor = geoDatabaseBridge.GetFeatures(editDetails.EditLayers[keyValuePair.Key].FeatureClass,
                                     ref objectIds, true);
 
-                                while ((originalFeature = insertedCursor.NextFeature()) != null)
+                                while ((editedFeature = featureCursor.NextFeature()) != null)
                                 {
                                     // Update rows are keyed on the OID of the original database
                                     // feature. The scratch OID is looked up in originalFeatures,
                                     // which the copy step filled with keys 1, 2, 3 and so on in
                                     // insert order.
-                                    db.InsertFeature(dbFeatureClass, whereUpdatedIds, originalFeature, false,
-                                        originalFeatures[originalFeature.OID].OID, shapeLengthCol, shapeAreaCol, editorTracking,
+                                    db.InsertFeature(dbFeatureClass, whereUpdatedIds, editedFeature, false,
+                                        originalFeatures[editedFeature.OID].OID, shapeLengthCol, shapeAreaCol, editorTracking,
                                         timeTracking);
 
                                     // newBounds collects the extent of every written feature so
                                     // the spatial index rebuild can cover the edited area.
                                     if (newBounds == null)
                                     {
-                                        newBounds = originalFeature.Extent;
+                                        newBounds = editedFeature.Extent;
                                     }
                                     else
                                     {
                                         // Union changes newBounds in place. The first extent is
                                         // taken from a feature, so that feature's extent object is
                                         // what gets enlarged.
-                                        newBounds.Union(originalFeature.Extent);
+                                        newBounds.Union(editedFeature.Extent);
                                     }
                                 }
 
@@ -870,13 +870,13 @@ namespace Seldanix.GISquirrel
                                     // Flush failures on the update cursor are ignored. The rows
                                     // have already been passed to the database by the time this
                                     // runs.
-                                    insertedCursor.Flush();
+                                    featureCursor.Flush();
                                 }
                                 catch
                                 {
                                 }
 
-                                Marshal.ReleaseComObject(insertedCursor);
+                                Marshal.ReleaseComObject(featureCursor);
                             }
 
                             // Handle inserted features
@@ -884,26 +884,26 @@ namespace Seldanix.GISquirrel
 
                             if (objectIds.Length > 0)
                             {
-                                insertedCursor = geoDatabaseBridge.GetFeatures(editDetails.EditLayers[keyValuePair.Key].FeatureClass,
+                                featureCursor = geoDatabaseBridge.GetFeatures(editDetails.EditLayers[keyValuePair.Key].FeatureClass,
                                     ref objectIds, true);
 
-                                while ((originalFeature = insertedCursor.NextFeature()) != null)
+                                while ((editedFeature = featureCursor.NextFeature()) != null)
                                 {
-                                    db.InsertFeature(dbFeatureClass, whereInsertedIds, originalFeature, false, null, shapeLengthCol,
+                                    db.InsertFeature(dbFeatureClass, whereInsertedIds, editedFeature, false, null, shapeLengthCol,
                                         shapeAreaCol, editorTracking, timeTracking);
 
                                     if (newBounds == null)
                                     {
-                                        newBounds = originalFeature.Extent;
+                                        newBounds = editedFeature.Extent;
                                     }
                                     else
                                     {
-                                        newBounds.Union(originalFeature.Extent);
+                                        newBounds.Union(editedFeature.Extent);
                                     }
                                 }
 
-                                insertedCursor.Flush();
-                                Marshal.ReleaseComObject(insertedCursor);
+                                featureCursor.Flush();
+                                Marshal.ReleaseComObject(featureCursor);
                             }
 
                             // Handle deleted features
@@ -949,12 +949,12 @@ namespace Seldanix.GISquirrel
                             GISquirrelExtension.EditsSaved = false;
 
                             // The failing feature is selected so the user can find it.
-                            // originalFeature holds the last feature read, which may be the
+                            // editedFeature holds the last feature read, which may be the
                             // template rather than the one that failed.
-                            if (editedLayer != null && originalFeature != null)
+                            if (editedLayer != null && editedFeature != null)
                             {
                                 IQueryFilter qry = new QueryFilterClass();
-                                qry.WhereClause = string.Format("{0} = {1}", editedLayer.FeatureClass.OIDFieldName, originalFeature.OID);
+                                qry.WhereClause = string.Format("{0} = {1}", editedLayer.FeatureClass.OIDFieldName, editedFeature.OID);
 
                                 IFeatureSelection featSelection = (IFeatureSelection)editedLayer;
                                 featSelection.SelectFeatures(qry, esriSelectionResultEnum.esriSelectionResultNew, true);
@@ -972,10 +972,10 @@ namespace Seldanix.GISquirrel
                 }
                 finally
                 {
-                    if (insertedCursor != null)
+                    if (featureCursor != null)
                     {
-                        System.Runtime.InteropServices.Marshal.FinalReleaseComObject(insertedCursor);
-                        insertedCursor = null;
+                        System.Runtime.InteropServices.Marshal.FinalReleaseComObject(featureCursor);
+                        featureCursor = null;
                     }
 
                     if (db != null)
