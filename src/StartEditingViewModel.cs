@@ -47,8 +47,7 @@ namespace Seldanix.GISquirrel
             {
                 if (_okCommand == null)
                 {
-                    System.Action<object> action = OkCommandClick;
-                    _okCommand = new RelayCommand(action);
+                    _okCommand = new RelayCommand(OkCommandClick);
                 }
                 return _okCommand;
             }
@@ -69,8 +68,7 @@ namespace Seldanix.GISquirrel
             {
                 if (_cancelCommand == null)
                 {
-                    System.Action<object> action = CancelCommandClick;
-                    _cancelCommand = new RelayCommand(action);
+                    _cancelCommand = new RelayCommand(CancelCommandClick);
                 }
                 return _cancelCommand;
             }
