@@ -415,7 +415,7 @@ namespace Seldanix.GISquirrel
                 ISelectionSet selectionSet = ((IFeatureSelection)featureLayer).SelectionSet;
                 selectionSet.Search(null, false, out ICursor cursor);
                 fCursor = (IFeatureCursor)cursor;
-                IFeatureClass outFClass = GetFCWorkspace(outWorkspace, outDatasetName);
+                IFeatureClass outFClass = GetFeatureClass(outWorkspace, outDatasetName);
                 insertCursor = outFClass.Insert(true);
                 int index = 0;
                 int childID = 1;
@@ -499,7 +499,7 @@ namespace Seldanix.GISquirrel
             try
             {
                 fCursor = featureLayer.Search(null, false);
-                IFeatureClass outFClass = GetFCWorkspace(outWorkspace, outDatasetName);
+                IFeatureClass outFClass = GetFeatureClass(outWorkspace, outDatasetName);
                 insertCursor = outFClass.Insert(true);
                 int index = 0;
                 int childID = 1;
@@ -564,7 +564,7 @@ namespace Seldanix.GISquirrel
         /// <param name="workspace">Workspace to be examined</param>
         /// <param name="name">Name to be used to find the feature class</param>
         /// <returns>Feature class found, or null if not found</returns>
-        internal static IFeatureClass GetFCWorkspace(IWorkspace workspace, string name)
+        internal static IFeatureClass GetFeatureClass(IWorkspace workspace, string name)
         {
             try
             {
@@ -709,8 +709,7 @@ namespace Seldanix.GISquirrel
                     ((IDisplayRelationshipClass)geoFeatureLayer).DisplayRelationshipClass(null, esriJoinType.esriLeftInnerJoin);
                 }
 
-                IFeatureWorkspace outWorkspace = newWorkspace;
-                IFeatureClass outFeatureClass = outWorkspace.OpenFeatureClass(newDataset);
+                IFeatureClass outFeatureClass = newWorkspace.OpenFeatureClass(newDataset);
 
                 geoFeatureLayer.FeatureClass = outFeatureClass;
 
@@ -738,7 +737,7 @@ namespace Seldanix.GISquirrel
                 List<Dictionary<int, IFeature>> savedDictionary = editDetails.CloneOriginalFeatures();
 
                 IGeoFeatureLayer editedLayer = null;
-                IFeature originalFeature = null;
+                IFeature editedFeature = null;
                 IFeature newFeature = null;
 
                 DbBaseClass db = DbFactory.CreateDb(editDetails.OriginalDbFeatureClasses[0].ConnectionFile);
@@ -771,7 +770,7 @@ namespace Seldanix.GISquirrel
                                   changeClassIndex = cc.Index
                               };
                 Dictionary<int, int> changedLayers = edited.ToDictionary(kv => kv.editLayerIndex, kv => kv.changeClassIndex);
-                IFeatureCursor insertedCursor = null;
+                IFeatureCursor featureCursor = null;
 
                 try
                 {
@@ -800,13 +799,13 @@ namespace Seldanix.GISquirrel
                             IEnvelope newBounds = null;
 
                             // Get an arbitrary feature to be updated or copied as a template
-                            insertedCursor = editedLayer.FeatureClass.Search(null, false);
-                            originalFeature = insertedCursor.NextFeature();
-                            Marshal.ReleaseComObject(insertedCursor);
+                            featureCursor = editedLayer.FeatureClass.Search(null, false);
+                            editedFeature = featureCursor.NextFeature();
+                            Marshal.ReleaseComObject(featureCursor);
 
-                            if (originalFeature != null)
+                            if (editedFeature != null)
                             {
-                                newFeature = originalFeature; // Use edited feature as template, as more efficient
+                                newFeature = editedFeature; // Use edited feature as template, as more efficient
                             }
                             else if (originalFeatures != null)
                             {
@@ -837,31 +836,31 @@ namespace Seldanix.GISquirrel
 
                             if (objectIds.Length > 0)
                             {
-                                insertedCursor = geoDatabaseBridge.GetFeatures(editDetails.EditLayers[keyValuePair.Key].FeatureClass,
+                                featureCursor = geoDatabaseBridge.GetFeatures(editDetails.EditLayers[keyValuePair.Key].FeatureClass,
                                     ref objectIds, true);
 
-                                while ((originalFeature = insertedCursor.NextFeature()) != null)
+                                while ((editedFeature = featureCursor.NextFeature()) != null)
                                 {
                                     // Update rows are keyed on the OID of the original database
                                     // feature. The scratch OID is looked up in originalFeatures,
                                     // which the copy step filled with keys 1, 2, 3 and so on in
                                     // insert order.
-                                    db.InsertFeature(dbFeatureClass, whereUpdatedIds, originalFeature, false,
-                                        originalFeatures[originalFeature.OID].OID, shapeLengthCol, shapeAreaCol, editorTracking,
+                                    db.InsertFeature(dbFeatureClass, whereUpdatedIds, editedFeature, false,
+                                        originalFeatures[editedFeature.OID].OID, shapeLengthCol, shapeAreaCol, editorTracking,
                                         timeTracking);
 
                                     // newBounds collects the extent of every written feature so
                                     // the spatial index rebuild can cover the edited area.
                                     if (newBounds == null)
                                     {
-                                        newBounds = originalFeature.Extent;
+                                        newBounds = editedFeature.Extent;
                                     }
                                     else
                                     {
                                         // Union changes newBounds in place. The first extent is
                                         // taken from a feature, so that feature's extent object is
                                         // what gets enlarged.
-                                        newBounds.Union(originalFeature.Extent);
+                                        newBounds.Union(editedFeature.Extent);
                                     }
                                 }
 
@@ -871,13 +870,13 @@ namespace Seldanix.GISquirrel
                                     // Flush failures on the update cursor are ignored. The rows
                                     // have already been passed to the database by the time this
                                     // runs.
-                                    insertedCursor.Flush();
+                                    featureCursor.Flush();
                                 }
                                 catch
                                 {
                                 }
 
-                                Marshal.ReleaseComObject(insertedCursor);
+                                Marshal.ReleaseComObject(featureCursor);
                             }
 
                             // Handle inserted features
@@ -885,26 +884,26 @@ namespace Seldanix.GISquirrel
 
                             if (objectIds.Length > 0)
                             {
-                                insertedCursor = geoDatabaseBridge.GetFeatures(editDetails.EditLayers[keyValuePair.Key].FeatureClass,
+                                featureCursor = geoDatabaseBridge.GetFeatures(editDetails.EditLayers[keyValuePair.Key].FeatureClass,
                                     ref objectIds, true);
 
-                                while ((originalFeature = insertedCursor.NextFeature()) != null)
+                                while ((editedFeature = featureCursor.NextFeature()) != null)
                                 {
-                                    db.InsertFeature(dbFeatureClass, whereInsertedIds, originalFeature, false, null, shapeLengthCol,
+                                    db.InsertFeature(dbFeatureClass, whereInsertedIds, editedFeature, false, null, shapeLengthCol,
                                         shapeAreaCol, editorTracking, timeTracking);
 
                                     if (newBounds == null)
                                     {
-                                        newBounds = originalFeature.Extent;
+                                        newBounds = editedFeature.Extent;
                                     }
                                     else
                                     {
-                                        newBounds.Union(originalFeature.Extent);
+                                        newBounds.Union(editedFeature.Extent);
                                     }
                                 }
 
-                                insertedCursor.Flush();
-                                Marshal.ReleaseComObject(insertedCursor);
+                                featureCursor.Flush();
+                                Marshal.ReleaseComObject(featureCursor);
                             }
 
                             // Handle deleted features
@@ -950,12 +949,12 @@ namespace Seldanix.GISquirrel
                             GISquirrelExtension.EditsSaved = false;
 
                             // The failing feature is selected so the user can find it.
-                            // originalFeature holds the last feature read, which may be the
+                            // editedFeature holds the last feature read, which may be the
                             // template rather than the one that failed.
-                            if (editedLayer != null && originalFeature != null)
+                            if (editedLayer != null && editedFeature != null)
                             {
                                 IQueryFilter qry = new QueryFilterClass();
-                                qry.WhereClause = string.Format("{0} = {1}", editedLayer.FeatureClass.OIDFieldName, originalFeature.OID);
+                                qry.WhereClause = string.Format("{0} = {1}", editedLayer.FeatureClass.OIDFieldName, editedFeature.OID);
 
                                 IFeatureSelection featSelection = (IFeatureSelection)editedLayer;
                                 featSelection.SelectFeatures(qry, esriSelectionResultEnum.esriSelectionResultNew, true);
@@ -973,10 +972,10 @@ namespace Seldanix.GISquirrel
                 }
                 finally
                 {
-                    if (insertedCursor != null)
+                    if (featureCursor != null)
                     {
-                        System.Runtime.InteropServices.Marshal.FinalReleaseComObject(insertedCursor);
-                        insertedCursor = null;
+                        System.Runtime.InteropServices.Marshal.FinalReleaseComObject(featureCursor);
+                        featureCursor = null;
                     }
 
                     if (db != null)
@@ -1280,7 +1279,7 @@ namespace Seldanix.GISquirrel
                                 {
                                     // A null lock value gives an empty string from ToString, so
                                     // unlocked features show up as a blank user entry.
-                                    lockedBy = ((object)feature.get_Value(feature.Fields.FindField(Properties.Resources.LockedByColumn)))
+                                    lockedBy = feature.get_Value(feature.Fields.FindField(Properties.Resources.LockedByColumn))
                                         .ToString();
 
                                     // Names are compared case-sensitively against the connection's
