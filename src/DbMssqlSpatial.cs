@@ -14,7 +14,6 @@ using ESRI.ArcGIS.DataSourcesGDB;
 using ESRI.ArcGIS.ArcMapUI;
 using ESRI.ArcGIS.CatalogUI;
 using ESRI.ArcGIS.Catalog;
-using Seldanix.GISquirrel.GilUI;
 using Seldanix.GISquirrel.Properties;
 
 namespace Seldanix.GISquirrel
