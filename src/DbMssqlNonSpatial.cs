@@ -393,13 +393,13 @@ namespace Seldanix.GISquirrel {
                     dbParameters.AddParameter(QuoteIdentifier(Resources.YMaxColumn), CreateParameter(Resources.YMaxColumn, feature.Shape.Envelope.YMax, ""));
                 }
 
-                string escapedFld = null;
+                string fieldName = null;
                 for (int i = 0; i < fields.FieldCount; i++) {
                     IField f = fields.get_Field(i);
 
                     // Matching uses the real field name in OID mode and the alias otherwise. The
                     // FieldList duplicate check and the column name both depend on this choice.
-                    escapedFld = 
+                    fieldName = 
                         obtainPK ? 
                             f.Name 
                         : 
@@ -411,22 +411,22 @@ namespace Seldanix.GISquirrel {
                         && f.Type != esriFieldType.esriFieldTypeBlob
                         && f.Name != esriLengthField
                         && f.Name != esriAreaField
-                        && !dbParameters.FieldList.Contains(QuoteIdentifier(escapedFld))
+                        && !dbParameters.FieldList.Contains(QuoteIdentifier(fieldName))
                     ) {
 
                         // Bounding-box fields take their values from the current shape envelope
                         // and not from stored attributes, so the extent columns stay in step with
                         // edited geometry. The comparison ignores case.
-                        if (escapedFld.Equals(Resources.XMinColumn, StringComparison.CurrentCultureIgnoreCase)) {
+                        if (fieldName.Equals(Resources.XMinColumn, StringComparison.CurrentCultureIgnoreCase)) {
                             dbParameters.AddParameter(QuoteIdentifier(Resources.XMinColumn), CreateParameter(Resources.XMinColumn, feature.Shape.Envelope.XMin, ""));
-                        } else if (escapedFld.Equals(Resources.YMinColumn, StringComparison.CurrentCultureIgnoreCase)) {
+                        } else if (fieldName.Equals(Resources.YMinColumn, StringComparison.CurrentCultureIgnoreCase)) {
                             dbParameters.AddParameter(QuoteIdentifier(Resources.YMinColumn), CreateParameter(Resources.YMinColumn, feature.Shape.Envelope.YMin, ""));
-                        } else if (escapedFld.Equals(Resources.XMaxColumn, StringComparison.CurrentCultureIgnoreCase)) {
+                        } else if (fieldName.Equals(Resources.XMaxColumn, StringComparison.CurrentCultureIgnoreCase)) {
                             dbParameters.AddParameter(QuoteIdentifier(Resources.XMaxColumn), CreateParameter(Resources.XMaxColumn, feature.Shape.Envelope.XMax, ""));
-                        } else if (escapedFld.Equals(Resources.YMaxColumn, StringComparison.CurrentCultureIgnoreCase)) {
+                        } else if (fieldName.Equals(Resources.YMaxColumn, StringComparison.CurrentCultureIgnoreCase)) {
                             dbParameters.AddParameter(QuoteIdentifier(Resources.YMaxColumn), CreateParameter(Resources.YMaxColumn, feature.Shape.Envelope.YMax, ""));
                         } else {
-                            dbParameters.AddParameter(escapedFld, CreateParameter(UnquoteIdentifier(escapedFld), feature.get_Value(i), ""));
+                            dbParameters.AddParameter(fieldName, CreateParameter(UnquoteIdentifier(fieldName), feature.get_Value(i), ""));
                         }
                     }
                 }
