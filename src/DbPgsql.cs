@@ -57,11 +57,12 @@ namespace Seldanix.GISquirrel
 
 		/// <summary>
 		/// A serial column takes its values from a sequence, so inserts without an id get the next
-		/// one. DefaultTextFieldType reads back as a string field of length 254, which is what
-		/// the editing code looks for in LOCKED_BY and LAST_EDITED_BY.
+		/// one. DefaultTextFieldType reads back as a string field of length
+		/// Resources.DefaultFieldLength, which is what the editing code looks for in LOCKED_BY and
+		/// LAST_EDITED_BY.
 		/// </summary>
 		protected override string IdFieldType { get { return "serial"; } }
-		protected override string DefaultTextFieldType { get { return "varchar(254)"; } }
+		protected override string DefaultTextFieldType { get { return TextFieldType + "(" + Resources.DefaultFieldLength + ")"; } }
 		protected override string DefaultDateFieldType { get { return "timestamp"; } }
 		protected override string GeometryFieldType { get { return "geometry"; } }
 		protected override string TextFieldType { get { return "varchar"; } }
