@@ -1618,7 +1618,7 @@ namespace Seldanix.GISquirrel
 
 		/// <summary>
 		/// These are the metadata columns, quoted, that InsertFeatureClass and UpdateFeatureClass
-		/// write; FeatureClassValues gives their values in the same order.
+		/// write; AddFeatureClassParameters gives their values in the same order.
 		/// </summary>
 		private string[] FeatureClassColumns()
 		{
