@@ -529,12 +529,11 @@ namespace Seldanix.GISquirrel
 
 		internal override void CreateMetadataTable()
 		{
-			string text128 = TextFieldType + "(" + _featureClassNameColumnMaxLength + ")";
 			using (SqlCommand cmd = CreateCommand(string.Format(
 				"CREATE TABLE {0} ({1} {2} NOT NULL PRIMARY KEY, {3} {4} NULL, {5} {6} NOT NULL, {7} {8} NOT NULL, {9} {10} NULL, {11} {12} NOT NULL, {13} {14} NOT NULL, " +
 				"{15} {16} NOT NULL, {17} int NOT NULL, {18} float NULL, {19} float NULL, {20} float NULL, {21} float NULL, {22} {23} NULL)",
 				QualifyTableName(FeatureClassTableSchema, FeatureClassTableName, true),
-				QuoteIdentifier(_featureClassNameColumn), text128,
+				QuoteIdentifier(_featureClassNameColumn), TextFieldType + "(" + _featureClassNameColumnMaxLength + ")",
 				QuoteIdentifier(_featureClassEditingGroupColumn), TextFieldType + "(" + _featureClassEditingGroupColumnMaxLength + ")",
 				QuoteIdentifier(_featureClassDataSourceSchemaColumn), TextFieldType + "(" + _featureClassDataSourceSchemaColumnMaxLength + ")",
 				QuoteIdentifier(_featureClassDataSourceColumn), TextFieldType + "(" + _featureClassDataSourceColumnMaxLength + ")",
