@@ -23,65 +23,65 @@ namespace Seldanix.GISquirrel
 		/// Back ends build their SQL from these table and column names, so renaming one means
 		/// existing databases no longer match.
 		/// </summary>
-		new protected const string _featureClassTableName = "arcsquirrelmetadata";
+		protected const string _featureClassTableName = "arcsquirrelmetadata";
 
-		new protected const string _domainsTableName = "arcsquirreldomains";
+		protected const string _domainsTableName = "arcsquirreldomains";
 
-		new protected const string _domainFeatureClassNameColumn = "featureclassname";
-		new protected const string _domainColumnNameColumn = "colname";
-		new protected const string _domainTypeColumn = "domaintype";
-		new protected const string _rangeDomainMinValueColumn = "rangedomainmin";
-		new protected const string _rangeDomainMaxValueColumn = "rangedomainmax";
-		new protected const string _lutNameColumn = "lutname";
-		new protected const string _domainSplitPolicyColumn = "splitpolicy";
-		new protected const string _domainMergePolicyColumn = "mergepolicy";
-		new protected const string _codedDomainValueColumn = "domainvalue";
-		new protected const string _codedDomainNameColumn = "domainname";
-		new protected const string _codedDomainSortOrderColumn = "sortorder";
+		protected const string _domainFeatureClassNameColumn = "featureclassname";
+		protected const string _domainColumnNameColumn = "colname";
+		protected const string _domainTypeColumn = "domaintype";
+		protected const string _rangeDomainMinValueColumn = "rangedomainmin";
+		protected const string _rangeDomainMaxValueColumn = "rangedomainmax";
+		protected const string _lutNameColumn = "lutname";
+		protected const string _domainSplitPolicyColumn = "splitpolicy";
+		protected const string _domainMergePolicyColumn = "mergepolicy";
+		protected const string _codedDomainValueColumn = "domainvalue";
+		protected const string _codedDomainNameColumn = "domainname";
+		protected const string _codedDomainSortOrderColumn = "sortorder";
 
 		/// <summary>
 		/// These are the length limits for the columns named above.
 		/// </summary>
-		new protected const int _domainColumnNameColumnMaxLength = 128;
-		new protected const int _domainTypeColumnMaxLength = 20;
-		new protected const int _lutNameColumnMaxLength = 128;
-		new protected const int _codedDomainValueColumnMaxLength = 128;
-		new protected const int _codedDomainNameColumnMaxLength = 128;
-		new protected const int _domainSplitPolicyColumnMaxLength = 20;
-		new protected const int _domainMergePolicyColumnMaxLength = 20;
+		protected const int _domainColumnNameColumnMaxLength = 128;
+		protected const int _domainTypeColumnMaxLength = 20;
+		protected const int _lutNameColumnMaxLength = 128;
+		protected const int _codedDomainValueColumnMaxLength = 128;
+		protected const int _codedDomainNameColumnMaxLength = 128;
+		protected const int _domainSplitPolicyColumnMaxLength = 20;
+		protected const int _domainMergePolicyColumnMaxLength = 20;
 
 		/// <summary>
 		/// This is the name prefix for lookup tables.
 		/// </summary>
-		new protected const string _lutNamePrefix = "arcsquirrellut_";
+		protected const string _lutNamePrefix = "arcsquirrellut_";
 
-		new protected const int _featureClassDataSourceSchemaColumnMaxLength = 128;
-		new protected const string _featureClassDataSourceSchemaColumn = "datasourceschema";
-		new protected const string _featureClassDataSourceColumn = "datasource";
-		new protected const int _featureClassDataSourceColumnMaxLength = 128;
-		new protected const string _featureClassDataSourceTypeColumn = "datasourcetype";
-		new protected const int _featureClassDataSourceTypeColumnMaxLength = 10;
-		new protected const string _featureClassEditingGroupColumn = "editinggroup";
-		new protected const int _featureClassEditingGroupColumnMaxLength = 128;
-		new protected const string _featureClassGeometryColumnColumn = "geometrycolumn";
-		new protected const int _featureClassGeometryColumnColumnMaxLength = 128;
-		new protected const string _featureClassGeometryTypeColumn = "geometrytype";
-		new protected const int _featureClassGeometryTypeColumnMaxLength = 50;
-		new protected const string _featureClassIdColumnColumn = "idcolumn";
-		new protected const int _featureClassIdColumnColumnMaxLength = 128;
-		new protected const string _featureClassMetadataColumn = "metadata";
-		new protected const string _featureClassNameColumn = "name";
-		new protected const int _featureClassNameColumnMaxLength = 128;
-		new protected const string _featureClassSpatialReferenceColumn = "srid";
-		new protected const string _featureClassXMaxColumnColumn = "xmax";
-		new protected const string _featureClassXMinColumnColumn = "xmin";
-		new protected const string _featureClassYMaxColumnColumn = "ymax";
-		new protected const string _featureClassYMinColumnColumn = "ymin";
+		protected const int _featureClassDataSourceSchemaColumnMaxLength = 128;
+		protected const string _featureClassDataSourceSchemaColumn = "datasourceschema";
+		protected const string _featureClassDataSourceColumn = "datasource";
+		protected const int _featureClassDataSourceColumnMaxLength = 128;
+		protected const string _featureClassDataSourceTypeColumn = "datasourcetype";
+		protected const int _featureClassDataSourceTypeColumnMaxLength = 10;
+		protected const string _featureClassEditingGroupColumn = "editinggroup";
+		protected const int _featureClassEditingGroupColumnMaxLength = 128;
+		protected const string _featureClassGeometryColumnColumn = "geometrycolumn";
+		protected const int _featureClassGeometryColumnColumnMaxLength = 128;
+		protected const string _featureClassGeometryTypeColumn = "geometrytype";
+		protected const int _featureClassGeometryTypeColumnMaxLength = 50;
+		protected const string _featureClassIdColumnColumn = "idcolumn";
+		protected const int _featureClassIdColumnColumnMaxLength = 128;
+		protected const string _featureClassMetadataColumn = "metadata";
+		protected const string _featureClassNameColumn = "name";
+		protected const int _featureClassNameColumnMaxLength = 128;
+		protected const string _featureClassSpatialReferenceColumn = "srid";
+		protected const string _featureClassXMaxColumnColumn = "xmax";
+		protected const string _featureClassXMinColumnColumn = "xmin";
+		protected const string _featureClassYMaxColumnColumn = "ymax";
+		protected const string _featureClassYMinColumnColumn = "ymin";
 
 		/// <summary>
 		/// This names the OGC metadata table; OgcMetadataTableSchema supplies its schema.
 		/// </summary>
-		new protected const string _ogcMetadataTable = "geometry_columns";
+		protected const string _ogcMetadataTable = "geometry_columns";
 
 		#endregion
 
