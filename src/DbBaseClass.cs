@@ -331,8 +331,7 @@ namespace Seldanix.GISquirrel
 
 				// A value with no enum name, or a name shorter than the prefix, ends up as null
 				// through the catch.
-				var name = Enum.GetName(enumType, value).Remove(0, prefix.Length);
-				return name;
+				return Enum.GetName(enumType, value).Remove(0, prefix.Length);
 			}
 			catch { return null; }
 		}
@@ -352,8 +351,7 @@ namespace Seldanix.GISquirrel
 
 				// The prefix is put back before parsing. Parse is case-sensitive here, and an
 				// unknown name gives default(t).
-				var value = (t)Enum.Parse(enumType, prefix + name);
-				return value;
+				return (t)Enum.Parse(enumType, prefix + name);
 			}
 			catch { return default(t); }
 		}
