@@ -184,7 +184,6 @@ namespace Seldanix.GISquirrel {
         /// returns false.
         /// </summary>
         internal override bool CreateSpatialIndex(DbFeatureClass dbFClass, ref IEnvelope envelope, bool showMsg = true) {
-            bool result;
             using (SqlCommand cmd = this._dbConnection.CreateCommand()) {
                 if (this._dbTransaction != null) {
                     cmd.Transaction = this._dbTransaction;
@@ -218,10 +217,8 @@ namespace Seldanix.GISquirrel {
                                                 QuoteIdentifier(Resources.YMaxColumn));
                 cmd.ExecuteNonQuery();
 
-                result = true;
+                return true;
             }
-
-            return result;
         }
 
         internal override List<String> BuildSelectList(Array fieldMap, IFields fields, DbFeatureClass dbFClass, int idColumnOrdinal, int geomColumnOrdinal, String esriShapeLengthField, String esriShapeAreaField) {
