@@ -1,4 +1,3 @@
-using sn = Microsoft.SqlServer.Types;
 using Microsoft.SqlServer.Types;
 using System.Data.SqlClient;
 
