@@ -569,9 +569,9 @@ namespace Seldanix.GISquirrel
 		/// Back ends insert one feature. insertPk and pkVal decide whether the key value is written
 		/// explicitly.
 		/// </summary>
-		abstract internal void InsertFeature(DbFeatureClass dbFClass, string tableName, IFeature feature, bool insertPk, object pkVal, string esriLengthField, string esriAreaField, bool insertLastEdeditedBy, bool insertLastEditedDate);
+		abstract internal void InsertFeature(DbFeatureClass dbFClass, string tableName, IFeature feature, bool insertPk, object pkVal, string esriLengthField, string esriAreaField, bool insertLastEditedBy, bool insertLastEditedDate);
 
-		abstract internal void UpdateFeature(DbFeatureClass dbFClass, string tableName, int id, IFeature feature, string esriLengthField, string esriAreaField, bool insertLastEdeditedBy, bool insertLastEditedDate);
+		abstract internal void UpdateFeature(DbFeatureClass dbFClass, string tableName, int id, IFeature feature, string esriLengthField, string esriAreaField, bool insertLastEditedBy, bool insertLastEditedDate);
 
 		abstract internal void DeleteFeature(DbFeatureClass dbFClass, int id);
 
@@ -671,7 +671,7 @@ namespace Seldanix.GISquirrel
 		/// </summary>
 		abstract internal void CreateBulkUpdateTables(DbFeatureClass dbFClass, out string insertTmpTable, out string updateTmpTable, out string deleteTmpTable);
 
-		abstract internal void BulkUpdate(DbFeatureClass dbFClass, string insertTmpTable, string updateTmpTable, string deleteTmpTable, IFeature feature, string esriLengthField, string esriAreaField, bool unlockFeatures, bool insertLastEdeditedBy, bool insertLastEditedDate);
+		abstract internal void BulkUpdate(DbFeatureClass dbFClass, string insertTmpTable, string updateTmpTable, string deleteTmpTable, IFeature feature, string esriLengthField, string esriAreaField, bool unlockFeatures, bool insertLastEditedBy, bool insertLastEditedDate);
 		abstract protected List<string> GetListOfDbCreateTableFields(ConnectionFile connectionFile, DbFeatureClass dbFClass, IFields fields, ref List<string> defaultCmds);
 	}
 }

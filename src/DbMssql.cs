@@ -1049,13 +1049,13 @@ namespace Seldanix.GISquirrel
 		/// A null tableName writes to the feature class table; otherwise it names a temporary
 		/// table from CreateBulkUpdateTables. The subclass adds the columns and values.
 		/// </summary>
-		internal override void InsertFeature(DbFeatureClass dbFClass, string tableName, IFeature feature, bool insertPk, object pkVal, string esriLengthField, string esriAreaField, bool insertLastEdeditedBy, bool insertLastEditedDate)
+		internal override void InsertFeature(DbFeatureClass dbFClass, string tableName, IFeature feature, bool insertPk, object pkVal, string esriLengthField, string esriAreaField, bool insertLastEditedBy, bool insertLastEditedDate)
 		{
 			SqlCommand cmd = CreateCommand(null);
 			try
 			{
 				DbParametersMssql dbParameters = new DbParametersMssql(this, dbFClass);
-				AddParametersToFeatureCommand(ref cmd, dbParameters, dbFClass, feature, insertPk, pkVal, esriLengthField, esriAreaField, insertLastEdeditedBy, insertLastEditedDate);
+				AddParametersToFeatureCommand(ref cmd, dbParameters, dbFClass, feature, insertPk, pkVal, esriLengthField, esriAreaField, insertLastEditedBy, insertLastEditedDate);
 				cmd.CommandText = string.Format("INSERT INTO {0} ({1}) VALUES ({2})",
 					tableName ?? QualifyTableName(dbFClass.DataSourceSchema, dbFClass.DataSource, true), dbParameters.Fields, dbParameters.InsertFields);
 				cmd.ExecuteNonQuery();
@@ -1066,13 +1066,13 @@ namespace Seldanix.GISquirrel
 			}
 		}
 
-		internal override void UpdateFeature(DbFeatureClass dbFClass, string tableName, int id, IFeature feature, string esriLengthField, string esriAreaField, bool insertLastEdeditedBy, bool insertLastEditedDate)
+		internal override void UpdateFeature(DbFeatureClass dbFClass, string tableName, int id, IFeature feature, string esriLengthField, string esriAreaField, bool insertLastEditedBy, bool insertLastEditedDate)
 		{
 			SqlCommand cmd = CreateCommand(null);
 			try
 			{
 				DbParametersMssql dbParameters = new DbParametersMssql(this, dbFClass);
-				AddParametersToFeatureCommand(ref cmd, dbParameters, dbFClass, feature, false, null, esriLengthField, esriAreaField, insertLastEdeditedBy, insertLastEditedDate);
+				AddParametersToFeatureCommand(ref cmd, dbParameters, dbFClass, feature, false, null, esriLengthField, esriAreaField, insertLastEditedBy, insertLastEditedDate);
 				SqlParameter idParameter = CreateParameter(dbFClass.IdColumn, id, string.Empty);
 				cmd.Parameters.Add(idParameter);
 				cmd.CommandText = string.Format("UPDATE {0} SET {1} WHERE {2} = {3}",
@@ -1536,13 +1536,13 @@ namespace Seldanix.GISquirrel
 		/// ids, and rows with the ids of the delete table go; then the temporary tables are
 		/// dropped. With unlockFeatures this user's locks are released.
 		/// </summary>
-		internal override void BulkUpdate(DbFeatureClass dbFClass, string insertTmpTable, string updateTmpTable, string deleteTmpTable, IFeature feature, string esriLengthField, string esriAreaField, bool unlockFeatures, bool insertLastEdeditedBy, bool insertLastEditedDate)
+		internal override void BulkUpdate(DbFeatureClass dbFClass, string insertTmpTable, string updateTmpTable, string deleteTmpTable, IFeature feature, string esriLengthField, string esriAreaField, bool unlockFeatures, bool insertLastEditedBy, bool insertLastEditedDate)
 		{
 			DbParametersMssql dbParameters = new DbParametersMssql(this, dbFClass);
 			SqlCommand templateCmd = new SqlCommand();
 			try
 			{
-				AddParametersToFeatureCommand(ref templateCmd, dbParameters, dbFClass, feature, false, null, esriLengthField, esriAreaField, insertLastEdeditedBy, insertLastEditedDate);
+				AddParametersToFeatureCommand(ref templateCmd, dbParameters, dbFClass, feature, false, null, esriLengthField, esriAreaField, insertLastEditedBy, insertLastEditedDate);
 			}
 			finally
 			{
@@ -1611,7 +1611,7 @@ namespace Seldanix.GISquirrel
 		/// its own storage, the id when asked for, the edit-tracking, length and area values and
 		/// the other fields.
 		/// </summary>
-		protected abstract void AddParametersToFeatureCommand(ref SqlCommand cmd, DbParametersMssql dbParameters, DbFeatureClass dbFClass, IFeature feature, bool insertPK, object pkVal, string esriLengthField, string esriAreaField, bool insertLastEdeditedBy, bool insertLastEditedDate);
+		protected abstract void AddParametersToFeatureCommand(ref SqlCommand cmd, DbParametersMssql dbParameters, DbFeatureClass dbFClass, IFeature feature, bool insertPK, object pkVal, string esriLengthField, string esriAreaField, bool insertLastEditedBy, bool insertLastEditedDate);
 
 		/// <summary>
 		/// The subclass returns the WHERE clause that keeps features meeting the envelope.

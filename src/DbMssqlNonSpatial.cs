@@ -331,7 +331,7 @@ namespace Seldanix.GISquirrel {
             object pkVal,
             string esriLengthField,
             string esriAreaField,
-            bool insertLastEdeditedBy,
+            bool insertLastEditedBy,
             bool insertLastEditedDate) {
 
             try {
@@ -341,7 +341,7 @@ namespace Seldanix.GISquirrel {
                 // again.
                 dbParameters.AddParameter(QuoteIdentifier(dbFClass.GeometryColumn), CreateParameter(dbFClass.GeometryColumn, ShapeConversions.ConvertEsriGeometryToWkb(feature.Shape, dbFClass.SpatialReference), ""));
 
-                if (insertLastEdeditedBy) {
+                if (insertLastEditedBy) {
                     dbParameters.AddParameter(QuoteIdentifier(Resources.LastEditedByColumn), CreateParameter(Resources.LastEditedByColumn, UserName, ""));
                 }
 

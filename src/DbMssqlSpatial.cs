@@ -577,7 +577,7 @@ namespace Seldanix.GISquirrel
         /// fields. The FieldList check stops a field that has already been added from being added
         /// twice.
         /// </summary>
-        protected override void AddParametersToFeatureCommand(ref SqlCommand cmd, DbParametersMssql dbParameters, DbFeatureClass dbFClass, IFeature feature, bool insertPK, object pkVal, string esriLengthField, string esriAreaField, bool insertLastEdeditedBy, bool insertLastEditedDate)
+        protected override void AddParametersToFeatureCommand(ref SqlCommand cmd, DbParametersMssql dbParameters, DbFeatureClass dbFClass, IFeature feature, bool insertPK, object pkVal, string esriLengthField, string esriAreaField, bool insertLastEditedBy, bool insertLastEditedDate)
         {
             try
             {
@@ -592,7 +592,7 @@ namespace Seldanix.GISquirrel
                 else if (pkVal != null)
                     dbParameters.AddParameter(QuoteIdentifier(dbFClass.IdColumn), CreateParameter(dbFClass.IdColumn, pkVal, string.Empty));
                 // last edited by field
-                if (insertLastEdeditedBy)
+                if (insertLastEditedBy)
                     dbParameters.AddParameter(QuoteIdentifier(Seldanix.GISquirrel.Properties.Resources.LastEditedByColumn), CreateParameter(Seldanix.GISquirrel.Properties.Resources.LastEditedByColumn, UserName, string.Empty));
                 // last edited date field
                 if (insertLastEditedDate)

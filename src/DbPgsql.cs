@@ -1086,13 +1086,13 @@ namespace Seldanix.GISquirrel
 		/// tableName null means the feature class table; otherwise it names one of the tables from
 		/// CreateBulkUpdateTables.
 		/// </summary>
-		internal override void InsertFeature(DbFeatureClass dbFClass, string tableName, IFeature feature, bool insertPk, object pkVal, string esriLengthField, string esriAreaField, bool insertLastEdeditedBy, bool insertLastEditedDate)
+		internal override void InsertFeature(DbFeatureClass dbFClass, string tableName, IFeature feature, bool insertPk, object pkVal, string esriLengthField, string esriAreaField, bool insertLastEditedBy, bool insertLastEditedDate)
 		{
 			using (NpgsqlCommand cmd = CreateCommand(string.Empty))
 			{
 				List<string> columns = new List<string>();
 				List<string> values = new List<string>();
-				AddParametersToFeatureCommand(cmd, columns, values, dbFClass, feature, insertPk, pkVal, esriLengthField, esriAreaField, insertLastEdeditedBy, insertLastEditedDate);
+				AddParametersToFeatureCommand(cmd, columns, values, dbFClass, feature, insertPk, pkVal, esriLengthField, esriAreaField, insertLastEditedBy, insertLastEditedDate);
 				cmd.CommandText = string.Format("INSERT INTO {0} ({1}) VALUES ({2})",
 					tableName ?? QualifyTableName(dbFClass.DataSourceSchema, dbFClass.DataSource, true),
 					string.Join(",", columns.ToArray()), string.Join(",", values.ToArray()));
@@ -1100,13 +1100,13 @@ namespace Seldanix.GISquirrel
 			}
 		}
 
-		internal override void UpdateFeature(DbFeatureClass dbFClass, string tableName, int id, IFeature feature, string esriLengthField, string esriAreaField, bool insertLastEdeditedBy, bool insertLastEditedDate)
+		internal override void UpdateFeature(DbFeatureClass dbFClass, string tableName, int id, IFeature feature, string esriLengthField, string esriAreaField, bool insertLastEditedBy, bool insertLastEditedDate)
 		{
 			using (NpgsqlCommand cmd = CreateCommand(string.Empty))
 			{
 				List<string> columns = new List<string>();
 				List<string> values = new List<string>();
-				AddParametersToFeatureCommand(cmd, columns, values, dbFClass, feature, false, null, esriLengthField, esriAreaField, insertLastEdeditedBy, insertLastEditedDate);
+				AddParametersToFeatureCommand(cmd, columns, values, dbFClass, feature, false, null, esriLengthField, esriAreaField, insertLastEditedBy, insertLastEditedDate);
 				cmd.CommandText = string.Format("UPDATE {0} SET {1} WHERE {2} = {3}",
 					tableName ?? QualifyTableName(dbFClass.DataSourceSchema, dbFClass.DataSource, true),
 					string.Join(",", columns.Select((c, i) => c + "=" + values[i]).ToArray()),
@@ -1471,11 +1471,11 @@ namespace Seldanix.GISquirrel
 		/// ids, updates overwrite the columns the template feature has by id, and deletes remove
 		/// by id. With unlockFeatures this user's locks are released afterwards.
 		/// </summary>
-		internal override void BulkUpdate(DbFeatureClass dbFClass, string insertTmpTable, string updateTmpTable, string deleteTmpTable, IFeature feature, string esriLengthField, string esriAreaField, bool unlockFeatures, bool insertLastEdeditedBy, bool insertLastEditedDate)
+		internal override void BulkUpdate(DbFeatureClass dbFClass, string insertTmpTable, string updateTmpTable, string deleteTmpTable, IFeature feature, string esriLengthField, string esriAreaField, bool unlockFeatures, bool insertLastEditedBy, bool insertLastEditedDate)
 		{
 			string tableName = QualifyTableName(dbFClass.DataSourceSchema, dbFClass.DataSource, true);
 			string idColumn = QuoteIdentifier(dbFClass.IdColumn);
-			List<string> columns = BulkUpdateColumns(dbFClass, feature, esriLengthField, esriAreaField, insertLastEdeditedBy, insertLastEditedDate);
+			List<string> columns = BulkUpdateColumns(dbFClass, feature, esriLengthField, esriAreaField, insertLastEditedBy, insertLastEditedDate);
 			List<string> assignments = columns.Select(c => c + " = u." + c).ToList();
 			using (NpgsqlCommand cmd = CreateCommand(string.Format("INSERT INTO {0} ({1}) SELECT {1} FROM {2}", tableName, string.Join(",", columns.ToArray()), insertTmpTable)))
 			{
@@ -1668,7 +1668,7 @@ namespace Seldanix.GISquirrel
 		/// OID the feature comes from the source layer and its fields are matched by name;
 		/// otherwise by alias, which the edit copy sets to the column names.
 		/// </summary>
-		private void AddParametersToFeatureCommand(NpgsqlCommand cmd, List<string> columns, List<string> values, DbFeatureClass dbFClass, IFeature feature, bool insertPK, object pkVal, string esriLengthField, string esriAreaField, bool insertLastEdeditedBy, bool insertLastEditedDate)
+		private void AddParametersToFeatureCommand(NpgsqlCommand cmd, List<string> columns, List<string> values, DbFeatureClass dbFClass, IFeature feature, bool insertPK, object pkVal, string esriLengthField, string esriAreaField, bool insertLastEditedBy, bool insertLastEditedDate)
 		{
 			AddFeatureParameter(cmd, columns, values, dbFClass.GeometryColumn, ShapeConversions.ConvertEsriGeometryToWkb(feature.Shape, dbFClass.SpatialReference), "ST_GeomFromWKB({0}, " + ParameterName("srid") + ")");
 			AddParameter(cmd, "srid", dbFClass.SpatialReference.FactoryCode);
@@ -1677,7 +1677,7 @@ namespace Seldanix.GISquirrel
 				AddFeatureParameter(cmd, columns, values, dbFClass.IdColumn, feature.OID, "{0}");
 			else if (pkVal != null)
 				AddFeatureParameter(cmd, columns, values, dbFClass.IdColumn, pkVal, "{0}");
-			if (insertLastEdeditedBy)
+			if (insertLastEditedBy)
 				AddFeatureParameter(cmd, columns, values, Resources.LastEditedByColumn, UserName, "{0}");
 			if (insertLastEditedDate)
 				AddFeatureParameter(cmd, columns, values, Resources.LastEditedDateColumn, DateTime.Now, "{0}");
@@ -1715,11 +1715,11 @@ namespace Seldanix.GISquirrel
 		/// These are the columns that InsertFeature writes for features like the template, with
 		/// the same flags, minus the id.
 		/// </summary>
-		private List<string> BulkUpdateColumns(DbFeatureClass dbFClass, IFeature feature, string esriLengthField, string esriAreaField, bool insertLastEdeditedBy, bool insertLastEditedDate)
+		private List<string> BulkUpdateColumns(DbFeatureClass dbFClass, IFeature feature, string esriLengthField, string esriAreaField, bool insertLastEditedBy, bool insertLastEditedDate)
 		{
 			List<string> columns = new List<string>();
 			columns.Add(QuoteIdentifier(dbFClass.GeometryColumn));
-			if (insertLastEdeditedBy)
+			if (insertLastEditedBy)
 				columns.Add(QuoteIdentifier(Resources.LastEditedByColumn));
 			if (insertLastEditedDate)
 				columns.Add(QuoteIdentifier(Resources.LastEditedDateColumn));
