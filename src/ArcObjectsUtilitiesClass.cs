@@ -1,17 +1,9 @@
 using System;
 using System.Collections.Generic;
-using esriCarto = ESRI.ArcGIS.Carto;
-using esriEditor = ESRI.ArcGIS.Editor;
-using esriGeometry = ESRI.ArcGIS.Geometry;
-using esriGeodatabase = ESRI.ArcGIS.Geodatabase;
 using esriSys = ESRI.ArcGIS.esriSystem;
 using esr = ESRI.ArcGIS;
 using System.Runtime.InteropServices;
 using fwork = ESRI.ArcGIS.Framework;
-using ncar = System.Collections.ArrayList;
-using ndr = System.Data;
-using np = Npgsql;
-using nsg = Seldanix.GISquirrel;
 using System.Windows.Forms;
 
 #region class ArcObjectsUtilitiesClass
