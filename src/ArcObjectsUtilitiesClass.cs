@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using esriSys = ESRI.ArcGIS.esriSystem;
 using esr = ESRI.ArcGIS;
 using System.Runtime.InteropServices;
-using fwork = ESRI.ArcGIS.Framework;
 using System.Windows.Forms;
 
 #region class ArcObjectsUtilitiesClass
@@ -16,7 +14,7 @@ namespace Seldanix.GISquirrel
         /// Day zero of COM/OLE automation dates, used by both date conversions below.
         /// </summary>
         private static System.DateTime _comBaseDate = new System.DateTime(1899, 12, 30);
-        private static fwork.IMouseCursor _mouseCursor;
+        private static esr.Framework.IMouseCursor _mouseCursor;
 
         #region Map/Layer functions
 
@@ -197,7 +195,7 @@ namespace Seldanix.GISquirrel
                 {
                     // Get feature layers from the application
                     esr.Carto.IMap map = ((esr.ArcMapUI.IMxDocument)app.Document).FocusMap;
-                    var uid = new esriSys.UIDClass();
+                    var uid = new esr.esriSystem.UIDClass();
                     // This UID selects the layer type to enumerate, and each result is still
                     // checked for IGeoFeatureLayer before counting.
                     uid.Value = "{E156D7E5-22AF-11D3-9F99-00C04F6BC78E}";
@@ -229,7 +227,7 @@ namespace Seldanix.GISquirrel
                 {
                     // Get feature layers from the application
                     esr.Carto.IMap map = ((esr.ArcMapUI.IMxDocument)app.Document).FocusMap;
-                    var uid = new esriSys.UIDClass();
+                    var uid = new esr.esriSystem.UIDClass();
                     uid.Value = "{E156D7E5-22AF-11D3-9F99-00C04F6BC78E}";
 
                     esr.Carto.IEnumLayer layers = map.get_Layers(uid, true);
@@ -318,7 +316,7 @@ namespace Seldanix.GISquirrel
             try
             {
                 if (_mouseCursor == null)
-                    _mouseCursor = new fwork.MouseCursorClass();
+                    _mouseCursor = new esr.Framework.MouseCursorClass();
 
                 // HourGlass = 2;
                 _mouseCursor.SetCursor(2);
@@ -331,7 +329,7 @@ namespace Seldanix.GISquirrel
             try
             {
                 if (_mouseCursor == null)
-                    _mouseCursor = new fwork.MouseCursorClass();
+                    _mouseCursor = new esr.Framework.MouseCursorClass();
 
                 // Default = 0
                 _mouseCursor.SetCursor(0);
