@@ -293,9 +293,9 @@ namespace Seldanix.GISquirrel
             if (!double.TryParse(esriDate.ToString(), out val))
                 return new DateTime(0);
 
-            // 864000000000 is the number of ticks in a day, so 1.5 becomes 36 hours and maps to 31
+            // A day is TimeSpan.TicksPerDay ticks, so 1.5 becomes 36 hours and maps to 31
             // December 1899 at noon.
-            TimeSpan pendingTimespan = new TimeSpan(Convert.ToInt64(Math.Round(val * 864000000000)));
+            TimeSpan pendingTimespan = new TimeSpan(Convert.ToInt64(Math.Round(val * TimeSpan.TicksPerDay)));
             return _comBaseDate.Add(pendingTimespan);
         }
 
