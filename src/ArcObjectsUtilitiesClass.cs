@@ -144,7 +144,7 @@ namespace Seldanix.GISquirrel
                     }
                     else if ((groupFLayer = layer as esr.Carto.IGroupLayer) != null)
                     {
-                        GetChildLayers((esr.Carto.IGroupLayer)groupFLayer, ref layerList);
+                        GetChildLayers(groupFLayer, ref layerList);
                     }
                 }
             }
@@ -263,7 +263,7 @@ namespace Seldanix.GISquirrel
                     return false;
 
                 esr.Geodatabase.IField field = fields.Field[IDx];
-                if (field.Type != fieldType || !field.Editable || (fieldType == esr.Geodatabase.esriFieldType.esriFieldTypeString && field.Length != Convert.ToInt32(fieldLength)))
+                if (field.Type != fieldType || !field.Editable || (fieldType == esr.Geodatabase.esriFieldType.esriFieldTypeString && field.Length != fieldLength))
                     return false;
 
                 return true;
