@@ -40,7 +40,7 @@ namespace Seldanix.GISquirrel
 		private IDataReader _dataReader;
 		private DbFeatureClass _dbFeatureClass;
 		private DbBaseClass _db;
-		private readonly Int32 S_FALSE = (Int32)1;
+		private readonly Int32 S_FALSE = 1;
 		private IWkb _wkb;
 		#endregion
 
