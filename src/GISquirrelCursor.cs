@@ -269,9 +269,9 @@ namespace Seldanix.GISquirrel
 				//Create IWkb interface to turn bytes into geometry
 				_wkb = (IWkb)geometry;
 
-				int Bytestream = Convert.ToInt32(bytes);
+				int byteCount = Convert.ToInt32(bytes);
 
-				_wkb.ImportFromWkb(ref Bytestream, ref buffer[0]);
+				_wkb.ImportFromWkb(ref byteCount, ref buffer[0]);
 
 				// Repair self-intersceting and duplicate vertexes paths that are not allowed.
 				geometry = EditingUtilities.RepairGeometry(geometry);
