@@ -150,14 +150,14 @@ namespace Seldanix.GISquirrel {
             try {
                 IObjectClassDescription objectClassDescription = new FeatureClassDescriptionClass();
                 _fields = objectClassDescription.RequiredFields;
-                IFieldsEdit _fieldsEdit = (IFieldsEdit)_fields;
+                IFieldsEdit fieldsEdit = (IFieldsEdit)_fields;
                 db = DbFactory.CreateDb(_dbFeatureClass.ConnectionFile);
                 db.OpenConnection();
                 var columns = db.TableColumns(_dbFeatureClass);
 
                 // задаём имя идентификационного поля
-                for (int i = 0; i < _fieldsEdit.FieldCount; i++) {
-                    var field = (IFieldEdit2)_fieldsEdit.get_Field(i);
+                for (int i = 0; i < fieldsEdit.FieldCount; i++) {
+                    var field = (IFieldEdit2)fieldsEdit.get_Field(i);
                     if (field.Type == esriFieldType.esriFieldTypeOID) {
                         field.Name = _dbFeatureClass.IdColumn;     // присваивание имени идентификационному полю
                         break;
@@ -165,7 +165,7 @@ namespace Seldanix.GISquirrel {
                 }
 
                 // создаём модель полей
-                var _columnNames = new List<string>();
+                var columnNames = new List<string>();
                 for (int i = 0; i < columns.Count; i++) {
                     var dataRow = columns[i].Row;
                     var columnName = dataRow.Field<string>("COLUMN_NAME");
@@ -178,19 +178,19 @@ namespace Seldanix.GISquirrel {
                     var field = db.GetField(dataRow);   // сравнительно дорогая операция
                     // On a name clash, the column name moves to the alias and the field gets a
                     // numbered name.
-                    if (field != null && _fieldsEdit.FindField(columnName) != -1) {   // если в _fieldsEdit уже есть поле  
+                    if (field != null && fieldsEdit.FindField(columnName) != -1) {   // если в fieldsEdit уже есть поле  
                         var field2 = (IFieldEdit2)field;
                         field2.AliasName = field2.Name;
                         field2.Name = GetUniqueFieldName(field2.Name, _fields);
                     }
                     if (field != null) {
-                        _fieldsEdit.AddField(field);
+                        fieldsEdit.AddField(field);
                         // Holds only the columns actually added, in order, so ValidateFields can
                         // restore aliases by position.
-                        _columnNames.Add(columnName);
+                        columnNames.Add(columnName);
                     }
                 }
-                _fields = ValidateFields(_fields, _columnNames);
+                _fields = ValidateFields(_fields, columnNames);
 
                 // создаём геометрическое поле “Shape”
                 if (DatasetType != esriDatasetType.esriDTTable) {
