@@ -108,8 +108,7 @@ namespace Seldanix.GISquirrel {
             try {
                 // FetchAll passes -1 where FetchByID passes an ID, and null where FetchByEnvelope
                 // passes an envelope. Any failure in these fetches returns a null cursor.
-                var cursor = new GISquirrelCursor(get_Fields(ClassIndex), -1, (Array)FieldMap, null, _dbFeatureClass, WhereClause);
-                return cursor;
+                return new GISquirrelCursor(get_Fields(ClassIndex), -1, (Array)FieldMap, null, _dbFeatureClass, WhereClause);
             }
             catch (Exception) {
                 return null;
@@ -124,8 +123,7 @@ namespace Seldanix.GISquirrel {
                 if (bounds.IsEmpty) {
                     return null;
                 }
-                var cursor = new GISquirrelCursor(get_Fields(ClassIndex), -1, (Array)FieldMap, env, _dbFeatureClass, WhereClause);
-                return cursor;
+                return new GISquirrelCursor(get_Fields(ClassIndex), -1, (Array)FieldMap, env, _dbFeatureClass, WhereClause);
             }
             catch (Exception) {
                 return null;
@@ -134,8 +132,7 @@ namespace Seldanix.GISquirrel {
 
         public IPlugInCursorHelper FetchByID(int ClassIndex, int ID, object FieldMap) {
             try {
-                var cursor = new GISquirrelCursor(get_Fields(ClassIndex), ID, (Array)FieldMap, null, _dbFeatureClass, null);
-                return cursor;
+                return new GISquirrelCursor(get_Fields(ClassIndex), ID, (Array)FieldMap, null, _dbFeatureClass, null);
             }
             catch (Exception) {
                 return null;
@@ -288,13 +285,11 @@ namespace Seldanix.GISquirrel {
 
         public int RowCount {
             get {
-                int num = 0;
                 DbBaseClass db = null;
                 try {
                     db = DbFactory.CreateDb(_dbFeatureClass.ConnectionFile);
                     db.OpenConnection();
-                    num = db.FeatureCount(_dbFeatureClass);
-                    return num;
+                    return db.FeatureCount(_dbFeatureClass);
                 }
                 catch (Exception) {
                     // Any failure reports -1 rather than throwing.
