@@ -96,7 +96,7 @@ namespace Seldanix.GISquirrel {
       try {
         // Metadata is stored under the unqualified table name, so it is keyed without any owner or
         // schema prefix.
-        db.set_Metadata(dbFC.UnqualifiedName, xmlPropSet.GetXml(""));
+        db.set_Metadata(dbFC.UnqualifiedName, xmlString);
       } finally {
         db.CloseConnection();
       }
