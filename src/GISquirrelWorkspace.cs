@@ -25,10 +25,7 @@ namespace Seldanix.GISquirrel {
       try {
         if (_connectionFile == null) { return null; }
 
-        GISquirrelDataset gsqDataset
-          = new GISquirrelDataset(_connectionFile, localName);
-
-        return gsqDataset;
+        return new GISquirrelDataset(_connectionFile, localName);
       } catch {
         throw;
       }
