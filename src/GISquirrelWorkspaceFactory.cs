@@ -80,7 +80,7 @@ namespace Seldanix.GISquirrel
         public bool ContainsWorkspace
             (string parentDirectory, IFileNames fileNames)
         {
-            var fileName = (string)null;
+            string fileName = null;
             // With no file list, fall back to checking whether the directory itself holds a
             // matching connection file.
             if (fileNames == null) return IsWorkspace(parentDirectory);
@@ -132,7 +132,7 @@ namespace Seldanix.GISquirrel
         public string GetWorkspaceString
             (string parentDirectory, IFileNames fileNames)
         {
-            var fileName = (string)null;
+            string fileName = null;
             // A path that is itself a connection file is its own workspace string.
             if (IsConnectionFile(parentDirectory)) return parentDirectory;
             if (!ContainsWorkspace(parentDirectory, fileNames)) return null;
