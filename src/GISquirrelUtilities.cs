@@ -222,7 +222,7 @@ namespace Seldanix.GISquirrel
                             if (contentsViewSelectedGL != null)
                             {
                                 layers.InsertLayerInGroup(contentsViewSelectedGL, fLayerNew, true, 0);
-                                contentsView.Refresh((object)null);
+                                contentsView.Refresh(null);
                                 if (refresh)
                                     ((IActiveView)map).PartialRefresh(ESRI.ArcGIS.Carto.esriViewDrawPhase.esriViewGraphics, contentsViewSelectedGL, null);
                             }
