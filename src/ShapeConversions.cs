@@ -849,7 +849,7 @@ namespace Seldanix.GISquirrel {
         WKBReader wkbReader = new WKBReader();
         WKBWriter wkbWriter = new WKBWriter();
         NetTopologySuite.Geometries.Geometry netTopGeom = 
-            (NetTopologySuite.Geometries.Geometry)wkbReader.Read(wkb);
+            wkbReader.Read(wkb);
         // WKBWriter's defaults decide the output, and per the caller's comment this drops Z and M.
         return wkbWriter.Write(netTopGeom); 
       } catch {
