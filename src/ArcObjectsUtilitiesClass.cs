@@ -1,17 +1,7 @@
 using System;
 using System.Collections.Generic;
-using esriCarto = ESRI.ArcGIS.Carto;
-using esriEditor = ESRI.ArcGIS.Editor;
-using esriGeometry = ESRI.ArcGIS.Geometry;
-using esriGeodatabase = ESRI.ArcGIS.Geodatabase;
-using esriSys = ESRI.ArcGIS.esriSystem;
 using esr = ESRI.ArcGIS;
 using System.Runtime.InteropServices;
-using fwork = ESRI.ArcGIS.Framework;
-using ncar = System.Collections.ArrayList;
-using ndr = System.Data;
-using np = Npgsql;
-using nsg = Seldanix.GISquirrel;
 using System.Windows.Forms;
 
 #region class ArcObjectsUtilitiesClass
@@ -24,7 +14,7 @@ namespace Seldanix.GISquirrel
         /// Day zero of COM/OLE automation dates, used by both date conversions below.
         /// </summary>
         private static System.DateTime _comBaseDate = new System.DateTime(1899, 12, 30);
-        private static fwork.IMouseCursor _mouseCursor;
+        private static esr.Framework.IMouseCursor _mouseCursor;
 
         #region Map/Layer functions
 
@@ -154,7 +144,7 @@ namespace Seldanix.GISquirrel
                     }
                     else if ((groupFLayer = layer as esr.Carto.IGroupLayer) != null)
                     {
-                        GetChildLayers((esr.Carto.IGroupLayer)groupFLayer, ref layerList);
+                        GetChildLayers(groupFLayer, ref layerList);
                     }
                 }
             }
@@ -205,7 +195,7 @@ namespace Seldanix.GISquirrel
                 {
                     // Get feature layers from the application
                     esr.Carto.IMap map = ((esr.ArcMapUI.IMxDocument)app.Document).FocusMap;
-                    var uid = new esriSys.UIDClass();
+                    var uid = new esr.esriSystem.UIDClass();
                     // This UID selects the layer type to enumerate, and each result is still
                     // checked for IGeoFeatureLayer before counting.
                     uid.Value = "{E156D7E5-22AF-11D3-9F99-00C04F6BC78E}";
@@ -237,7 +227,7 @@ namespace Seldanix.GISquirrel
                 {
                     // Get feature layers from the application
                     esr.Carto.IMap map = ((esr.ArcMapUI.IMxDocument)app.Document).FocusMap;
-                    var uid = new esriSys.UIDClass();
+                    var uid = new esr.esriSystem.UIDClass();
                     uid.Value = "{E156D7E5-22AF-11D3-9F99-00C04F6BC78E}";
 
                     esr.Carto.IEnumLayer layers = map.get_Layers(uid, true);
@@ -273,7 +263,7 @@ namespace Seldanix.GISquirrel
                     return false;
 
                 esr.Geodatabase.IField field = fields.Field[IDx];
-                if (field.Type != fieldType || !field.Editable || (fieldType == esr.Geodatabase.esriFieldType.esriFieldTypeString && field.Length != Convert.ToInt32(fieldLength)))
+                if (field.Type != fieldType || !field.Editable || (fieldType == esr.Geodatabase.esriFieldType.esriFieldTypeString && field.Length != fieldLength))
                     return false;
 
                 return true;
@@ -303,9 +293,9 @@ namespace Seldanix.GISquirrel
             if (!double.TryParse(esriDate.ToString(), out val))
                 return new DateTime(0);
 
-            // 864000000000 is the number of ticks in a day, so 1.5 becomes 36 hours and maps to 31
+            // A day is TimeSpan.TicksPerDay ticks, so 1.5 becomes 36 hours and maps to 31
             // December 1899 at noon.
-            TimeSpan pendingTimespan = new TimeSpan(Convert.ToInt64(Math.Round(val * 864000000000)));
+            TimeSpan pendingTimespan = new TimeSpan(Convert.ToInt64(Math.Round(val * TimeSpan.TicksPerDay)));
             return _comBaseDate.Add(pendingTimespan);
         }
 
@@ -326,7 +316,7 @@ namespace Seldanix.GISquirrel
             try
             {
                 if (_mouseCursor == null)
-                    _mouseCursor = new fwork.MouseCursorClass();
+                    _mouseCursor = new esr.Framework.MouseCursorClass();
 
                 // HourGlass = 2;
                 _mouseCursor.SetCursor(2);
@@ -339,7 +329,7 @@ namespace Seldanix.GISquirrel
             try
             {
                 if (_mouseCursor == null)
-                    _mouseCursor = new fwork.MouseCursorClass();
+                    _mouseCursor = new esr.Framework.MouseCursorClass();
 
                 // Default = 0
                 _mouseCursor.SetCursor(0);

@@ -108,8 +108,7 @@ namespace Seldanix.GISquirrel {
             try {
                 // FetchAll passes -1 where FetchByID passes an ID, and null where FetchByEnvelope
                 // passes an envelope. Any failure in these fetches returns a null cursor.
-                var cursor = new GISquirrelCursor(get_Fields(ClassIndex), -1, (Array)FieldMap, null, _dbFeatureClass, WhereClause);
-                return cursor;
+                return new GISquirrelCursor(get_Fields(ClassIndex), -1, (Array)FieldMap, null, _dbFeatureClass, WhereClause);
             }
             catch (Exception) {
                 return null;
@@ -124,8 +123,7 @@ namespace Seldanix.GISquirrel {
                 if (bounds.IsEmpty) {
                     return null;
                 }
-                var cursor = new GISquirrelCursor(get_Fields(ClassIndex), -1, (Array)FieldMap, env, _dbFeatureClass, WhereClause);
-                return cursor;
+                return new GISquirrelCursor(get_Fields(ClassIndex), -1, (Array)FieldMap, env, _dbFeatureClass, WhereClause);
             }
             catch (Exception) {
                 return null;
@@ -134,8 +132,7 @@ namespace Seldanix.GISquirrel {
 
         public IPlugInCursorHelper FetchByID(int ClassIndex, int ID, object FieldMap) {
             try {
-                var cursor = new GISquirrelCursor(get_Fields(ClassIndex), ID, (Array)FieldMap, null, _dbFeatureClass, null);
-                return cursor;
+                return new GISquirrelCursor(get_Fields(ClassIndex), ID, (Array)FieldMap, null, _dbFeatureClass, null);
             }
             catch (Exception) {
                 return null;
@@ -150,14 +147,14 @@ namespace Seldanix.GISquirrel {
             try {
                 IObjectClassDescription objectClassDescription = new FeatureClassDescriptionClass();
                 _fields = objectClassDescription.RequiredFields;
-                IFieldsEdit _fieldsEdit = (IFieldsEdit)_fields;
+                IFieldsEdit fieldsEdit = (IFieldsEdit)_fields;
                 db = DbFactory.CreateDb(_dbFeatureClass.ConnectionFile);
                 db.OpenConnection();
                 var columns = db.TableColumns(_dbFeatureClass);
 
                 // задаём имя идентификационного поля
-                for (int i = 0; i < _fieldsEdit.FieldCount; i++) {
-                    var field = (IFieldEdit2)_fieldsEdit.get_Field(i);
+                for (int i = 0; i < fieldsEdit.FieldCount; i++) {
+                    var field = (IFieldEdit2)fieldsEdit.get_Field(i);
                     if (field.Type == esriFieldType.esriFieldTypeOID) {
                         field.Name = _dbFeatureClass.IdColumn;     // присваивание имени идентификационному полю
                         break;
@@ -165,7 +162,7 @@ namespace Seldanix.GISquirrel {
                 }
 
                 // создаём модель полей
-                var _columnNames = new List<string>();
+                var columnNames = new List<string>();
                 for (int i = 0; i < columns.Count; i++) {
                     var dataRow = columns[i].Row;
                     var columnName = dataRow.Field<string>("COLUMN_NAME");
@@ -178,19 +175,19 @@ namespace Seldanix.GISquirrel {
                     var field = db.GetField(dataRow);   // сравнительно дорогая операция
                     // On a name clash, the column name moves to the alias and the field gets a
                     // numbered name.
-                    if (field != null && _fieldsEdit.FindField(columnName) != -1) {   // если в _fieldsEdit уже есть поле  
+                    if (field != null && fieldsEdit.FindField(columnName) != -1) {   // если в fieldsEdit уже есть поле  
                         var field2 = (IFieldEdit2)field;
                         field2.AliasName = field2.Name;
                         field2.Name = GetUniqueFieldName(field2.Name, _fields);
                     }
                     if (field != null) {
-                        _fieldsEdit.AddField(field);
+                        fieldsEdit.AddField(field);
                         // Holds only the columns actually added, in order, so ValidateFields can
                         // restore aliases by position.
-                        _columnNames.Add(columnName);
+                        columnNames.Add(columnName);
                     }
                 }
-                _fields = ValidateFields(_fields, _columnNames);
+                _fields = ValidateFields(_fields, columnNames);
 
                 // создаём геометрическое поле “Shape”
                 if (DatasetType != esriDatasetType.esriDTTable) {
@@ -288,13 +285,11 @@ namespace Seldanix.GISquirrel {
 
         public int RowCount {
             get {
-                int num = 0;
                 DbBaseClass db = null;
                 try {
                     db = DbFactory.CreateDb(_dbFeatureClass.ConnectionFile);
                     db.OpenConnection();
-                    num = db.FeatureCount(_dbFeatureClass);
-                    return num;
+                    return db.FeatureCount(_dbFeatureClass);
                 }
                 catch (Exception) {
                     // Any failure reports -1 rather than throwing.

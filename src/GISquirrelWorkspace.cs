@@ -25,10 +25,7 @@ namespace Seldanix.GISquirrel {
       try {
         if (_connectionFile == null) { return null; }
 
-        GISquirrelDataset gsqDataset
-          = new GISquirrelDataset(_connectionFile, localName);
-
-        return gsqDataset;
+        return new GISquirrelDataset(_connectionFile, localName);
       } catch {
         throw;
       }
@@ -96,7 +93,7 @@ namespace Seldanix.GISquirrel {
       try {
         // Metadata is stored under the unqualified table name, so it is keyed without any owner or
         // schema prefix.
-        db.set_Metadata(dbFC.UnqualifiedName, xmlPropSet.GetXml(""));
+        db.set_Metadata(dbFC.UnqualifiedName, xmlString);
       } finally {
         db.CloseConnection();
       }
